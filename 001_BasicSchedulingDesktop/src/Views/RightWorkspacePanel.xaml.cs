@@ -1,0 +1,41 @@
+using BasicScheduling.Application.ViewModels;
+
+namespace BasicScheduling.Desktop.Views;
+
+public partial class RightWorkspacePanel : System.Windows.Controls.UserControl
+{
+    public RightWorkspacePanel()
+    {
+        InitializeComponent();
+    }
+
+    private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
+
+    /// <summary>
+    /// Selections that are not of the expected item type, including a cleared selection (null), are
+    /// ignored, so the view model keeps its previous selection.
+    /// </summary>
+    private void ResourcesList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (ResourcesList.SelectedItem is BasicScheduling.Application.ScheduleRowModel row)
+        {
+            ViewModel?.SelectResource(row.ResourceId);
+        }
+    }
+
+    private void WorkPackagesList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (WorkPackagesList.SelectedItem is BasicScheduling.Domain.WorkPackage workPackage)
+        {
+            ViewModel?.SelectWorkPackage(workPackage.WorkPackageId);
+        }
+    }
+
+    private void WorkPackageTasksList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (WorkPackageTasksList.SelectedItem is BasicScheduling.Domain.ScheduledTask task)
+        {
+            ViewModel?.SelectWorkPackageTask(task.TaskId);
+        }
+    }
+}
