@@ -18,6 +18,19 @@ public sealed record ExpectedScheduleRow(
     DateTimeOffset ScheduledStart,
     DateTimeOffset ScheduledEnd);
 
+/// <summary>
+/// A benchmark file: the objective it is scored on, its direction and best known value, and
+/// optionally the expected placements.
+/// </summary>
+public sealed class SchedulingBenchmarkDefinition
+{
+    public string Name { get; set; } = string.Empty;
+    public string Objective { get; set; } = "MaximumTardinessMinutes";
+    public string ScoreDirection { get; set; } = "Minimize";
+    public int KnownBestScore { get; set; }
+    public List<ExpectedScheduleRow> ExpectedSchedule { get; set; } = [];
+}
+
 public static class SchedulingBenchmarkScorer
 {
     public static BenchmarkScore Score(ScheduleWorkspace workspace)
@@ -149,12 +162,12 @@ public sealed class SchedulingProfileFactory
     public SchedulingFeatureSet Create(SchedulingProfile profile) =>
         profile switch
         {
-            SchedulingProfile.FixedDuration => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = true },
-            SchedulingProfile.DynamicResourceDuration => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true },
-            SchedulingProfile.DynamicSetupAndTooling => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, SharedItemRequirementsEnabled = true, SetupWorkerEnabled = true, MoldFixtureToolEnabled = true },
-            SchedulingProfile.ReadinessAndMaterial => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, ReadyAfterEnabled = true },
-            SchedulingProfile.Discrete1KBatch => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, SharedItemRequirementsEnabled = true, BatchResourcesEnabled = true, BatchRunsEnabled = true },
-            SchedulingProfile.SpreadsheetExtended => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, SharedItemRequirementsEnabled = true, SetupWorkerEnabled = true, MoldFixtureToolEnabled = true, ReadyAfterEnabled = true, BatchResourcesEnabled = true, BatchRunsEnabled = true },
+            SchedulingProfile.SimpleDuration => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = true },
+            SchedulingProfile.QuantityRate => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true },
+            SchedulingProfile.SharedItems => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, SharedItemRequirementsEnabled = true, SetupWorkerEnabled = true, MoldFixtureToolEnabled = true },
+            SchedulingProfile.Readiness => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, ReadyAfterEnabled = true },
+            SchedulingProfile.Batch => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, SharedItemRequirementsEnabled = true, BatchResourcesEnabled = true, BatchRunsEnabled = true },
+            SchedulingProfile.Advanced => new SchedulingFeatureSet { Profile = profile, FixedDurationOnly = false, DurationRulesEnabled = true, QuantityRateEnabled = true, SharedItemRequirementsEnabled = true, SetupWorkerEnabled = true, MoldFixtureToolEnabled = true, ReadyAfterEnabled = true, BatchResourcesEnabled = true, BatchRunsEnabled = true },
             _ => throw new ArgumentOutOfRangeException(nameof(profile), profile, "Unknown scheduling profile.")
         };
 }

@@ -104,3 +104,19 @@ public sealed class WorkPackageTaskDraft
     /// </summary>
     public int DurationMinutes { get; set; } = 60;
 }
+
+/// <summary>
+/// Quick-create input for a resource; a NewTeamName makes a team when no TeamId is chosen.
+/// </summary>
+public sealed class ResourceDraft
+{
+    public string Name { get; set; } = string.Empty;
+    public string? TeamId { get; set; }
+    public string? NewTeamName { get; set; }
+    public string CapabilityTagsText { get; set; } = string.Empty;
+    public int WorkdayStartHour { get; set; } = 8;
+    public int WorkdayEndHour { get; set; } = 17;
+    public string Color { get; set; } = "#3AAFA9";
+    public bool IsActive { get; set; } = true;
+    public string Notes { get; set; } = string.Empty;
+}

@@ -1,31 +1,5 @@
 namespace BasicScheduling.Domain;
 
-public interface IDurationCalculator
-{
-    DurationCalculation Calculate(
-        ScheduledTask operation,
-        decimal quantity,
-        DurationRule rule,
-        decimal? selectedResourceRate = null);
-}
-
-/// <summary>
-/// A reservation may be proposed against existing ones up to a capacity that defaults to one at a
-/// time.
-/// </summary>
-public interface IReservationChecker
-{
-    IReadOnlyList<ScheduleReservation> FindConflicts(
-        ScheduleReservation proposed,
-        IEnumerable<ScheduleReservation> existingReservations,
-        decimal capacity = 1m);
-
-    bool CanReserve(
-        ScheduleReservation proposed,
-        IEnumerable<ScheduleReservation> existingReservations,
-        decimal capacity = 1m);
-}
-
 public enum SchedulingProfile
 {
     SimpleDuration = 0,

@@ -50,6 +50,9 @@ public sealed partial class ScheduledTask
     /// </summary>
     public bool IsLate => DueDate.HasValue && ScheduledEnd.HasValue && ScheduledEnd > DueDate;
 
+    [JsonIgnore]
+    public bool IsScheduled => ScheduledStart.HasValue && ScheduledEnd.HasValue;
+
     public double ProgressPercent
     {
         get

@@ -226,7 +226,7 @@ public sealed class SqliteWorkspaceRepository : IWorkspaceRepository
             command.Parameters.AddWithValue("$visibleEnd", workspace.ViewState.VisibleEnd.ToString("O"));
             command.Parameters.AddWithValue("$frozenUntil", (object?)workspace.ViewState.FrozenUntil?.ToString("O") ?? DBNull.Value);
             command.Parameters.AddWithValue("$groupByTeam", workspace.ViewState.GroupByTeam ? 1 : 0);
-            command.Parameters.AddWithValue("$filters", workspace.ViewState.Filters);
+            command.Parameters.AddWithValue("$filters", workspace.ViewState.Filters ?? string.Empty);
             // Selections are joined with '|' and split again on load. An id that itself contains
             // '|' would come back as two ids, and an id of only spaces is dropped by the trimming
             // split.
