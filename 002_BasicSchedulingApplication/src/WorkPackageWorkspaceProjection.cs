@@ -120,3 +120,33 @@ public sealed class ResourceDraft
     public bool IsActive { get; set; } = true;
     public string Notes { get; set; } = string.Empty;
 }
+
+/// <summary>
+/// One scheduled task on the board. Start is the display start, which includes the setup in front
+/// of RunStart.
+/// </summary>
+public sealed class ScheduleBarModel
+{
+    public string TaskId { get; init; } = string.Empty;
+    public string ResourceId { get; init; } = string.Empty;
+    public DateTimeOffset Start { get; init; }
+    public DateTimeOffset RunStart { get; init; }
+    public DateTimeOffset End { get; init; }
+    public string Label { get; init; } = string.Empty;
+    public string Color { get; init; } = "#3AAFA9";
+    public bool IsLate { get; init; }
+}
+
+/// <summary>
+/// The earliest place a task can go: DisplayStart includes setup, RunStart is when the work itself
+/// begins.
+/// </summary>
+public sealed class ScheduleSlotSuggestion
+{
+    public string ResourceId { get; init; } = string.Empty;
+    public string ResourceName { get; init; } = string.Empty;
+    public DateTimeOffset DisplayStart { get; init; }
+    public DateTimeOffset RunStart { get; init; }
+}
+
+public sealed record WorkPackageKpiLine(string Label, string Value);
