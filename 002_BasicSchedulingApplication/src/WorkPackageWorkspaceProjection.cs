@@ -150,3 +150,236 @@ public sealed class ScheduleSlotSuggestion
 }
 
 public sealed record WorkPackageKpiLine(string Label, string Value);
+
+/// <summary>
+/// One task in the operations and progress tables; ProgressPercent is a fraction from 0 to 1.
+/// </summary>
+public sealed class OperationGridRow
+{
+    public string TaskId { get; init; } = string.Empty;
+    public string WorkPackageId { get; init; } = string.Empty;
+    public string WorkPackage { get; init; } = string.Empty;
+    public int Step { get; init; }
+    public string TaskCode { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+    public string Status { get; init; } = string.Empty;
+    public string ResourceId { get; init; } = string.Empty;
+    public string Resource { get; init; } = string.Empty;
+    public string PreferredResources { get; init; } = string.Empty;
+    public DateTimeOffset? Start { get; init; }
+    public DateTimeOffset? End { get; init; }
+    public DateTimeOffset? Due { get; init; }
+    public int DurationMinutes { get; init; }
+    public int Priority { get; init; }
+    public double ProgressPercent { get; init; }
+    public int LateMinutes { get; init; }
+    public bool IsScheduled { get; init; }
+    public bool IsLate { get; init; }
+    public bool IsInProgress { get; init; }
+    public bool IsStaleProgress { get; init; }
+    public bool IsOnHold { get; init; }
+    public bool HasCapableResource { get; init; }
+    public string Reason { get; init; } = string.Empty;
+}
+
+/// <summary>
+/// QueuePosition is set after sorting, so it is the only member with a setter.
+/// </summary>
+public sealed class DispatchGridRow
+{
+    public string TaskId { get; init; } = string.Empty;
+    public string ResourceId { get; init; } = string.Empty;
+    public string Resource { get; init; } = string.Empty;
+    public string TaskCode { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+    public string WorkPackage { get; init; } = string.Empty;
+    public string DispatchState { get; init; } = string.Empty;
+    public string Reason { get; init; } = string.Empty;
+    public DateTimeOffset? Start { get; init; }
+    public DateTimeOffset? Due { get; init; }
+    public int DurationMinutes { get; init; }
+    public int Priority { get; init; }
+    public double ProgressPercent { get; init; }
+    public bool IsRecommendedNext { get; init; }
+    public int QueuePosition { get; set; }
+}
+
+public sealed class ResourceGridRow
+{
+    public string ResourceId { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+    public string Team { get; init; } = string.Empty;
+    public bool IsActive { get; init; }
+    public string Capabilities { get; init; } = string.Empty;
+    public int AssignedCount { get; init; }
+    public int LateCount { get; init; }
+    public int ScheduledMinutes { get; init; }
+}
+
+public sealed class ChangeHistoryGridRow
+{
+    public string Action { get; init; } = string.Empty;
+    public string Summary { get; init; } = string.Empty;
+    public string Source { get; init; } = string.Empty;
+    public string TaskId { get; init; } = string.Empty;
+    public string ResourceId { get; init; } = string.Empty;
+    public string WorkPackageId { get; init; } = string.Empty;
+    public string Details { get; init; } = string.Empty;
+}
+
+/// <summary>
+/// One entry of the work queue and of the issues table; at most one related id is opened, task
+/// first.
+/// </summary>
+public sealed class WorkQueueItem
+{
+    public WorkQueueItemKind Kind { get; init; }
+    public string Title { get; init; } = string.Empty;
+    public string Subtitle { get; init; } = string.Empty;
+    public string Reason { get; init; } = string.Empty;
+    public string? RelatedTaskId { get; init; }
+    public string? RelatedResourceId { get; init; }
+    public string? RelatedWorkPackageId { get; init; }
+    public string Severity { get; init; } = string.Empty;
+    public IReadOnlyList<string> Badges { get; init; } = [];
+}
+
+public sealed class TaskTriageItem
+{
+    public string TaskId { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+    public string WorkPackageDisplayName { get; init; } = string.Empty;
+    public string Reason { get; init; } = string.Empty;
+    public bool IsScheduled { get; init; }
+    public bool IsLate { get; init; }
+}
+
+public sealed class UnscheduledTaskCard
+{
+    public string TaskId { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+    public string WorkPackageDisplayName { get; init; } = string.Empty;
+    public int OperationNumber { get; init; }
+    public int DurationMinutes { get; init; }
+    public DateTimeOffset? DueDate { get; init; }
+    public DateTimeOffset? ReadyAfter { get; init; }
+    public int Priority { get; init; }
+    public bool IsPastDue { get; init; }
+    public bool IsReady { get; init; }
+    public bool IsBlocked { get; init; }
+    public bool HasCapableResource { get; init; }
+    public int PressureScore { get; init; }
+    public string PrimaryReason { get; init; } = string.Empty;
+    public IReadOnlyList<string> Badges { get; init; } = [];
+}
+
+/// <summary>
+/// One resource lane on the board. TeamName is "Ungrouped" for a resource without a known team.
+/// </summary>
+public sealed class ScheduleRowModel
+{
+    public string ResourceId { get; init; } = string.Empty;
+    public string ResourceName { get; init; } = string.Empty;
+    public string TeamName { get; init; } = string.Empty;
+    public bool IsActive { get; init; }
+    public IReadOnlyList<string> CapabilityTags { get; init; } = [];
+}
+
+/// <summary>
+/// A validation message with a title and the "Task X" / "Resource X" / "Work Package X" reference
+/// read from its text.
+/// </summary>
+public sealed class ValidationIssueItem
+{
+    public string Severity { get; init; } = string.Empty;
+    public string Title { get; init; } = string.Empty;
+    public string Description { get; init; } = string.Empty;
+    public string? RelatedReference { get; init; }
+}
+
+/// <summary>
+/// Why a task can or cannot be scheduled, judged at one instant.
+/// </summary>
+public sealed class SchedulingTaskStatusSummary
+{
+    public string TaskId { get; init; } = string.Empty;
+    public string StatusLabel { get; init; } = string.Empty;
+    public string PrimaryReason { get; init; } = string.Empty;
+    public bool IsReady { get; init; }
+    public bool IsBlocked { get; init; }
+    public bool IsPastDue { get; init; }
+    public bool IsLate { get; init; }
+    public bool IsScheduled { get; init; }
+    public bool HasCapableResource { get; init; }
+    public DateTimeOffset? ReadyAfter { get; init; }
+    public string? BlockingTaskId { get; init; }
+    public string? BlockingTaskName { get; init; }
+    public int PressureScore { get; init; }
+    public IReadOnlyList<string> Badges { get; init; } = [];
+}
+
+/// <summary>
+/// An empty TeamId stands for "Ungrouped".
+/// </summary>
+public sealed class TeamOption
+{
+    public string TeamId { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+}
+
+public sealed record WorkQueueFilterOption(WorkQueueFilter Filter, string Label);
+
+public sealed record DataTableFilterOption(DataTableFilter Filter, string Label);
+
+public sealed record SetupCategoryOption(SetupCategory Category, string Label);
+
+public static class WorkQueueWorkbench
+{
+    public static string GetFilterLabel(WorkQueueFilter filter) =>
+        filter switch
+        {
+            WorkQueueFilter.Unscheduled => "Unscheduled",
+            WorkQueueFilter.Late => "Late",
+            WorkQueueFilter.Blocked => "Blocked",
+            WorkQueueFilter.NoCapableResource => "No capable resource",
+            WorkQueueFilter.InProgress => "In progress",
+            WorkQueueFilter.StaleProgress => "Stale progress",
+            WorkQueueFilter.OnHold => "On hold",
+            WorkQueueFilter.DataIssues => "Data issues",
+            _ => "All"
+        };
+}
+
+public static class DataTableWorkbench
+{
+    public static string GetFilterLabel(DataTableFilter filter) =>
+        filter switch
+        {
+            DataTableFilter.Unscheduled => "Unscheduled",
+            DataTableFilter.Late => "Late",
+            DataTableFilter.InProgress => "In progress",
+            DataTableFilter.StaleProgress => "Stale progress",
+            DataTableFilter.OnHold => "On hold",
+            DataTableFilter.NoCapableResource => "No capable resource",
+            _ => "All"
+        };
+}
+
+public static class SetupWorkspaceCatalog
+{
+    /// <summary>
+    /// Every setup category in sidebar order, with the label shown for it.
+    /// </summary>
+    public static IReadOnlyList<SetupCategoryOption> Categories { get; } = Enum.GetValues<SetupCategory>()
+        .Select(category => new SetupCategoryOption(category, category switch
+        {
+            SetupCategory.WorkPackages => "Work Packages",
+            SetupCategory.ImportExport => "Import / Export",
+            SetupCategory.SharedItems => "Shared Items",
+            SetupCategory.RoutesMethods => "Routes / Methods",
+            SetupCategory.SalesOrders => "Sales Orders",
+            SetupCategory.PurchaseOrders => "Purchase Orders",
+            _ => category.ToString()
+        }))
+        .ToList();
+}

@@ -56,6 +56,7 @@ public enum SetupCategory
 {
     WorkPackages,
     Resources,
+    Teams,
     Tasks,
     Capabilities,
     Calendars,

@@ -305,7 +305,7 @@ public partial class MainWindowViewModel : ObservableObject
         // The view starts at 08:00 local time today and shows seven days at day zoom. The refresh
         // that follows redraws the board.
         var start = DateTimeOffset.Now.Date.AddHours(8);
-        _workspaceService.CurrentWorkspace.ViewState.ZoomLevel = TimelineZoomLevel.Day;
+        _workspaceService.CurrentWorkspace.ViewState.ZoomLevel = TimelineZoomLevel.Daily;
         _workspaceService.CurrentWorkspace.ViewState.VisibleStart = start;
         _workspaceService.CurrentWorkspace.ViewState.VisibleEnd = start.AddDays(7);
         Refresh();

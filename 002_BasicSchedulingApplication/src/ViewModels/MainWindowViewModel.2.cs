@@ -159,32 +159,106 @@ public partial class MainWindowViewModel : ObservableObject
 
     public IReadOnlyList<SchedulingProfile> SchedulingProfiles { get; }
 
-    public MainWindowViewModel()
+    /// <summary>
+    /// Takes the service the application start shares with the main window, so both see one
+    /// workspace; every change the service announces refreshes this view model.
+    /// </summary>
+    public MainWindowViewModel(SchedulingWorkspaceService workspaceService)
     {
-        _workspaceService = new SchedulingWorkspaceService();
+        _workspaceService = workspaceService;
+        _schedulingProfileFactory = new SchedulingProfileFactory();
         Resources = [];
+        Teams = [];
+        WorkPackages = [];
         Tasks = [];
+        SelectedWorkPackageTasks = [];
+        SelectedResourceAssignedTasks = [];
+        UnscheduledTasks = [];
+        TriageTasks = [];
+        SelectedWorkPackageKpiLines = [];
+        SelectedWorkPackageMessages = [];
+        SelectedTaskMessages = [];
+        Rows = [];
+        Bars = [];
+        ValidationMessages = [];
+        ValidationIssueItems = [];
+        WorkQueueItems = [];
+        FilteredWorkQueueItems = [];
+        DependencyPreviewUpstreamTaskIds = [];
+        DependencyPreviewDownstreamTaskIds = [];
+        DependencyPreviewCapableResourceIds = [];
         QuickCreateTaskRows = [];
+        SelectedTaskStatusBadges = [];
+        SelectedTaskSlotExplanationLines = [];
+        TeamOptions = [];
+        ImportPreviewSections = [];
+        OperationGridRows = [];
+        FilteredOperationGridRows = [];
+        DispatchGridRows = [];
+        FilteredDispatchGridRows = [];
+        WorkPackageGridRows = [];
+        FilteredWorkPackageGridRows = [];
+        ResourceGridRows = [];
+        FilteredResourceGridRows = [];
+        CapacityGridRows = [];
+        FilteredCapacityGridRows = [];
+        ScenarioGridRows = [];
+        FilteredScenarioGridRows = [];
+        OptimizationScoreGridRows = [];
+        FilteredOptimizationScoreGridRows = [];
+        ProgressGridRows = [];
+        FilteredProgressGridRows = [];
+        IssueGridRows = [];
+        FilteredIssueGridRows = [];
+        ChangeHistoryGridRows = [];
+        FilteredChangeHistoryGridRows = [];
+
+        NewWorkspaceCommand = new RelayCommand(CreateNewWorkspace);
+        SaveWorkspaceCommand = new RelayCommand(SaveCurrentWorkspace, HasWorkspacePath);
+        LoadProductionDemoCommand = new RelayCommand(LoadProductionSchedulingDemo);
+        LoadTeamDemoCommand = new RelayCommand(LoadTeamSchedulingDemo);
+        LoadProjectDemoCommand = new RelayCommand(LoadProjectSchedulingDemo);
+        LoadServiceInstallDemoCommand = new RelayCommand(LoadServiceInstallDemo);
+        LoadReadinessDemoCommand = new RelayCommand(LoadReadinessConstraintsDemo);
+        LoadSharedResourcesDemoCommand = new RelayCommand(LoadSharedResourcesDemo);
+        UndoCommand = new RelayCommand(UndoLastChange, CanUndoWorkspace);
+        RedoCommand = new RelayCommand(RedoLastChange, CanRedoWorkspace);
+        ZoomInCommand = new RelayCommand(ZoomIn);
+        ZoomOutCommand = new RelayCommand(ZoomOut);
+        PreviousHorizonCommand = new RelayCommand(ShiftHorizonBack);
+        NextHorizonCommand = new RelayCommand(ShiftHorizonForward);
+        ExtendHorizonCommand = new RelayCommand(ExtendHorizonByWeek);
+        OpenScheduleSettingsCommand = new RelayCommand(OpenScheduleSettings);
+        ApplyScheduleSettingsCommand = new RelayCommand(ApplyScheduleSettings);
+        CancelScheduleSettingsCommand = new RelayCommand(CancelScheduleSettings);
+        OpenFreezeSettingsCommand = new RelayCommand(OpenFreezeSettings);
+        CloseFreezeSettingsCommand = new RelayCommand(CloseFreezeSettings);
+        OpenBoardAppearanceCommand = new RelayCommand(OpenBoardAppearance);
+        CloseBoardAppearanceCommand = new RelayCommand(CloseBoardAppearance);
+        TodayCommand = new RelayCommand(GoToToday);
+        AddTaskCommand = new RelayCommand(AddNewTask);
+        AddTaskToSelectedWorkPackageCommand = new RelayCommand(AddTaskToSelectedWorkPackage, CanEditSelectedWorkPackage);
+        MoveSelectedWorkPackageTaskUpCommand = new RelayCommand(MoveSelectedWorkPackageTaskUp, CanMoveSelectedWorkPackageTaskUp);
 
         // These commands are enabled only while both a task and a work package are selected.
         MoveSelectedWorkPackageTaskDownCommand = new RelayCommand(MoveSelectedWorkPackageTaskDown, () => SelectedTask is not null && SelectedWorkPackage is not null);
         DeleteSelectedWorkPackageTaskCommand = new RelayCommand(DeleteSelectedWorkPackageTask, () => SelectedTask is not null && SelectedWorkPackage is not null);
-        AddWorkPackageCommand = new RelayCommand(CreateWorkPackage);
+        AddWorkPackageCommand = new RelayCommand(OpenQuickCreateWorkPackage);
         AddQuickCreateTaskRowCommand = new RelayCommand(AddQuickCreateTaskRow);
         RemoveQuickCreateTaskRowCommand = new RelayCommand<QuickCreateTaskRow>(RemoveQuickCreateTaskRow);
         CreateQuickWorkPackageCommand = new RelayCommand(CreateQuickWorkPackage);
         CancelQuickCreateWorkPackageCommand = new RelayCommand(CancelQuickCreateWorkPackage);
         RescheduleSelectedWorkPackageCommand = new RelayCommand(RescheduleSelectedWorkPackage, () => SelectedWorkPackage is not null);
-        AddResourceCommand = new RelayCommand(CreateResource);
+        AddResourceCommand = new RelayCommand(OpenQuickCreateResource);
         CreateQuickResourceCommand = new RelayCommand(CreateQuickResource);
         CancelQuickCreateResourceCommand = new RelayCommand(CancelQuickCreateResource);
-        AddTeamCommand = new RelayCommand(CreateTeam);
-        ScheduleAllCommand = new RelayCommand(ScheduleAll);
-        RescheduleAllCommand = new RelayCommand(RescheduleAll);
-        ScheduleAllPrioritizeDueDateCommand = new RelayCommand(() => ScheduleAll(SchedulingObjective.PrioritizeDueDate));
-        ScheduleAllMinimizeSetupCommand = new RelayCommand(() => ScheduleAll(SchedulingObjective.MinimizeSetup));
-        ScheduleAllMinimizeSetupLookAheadCommand = new RelayCommand(() => ScheduleAll(SchedulingObjective.MinimizeSetupWithLookAhead));
-        UnscheduleAllCommand = new RelayCommand(UnscheduleAll);
+        AddTeamCommand = new RelayCommand(AddNewTeam);
+        ScheduleAllCommand = new RelayCommand(RunScheduleAll);
+        RescheduleAllCommand = new RelayCommand(RunRescheduleAll);
+        ScheduleAllPrioritizeDueDateCommand = new RelayCommand(RunScheduleAllPrioritizeDueDate);
+        ScheduleAllMinimizeSetupCommand = new RelayCommand(RunScheduleAllMinimizeSetup);
+        ScheduleAllMinimizeSetupLookAheadCommand = new RelayCommand(RunScheduleAllMinimizeSetupLookAhead);
+        UnscheduleAllCommand = new RelayCommand(RunUnscheduleAll);
         ApplyFrozenUntilCommand = new RelayCommand(ApplyFrozenUntil);
         ClearFrozenUntilCommand = new RelayCommand(ClearFrozenUntil);
         JumpToBlockingTaskCommand = new RelayCommand(JumpToBlockingTask);
@@ -199,37 +273,37 @@ public partial class MainWindowViewModel : ObservableObject
         ToggleAppThemeCommand = new RelayCommand(ToggleAppTheme);
         OpenDataTableCommand = new RelayCommand(() => IsDataTableMode = true);
         CloseDataTableCommand = new RelayCommand(() => IsDataTableMode = false);
-        OpenDataTableSelectionCommand = new RelayCommand(OpenDataTableSelection);
-        FocusDataTableSelectionCommand = new RelayCommand(FocusDataTableSelection);
-        ScheduleDataTableSelectionCommand = new RelayCommand(ScheduleDataTableSelection);
-        UnscheduleDataTableSelectionCommand = new RelayCommand(UnscheduleDataTableSelection);
-        UpdateDataTableProgressCommand = new RelayCommand(UpdateDataTableProgress);
+        OpenDataTableSelectionCommand = new RelayCommand(OpenSelectedDataTableRow);
+        FocusDataTableSelectionCommand = new RelayCommand(FocusSelectedDataTableRow);
+        ScheduleDataTableSelectionCommand = new RelayCommand(ScheduleSelectedDataTableOperation);
+        UnscheduleDataTableSelectionCommand = new RelayCommand(UnscheduleSelectedDataTableOperation);
+        UpdateDataTableProgressCommand = new RelayCommand(UpdateSelectedDataTableProgress);
         CaptureScenarioBaselineCommand = new RelayCommand(CaptureScenarioBaseline);
         // Accept and revert have nothing to act on until a scenario baseline has been captured.
-        AcceptScenarioCommand = new RelayCommand(AcceptScenarioBaseline, () => _workspaceService.CurrentWorkspace.ScenarioBaseline is not null);
-        RevertScenarioCommand = new RelayCommand(RevertScenarioBaseline, () => _workspaceService.CurrentWorkspace.ScenarioBaseline is not null);
+        AcceptScenarioCommand = new RelayCommand(AcceptScenario, () => _scenarioBaselineCapturedAt is not null);
+        RevertScenarioCommand = new RelayCommand(RevertScenario, () => _scenarioBaselineCapturedAt is not null);
         PreviewRescheduleImpactCommand = new RelayCommand(PreviewRescheduleImpact);
         // Apply and cancel are enabled only while a reschedule preview exists.
-        ApplyReschedulePreviewCommand = new RelayCommand(ApplyReschedulePreview, () => _workspaceService.CurrentWorkspace.ReschedulePreview is not null);
-        CancelReschedulePreviewCommand = new RelayCommand(CancelReschedulePreview, () => _workspaceService.CurrentWorkspace.ReschedulePreview is not null);
+        ApplyReschedulePreviewCommand = new RelayCommand(ApplyReschedulePreview, () => _pendingReschedulePreview is not null);
+        CancelReschedulePreviewCommand = new RelayCommand(CancelReschedulePreview, () => _pendingReschedulePreview is not null);
         ScoreOptimizationRulesCommand = new RelayCommand(ScoreOptimizationRules);
-        ApplySelectedOptimizationRuleCommand = new RelayCommand(ApplySelectedOptimizationRule, () => SelectedOptimizationPreset is not null);
+        ApplySelectedOptimizationRuleCommand = new RelayCommand(ApplySelectedOptimizationRule, CanApplySelectedOptimizationRule);
         ShowWorkQueuePanelCommand = new RelayCommand(() => SelectedRightPanelMode = RightPanelMode.WorkQueue);
         ShowDetailsPanelCommand = new RelayCommand(() => SelectedRightPanelMode = RightPanelMode.Details);
         ShowSetupPanelCommand = new RelayCommand(() => SelectedRightPanelMode = RightPanelMode.Setup);
         OpenWorkQueueItemCommand = new RelayCommand<WorkQueueItem>(OpenWorkQueueItem);
         FocusWorkQueueItemCommand = new RelayCommand<WorkQueueItem>(FocusWorkQueueItem);
         ScheduleWorkQueueItemCommand = new RelayCommand<WorkQueueItem>(ScheduleWorkQueueItem);
-        OpenSummaryWorkPackagesCommand = new RelayCommand(() => OpenSummaryMetric("Work packages"));
-        OpenSummaryResourcesCommand = new RelayCommand(() => OpenSummaryMetric("Resources"));
-        OpenSummaryTasksCommand = new RelayCommand(() => OpenSummaryMetric("Tasks"));
-        OpenSummaryLateCommand = new RelayCommand(() => OpenSummaryMetric("Late"));
-        OpenSummaryOverdueUnscheduledCommand = new RelayCommand(() => OpenSummaryMetric("Overdue unscheduled"));
-        OpenSummaryIssuesCommand = new RelayCommand(() => OpenSummaryMetric("Issues"));
-        OpenSummaryInProgressCommand = new RelayCommand(() => OpenSummaryMetric("In progress"));
-        OpenSummaryStaleProgressCommand = new RelayCommand(() => OpenSummaryMetric("Stale progress"));
-        OpenSummaryOnHoldCommand = new RelayCommand(() => OpenSummaryMetric("On hold"));
-        OpenSummaryFreezeCommand = new RelayCommand(() => OpenSummaryMetric("Freeze window"));
+        OpenSummaryWorkPackagesCommand = new RelayCommand(ShowWorkPackagesSetup);
+        OpenSummaryResourcesCommand = new RelayCommand(ShowResourcesSetup);
+        OpenSummaryTasksCommand = new RelayCommand(ShowTasksSetup);
+        OpenSummaryLateCommand = new RelayCommand(ShowLateWorkQueue);
+        OpenSummaryOverdueUnscheduledCommand = new RelayCommand(ShowUnscheduledWorkQueue);
+        OpenSummaryIssuesCommand = new RelayCommand(ShowDataIssuesWorkQueue);
+        OpenSummaryInProgressCommand = new RelayCommand(ShowInProgressWorkQueue);
+        OpenSummaryStaleProgressCommand = new RelayCommand(ShowStaleProgressWorkQueue);
+        OpenSummaryOnHoldCommand = new RelayCommand(ShowOnHoldWorkQueue);
+        OpenSummaryFreezeCommand = new RelayCommand(OpenFreezeSettings);
         SaveSelectedTaskCommand = new RelayCommand(SaveSelectedTask, () => SelectedTask is not null);
         OpenContextTaskDetailsCommand = new RelayCommand(OpenContextTaskDetails);
         FocusContextTaskCommand = new RelayCommand(FocusContextTask);
@@ -237,33 +311,33 @@ public partial class MainWindowViewModel : ObservableObject
         UnscheduleContextTaskCommand = new RelayCommand(UnscheduleContextTask);
         ScheduleContextTaskNowCommand = new RelayCommand(ScheduleContextTaskNow);
         ToggleContextTaskPinCommand = new RelayCommand(ToggleContextTaskPin);
-        ShowContextTaskUpstreamCommand = new RelayCommand(() => ShowContextTaskDependencyGraph("Upstream"));
-        ShowContextTaskDownstreamCommand = new RelayCommand(() => ShowContextTaskDependencyGraph("Downstream"));
-        ContextTaskUpdateProgressCommand = new RelayCommand(ContextTaskUpdateProgress);
+        ShowContextTaskUpstreamCommand = new RelayCommand(ShowContextPredecessors);
+        ShowContextTaskDownstreamCommand = new RelayCommand(ShowContextSuccessors);
+        ContextTaskUpdateProgressCommand = new RelayCommand(OpenContextTaskProgressDialog);
         StartContextTaskCommand = new RelayCommand(StartContextTask);
         CompleteContextTaskCommand = new RelayCommand(CompleteContextTask);
         ClearContextTaskProgressCommand = new RelayCommand(ClearContextTaskProgress);
         SaveTaskProgressDialogCommand = new RelayCommand(SaveTaskProgressDialog);
         CancelTaskProgressDialogCommand = new RelayCommand(CancelTaskProgressDialog);
         // An import preview can be applied only when it contains changes. It can be cancelled
-        // whenever one is pending.
-        ApplyImportPreviewCommand = new RelayCommand(ApplyImportPreview, () => PendingImportPreview?.HasChanges == true);
-        CancelImportPreviewCommand = new RelayCommand(CancelImportPreview, () => PendingImportPreview is not null);
+        // whenever one is open.
+        ApplyImportPreviewCommand = new RelayCommand(ApplyImportPreview, () => CanUseImportPreview() && ImportPreviewSections.Any(section => section.HasChanges));
+        CancelImportPreviewCommand = new RelayCommand(CancelImportPreviewAndNotify, CanUseImportPreview);
         MarkSelectedTaskInProgressCommand = new RelayCommand(MarkSelectedTaskInProgress, () => SelectedTask is not null);
         MarkSelectedTaskCompleteCommand = new RelayCommand(MarkSelectedTaskComplete, () => SelectedTask is not null);
         ClearSelectedTaskProgressCommand = new RelayCommand(ClearSelectedTaskProgress, () => SelectedTask is not null);
         SaveSelectedResourceCommand = new RelayCommand(SaveSelectedResource, () => SelectedResource is not null);
         SaveSelectedTeamCommand = new RelayCommand(SaveSelectedTeam, () => SelectedTeam is not null);
         SaveSelectedWorkPackageCommand = new RelayCommand(SaveSelectedWorkPackage, () => SelectedWorkPackage is not null);
-        // Adding requires an exception draft to be selected first.
-        AddResourceExceptionCommand = new RelayCommand(AddResourceException, () => SelectedResourceException is not null);
+        // Adding requires a resource to be selected first.
+        AddResourceExceptionCommand = new RelayCommand(AddResourceException, CanEditSelectedResource);
         RemoveResourceExceptionCommand = new RelayCommand<ResourceDateException>(RemoveResourceException);
-        ApplySoftPaletteCommand = new RelayCommand(() => ApplyColorPalette(ScheduleColorPalettes.SoftPalette));
-        ApplyHighContrastPaletteCommand = new RelayCommand(() => ApplyColorPalette(ScheduleColorPalettes.HighContrast));
-        ApplyMutedPaletteCommand = new RelayCommand(() => ApplyColorPalette(ScheduleColorPalettes.MutedProfessional));
-        ApplyColorblindSaferPaletteCommand = new RelayCommand(() => ApplyColorPalette(ScheduleColorPalettes.ColorblindSafer));
-        DeleteTaskCommand = new RelayCommand(DeleteTask, () => SelectedTask is not null);
-        ArchiveResourceCommand = new RelayCommand(ArchiveResource, () => SelectedResource is not null);
+        ApplySoftPaletteCommand = new RelayCommand(ApplySoftPalette);
+        ApplyHighContrastPaletteCommand = new RelayCommand(ApplyHighContrastPalette);
+        ApplyMutedPaletteCommand = new RelayCommand(ApplyMutedPalette);
+        ApplyColorblindSaferPaletteCommand = new RelayCommand(ApplyColorblindSaferPalette);
+        DeleteTaskCommand = new RelayCommand(DeleteSelectedTask, () => SelectedTask is not null);
+        ArchiveResourceCommand = new RelayCommand(ArchiveSelectedResource, () => SelectedResource is not null);
         UnscheduledSortModes = Enum.GetValues<UnscheduledSortMode>();
         TriageViewModes = Enum.GetValues<TriageViewMode>();
         // Each filter enum value is paired with its display label once, at construction.
@@ -274,6 +348,10 @@ public partial class MainWindowViewModel : ObservableObject
             .Select(filter => new DataTableFilterOption(filter, DataTableWorkbench.GetFilterLabel(filter)))
             .ToList();
         SetupCategories = SetupWorkspaceCatalog.Categories;
+        SchedulingProfiles = Enum.GetValues<SchedulingProfile>();
+        AppTheme = _workspaceService.SettingsStore.LoadAppTheme();
+        TimelinePalette = _workspaceService.SettingsStore.LoadTimelinePalette();
+        _workspaceService.WorkspaceChanged += HandleWorkspaceChanged;
 
         // Refresh runs before any selection is made because Tasks and Resources start empty and
         // are populated from the workspace.
@@ -286,13 +364,6 @@ public partial class MainWindowViewModel : ObservableObject
         FrozenUntilText = _workspaceService.CurrentWorkspace.ViewState.FrozenUntil.HasValue
             ? _workspaceService.CurrentWorkspace.ViewState.FrozenUntil.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)
             : string.Empty;
-        UnscheduledSortMode = _workspaceService.CurrentWorkspace.UnscheduledSortMode;
-        IsDataTableMode = _workspaceService.CurrentWorkspace.IsDataTableMode;
-        IsChainMoveEnabled = _workspaceService.CurrentWorkspace.IsChainMoveMode;
-        SelectedChainMoveMode = _workspaceService.CurrentWorkspace.ChainMoveMode;
-        SelectedWorkQueueFilter = _workspaceService.CurrentWorkspace.WorkQueueState.ActiveFilter;
-        SelectedDataTableFilter = _workspaceService.CurrentWorkspace.DataTableState.ActiveFilter;
-        SelectedScheduleFilterMode = _workspaceService.CurrentWorkspace.FilterState.FilterMode;
 
         // Selections hold clones, not the list items, so edits in the inspector are kept apart
         // until a save command applies them.
@@ -312,16 +383,13 @@ public partial class MainWindowViewModel : ObservableObject
                 ?? Teams.FirstOrDefault()?.Clone();
         }
 
-        // The first non-virtual work package is preferred. The selected task's package is used
-        // only when every package is virtual.
+        // The first work package is preferred. The selected task's package is used only when
+        // there is none.
         SelectedWorkPackage = WorkPackages
-            .FirstOrDefault(workPackage => !workPackage.IsVirtual)?.Clone()
+            .FirstOrDefault()?.Clone()
             ?? (SelectedTask is not null
                 ? WorkPackages.FirstOrDefault(workPackage => string.Equals(workPackage.WorkPackageId, SelectedTask.WorkPackageId, StringComparison.OrdinalIgnoreCase))?.Clone()
                 : null);
-        // The profile id is set last, after all lists and selections have been filled from the
-        // workspace.
-        SelectedSchedulingProfileId = _workspaceService.CurrentWorkspace.ActiveSchedulingProfileId;
     }
 
     public void RefreshFromWorkspace()

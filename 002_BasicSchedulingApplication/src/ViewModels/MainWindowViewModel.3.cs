@@ -1,6 +1,4 @@
 using System.Text.Json;
-using BasicScheduling.Application.Commands;
-using BasicScheduling.Application.Services;
 using BasicScheduling.Domain;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -9,6 +7,148 @@ namespace BasicScheduling.Application.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject
 {
+    /// <summary>
+    /// Rebuilds every list, count and panel from the current workspace. Selections keep their
+    /// clones, so unsaved inspector edits survive; only the panels that describe them are rebuilt.
+    /// </summary>
+    private void Refresh()
+    {
+        var workspace = _workspaceService.CurrentWorkspace;
+        var now = DateTimeOffset.Now;
+        var workPackagesById = ScheduleSemantics.BuildWorkPackagesById(workspace.WorkPackages);
+        var tasksById = ScheduleSemantics.BuildTasksById(workspace.Tasks);
+        var tasks = workspace.Tasks
+            .Select(item => CreateDisplayTask(item, tasksById, workPackagesById))
+            .ToList();
+        var filter = ScheduleFilterText.Trim();
+        var hasFilter = !string.IsNullOrWhiteSpace(filter);
+        var filteredTasks = hasFilter ? tasks.Where(task => TaskMatchesFilter(task, filter)).ToList() : tasks;
+
+        Sync(Resources, workspace.Resources.Select(resource => resource.Clone()));
+        Sync(Teams, workspace.Teams.Select(team => team.Clone()));
+        Sync(WorkPackages, workspace.WorkPackages.Select(workPackage => workPackage.Clone()));
+        Sync(TeamOptions, BuildTeamOptions());
+        WorkPackageCount = workspace.WorkPackages.Count;
+        ResourceCount = workspace.Resources.Count;
+        TaskCount = workspace.Tasks.Count;
+        IsWorkspaceEmpty = WorkPackageCount == 0 && ResourceCount == 0 && TaskCount == 0;
+        PinnedTaskCount = tasks.Count(task => task.IsPinned);
+        // Display tasks carry the effective due date, so IsLate includes the work package date.
+        LateScheduledCount = tasks.Count(task => task.IsScheduled && task.IsLate);
+        OverdueUnscheduledCount = tasks.Count(task => ScheduleSemantics.IsPastDue(task, workPackagesById, now));
+        InProgressTaskCount = tasks.Count(task => task.Status == ScheduledTaskStatus.InProgress);
+        StaleProgressTaskCount = tasks.Count(task => IsStaleProgressTask(task, now));
+        OnHoldTaskCount = tasks.Count(task => task.Status == ScheduledTaskStatus.OnHold);
+        HasInProgressTasks = InProgressTaskCount > 0;
+        HasStaleProgressTasks = StaleProgressTaskCount > 0;
+        HasOnHoldTasks = OnHoldTaskCount > 0;
+        HasLateScheduledIssues = LateScheduledCount > 0;
+        HasOverdueUnscheduledIssues = OverdueUnscheduledCount > 0;
+
+        var validation = _workspaceService.Validation;
+        var issues = validation.Messages.Select(CreateValidationIssueItem).ToList();
+        Sync(ValidationMessages, validation.Messages);
+        Sync(ValidationIssueItems, issues);
+        ValidationMessageCount = validation.Messages.Count;
+        ValidationErrorCount = validation.ErrorCount;
+        ValidationWarningCount = validation.WarningCount;
+        HasValidationIssues = ValidationMessageCount > 0;
+        HasValidationErrors = ValidationErrorCount > 0;
+        ValidationSummaryText = BuildValidationSummaryText(ValidationErrorCount, ValidationWarningCount);
+        ValidationGuidanceText = BuildValidationGuidanceText(ValidationErrorCount, ValidationWarningCount);
+
+        ZoomLevel = workspace.ViewState.ZoomLevel;
+        VisibleStart = workspace.ViewState.VisibleStart;
+        VisibleEnd = workspace.ViewState.VisibleEnd;
+        // The timeline reaches at least the latest scheduled end, so work beyond the window stays
+        // reachable.
+        TimelineEnd = tasks.Select(task => task.ScheduledEnd ?? VisibleEnd).Append(VisibleEnd).Max();
+        HasFrozenZone = workspace.ViewState.FrozenUntil.HasValue;
+        FrozenZoneStatus = workspace.ViewState.FrozenUntil is { } frozenUntil ? $"Frozen until {frozenUntil:MM/dd HH:mm}" : "No freeze window";
+        WorkspaceLocationText = GetWorkspaceLocationText();
+        StatusText = $"{GetWorkspaceDisplayName(_workspaceService.CurrentWorkspacePath)}: {tasks.Count(task => task.IsScheduled)} of {TaskCount} tasks scheduled.";
+
+        // With grouping on, lanes are ordered by team name; the workspace order is kept inside a
+        // team.
+        var rows = workspace.Resources
+            .Select(resource => new ScheduleRowModel
+            {
+                ResourceId = resource.ResourceId,
+                ResourceName = resource.Name,
+                TeamName = workspace.Teams.FirstOrDefault(team => string.Equals(team.TeamId, resource.TeamId, StringComparison.OrdinalIgnoreCase))?.Name ?? "Ungrouped",
+                IsActive = resource.IsActive,
+                CapabilityTags = resource.CapabilityTags.ToList()
+            })
+            .OrderBy(row => GroupTimelineByTeam ? row.TeamName : string.Empty, StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        // Under a text filter a lane stays when it matches itself, holds a matching task, or can
+        // take a matching unscheduled task.
+        var relatedFilter = BuildRelatedWorkViewFilter(tasks, rows);
+        Sync(Rows, rows.Where(row =>
+            (relatedFilter is null || relatedFilter.ResourceIds.Contains(row.ResourceId))
+            && (!hasFilter
+                || RowMatchesFilter(row, filter)
+                || filteredTasks.Any(task => task.IsScheduled
+                    ? string.Equals(task.AssignedResourceId, row.ResourceId, StringComparison.OrdinalIgnoreCase)
+                    : CanResourceRowRunTask(row, task)))));
+        RefreshTimelineAfterDrop();
+
+        var unscheduledCards = filteredTasks
+            .Where(task => !task.IsScheduled)
+            .Select(task => CreateUnscheduledTaskCard(task, tasksById, workPackagesById, now))
+            .OrderBy(card => GroupUnscheduledByWorkPackage ? card.WorkPackageDisplayName : string.Empty, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(GetUnscheduledSortKeyPrimary)
+            .ThenBy(GetUnscheduledSortKeySecondary)
+            .ThenBy(card => card.Name, StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        Sync(UnscheduledTasks, unscheduledCards);
+        UpdateUnscheduledQueuePrompt(TaskCount, tasks.Count(task => !task.IsScheduled), unscheduledCards.Count, hasFilter);
+        Sync(TriageTasks, BuildTriageItems(filteredTasks, workPackagesById));
+        Sync(WorkQueueItems, BuildWorkQueueItems(tasks, tasksById, workPackagesById, issues, now));
+        RefreshFilteredWorkQueueItems();
+
+        var operationRows = BuildOperationGridRows(tasks, tasksById, workPackagesById, now);
+        Sync(OperationGridRows, operationRows);
+        Sync(DispatchGridRows, BuildDispatchGridRows(tasks, tasksById, workPackagesById, now));
+        Sync(WorkPackageGridRows, BuildWorkPackageGridRows(tasks, workPackagesById));
+        Sync(ResourceGridRows, BuildResourceGridRows(tasks, rows));
+        Sync(CapacityGridRows, BuildCapacityGridRows(tasks));
+        // The progress table lists the operations that are on the board or have progress to report.
+        Sync(ProgressGridRows, operationRows.Where(row => row.IsScheduled || row.IsInProgress || row.IsOnHold || row.ProgressPercent > 0));
+        Sync(IssueGridRows, WorkQueueItems);
+        Sync(ChangeHistoryGridRows, workspace.ChangeHistory
+            .OrderByDescending(entry => entry.Timestamp)
+            .Select(entry => new ChangeHistoryGridRow
+            {
+                Action = entry.Action,
+                Summary = entry.Summary,
+                Source = entry.Source,
+                TaskId = entry.TaskId ?? string.Empty,
+                ResourceId = entry.ResourceId ?? string.Empty,
+                WorkPackageId = entry.WorkPackageId ?? string.Empty,
+                Details = entry.Details
+            }));
+        // A pending reschedule preview keeps its own comparison rows until it is applied or
+        // canceled.
+        if (IsScenarioBaselineActive && _pendingReschedulePreview is null)
+        {
+            RefreshScenarioComparisonRows();
+        }
+        else
+        {
+            RefreshFilteredDataTableRows();
+        }
+
+        UpdateBoardSetupPrompt();
+        OnSelectedWorkPackageChanged(SelectedWorkPackage);
+        OnSelectedResourceChanged(SelectedResource);
+        Sync(SelectedTaskMessages, SelectedTask is null ? Array.Empty<ValidationMessage>() : _workspaceService.BuildTaskMessages(SelectedTask.TaskId));
+        UpdateSelectedTaskContext();
+        UpdateSelectedTaskStatusSummary(tasksById, workPackagesById, now);
+        NotifyContextTaskCommandsChanged();
+        ClearScheduleFilterCommand.NotifyCanExecuteChanged();
+    }
+
     /// <summary>
     /// Rebuilds the task list and timeline bars from the current workspace without resetting
     /// selection. The three commands are re-notified last because a drop changes the save, undo and
@@ -151,9 +291,9 @@ public partial class MainWindowViewModel : ObservableObject
             SelectedTask.TaskId,
             SelectedTask.AssignedResourceId,
             bar.Start.AddMinutes(minutes),
-            preserveDuration: false,
-            softLock: false,
-            allowInvalidShift: false);
+            reorderNeighbors: false,
+            deferPersistence: false,
+            deferRefresh: false);
 
         // MoveTask changes the stored task, so the selection is re-cloned to show the new times.
         SelectedTask = _workspaceService.CurrentWorkspace.Tasks.FirstOrDefault(task => string.Equals(task.TaskId, SelectedTask.TaskId, StringComparison.OrdinalIgnoreCase))?.Clone();
@@ -380,7 +520,7 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        _workspaceService.MoveTask(task.TaskId, suggestion.ResourceId, suggestion.DisplayStart, preserveDuration: false, softLock: false, allowInvalidShift: false);
+        _workspaceService.MoveTask(task.TaskId, suggestion.ResourceId, suggestion.DisplayStart, reorderNeighbors: false, deferPersistence: false, deferRefresh: false);
         BoardSelectedTaskId = task.TaskId;
         _workspaceService.CurrentWorkspace.ViewState.VisibleStart = suggestion.DisplayStart.AddHours(-4);
         _workspaceService.CurrentWorkspace.ViewState.VisibleEnd = suggestion.DisplayStart.AddHours(20);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BasicScheduling.Application.Services;
 using BasicScheduling.Domain;
 
 public partial class MainWindowViewModel : ObservableObject
@@ -121,7 +120,7 @@ public partial class MainWindowViewModel : ObservableObject
             task.ActualStart ??= DateTimeOffset.Now;
             task.IsPinned = true;
         }
-        else if (task.Status == ScheduledTaskStatus.Completed)
+        else if (task.Status == ScheduledTaskStatus.Complete)
         {
             // Completing with no recorded minutes assumes the whole planned duration was worked,
             // e.g. a 90-minute task with 0 completed minutes saves 90; a positive value the user
@@ -386,7 +385,7 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        task.Status = ScheduledTaskStatus.Completed;
+        task.Status = ScheduledTaskStatus.Complete;
         // This repeats the completion defaults from the progress dialog; keep the two in step.
         task.CompletedMinutes = task.CompletedMinutes <= 0 ? task.DurationMinutes : task.CompletedMinutes;
         if (task.PlannedQuantity is > 0)
@@ -408,9 +407,9 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        // Clearing progress returns the task to Scheduled or NotStarted depending on whether it is
+        // Clearing progress returns the task to Scheduled or Unscheduled depending on whether it is
         // on the board. Pinning is left as it was.
-        task.Status = task.IsScheduled ? ScheduledTaskStatus.Scheduled : ScheduledTaskStatus.NotStarted;
+        task.Status = task.IsScheduled ? ScheduledTaskStatus.Scheduled : ScheduledTaskStatus.Unscheduled;
         task.PlannedQuantity = null;
         task.CompletedQuantity = 0m;
         task.CompletedMinutes = 0;
@@ -631,13 +630,13 @@ public partial class MainWindowViewModel : ObservableObject
 
     private void ZoomIn()
     {
-        // Zoom steps through Week, Day, ThreeDay; any other level snaps to the end of the range.
+        // Zoom steps through Weekly, Daily, Hourly; any other level snaps to the end of the range.
         // The choice is stored in the workspace view state so it is kept with the workspace.
         ZoomLevel = ZoomLevel switch
         {
-            TimelineZoomLevel.Week => TimelineZoomLevel.Day,
-            TimelineZoomLevel.Day => TimelineZoomLevel.ThreeDay,
-            _ => TimelineZoomLevel.ThreeDay
+            TimelineZoomLevel.Weekly => TimelineZoomLevel.Daily,
+            TimelineZoomLevel.Daily => TimelineZoomLevel.Hourly,
+            _ => TimelineZoomLevel.Hourly
         };
         _workspaceService.CurrentWorkspace.ViewState.ZoomLevel = ZoomLevel;
         Refresh();
@@ -647,9 +646,9 @@ public partial class MainWindowViewModel : ObservableObject
     {
         ZoomLevel = ZoomLevel switch
         {
-            TimelineZoomLevel.ThreeDay => TimelineZoomLevel.Day,
-            TimelineZoomLevel.Day => TimelineZoomLevel.Week,
-            _ => TimelineZoomLevel.Week
+            TimelineZoomLevel.Hourly => TimelineZoomLevel.Daily,
+            TimelineZoomLevel.Daily => TimelineZoomLevel.Weekly,
+            _ => TimelineZoomLevel.Weekly
         };
         _workspaceService.CurrentWorkspace.ViewState.ZoomLevel = ZoomLevel;
         Refresh();

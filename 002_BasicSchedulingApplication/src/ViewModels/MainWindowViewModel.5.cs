@@ -464,6 +464,7 @@ public partial class MainWindowViewModel : ObservableObject
                     WorkQueueFilter.DataIssues => item.Kind == WorkQueueItemKind.ValidationIssue,
                     _ => true
                 })
-            .Where(item => _workQueueScopedTaskIds is null || (item.RelatedTaskId is not null && _workQueueScopedTaskIds.Contains(item.RelatedTaskId))));
+            // An empty scope is the starting "All tasks" state, like a cleared one.
+            .Where(item => _workQueueScopedTaskIds is null or { Count: 0 } || (item.RelatedTaskId is not null && _workQueueScopedTaskIds.Contains(item.RelatedTaskId))));
     }
 }

@@ -467,27 +467,27 @@ public partial class MainWindowViewModel : ObservableObject
                 requirement =>
                 {
                     requirement.CapabilityTag = WorkerOrSkillRequirementText.Trim();
-                    requirement.Timing = RequirementTiming.DuringRun;
+                    requirement.Timing = RequirementTiming.RunOnly;
                 });
             UpsertRequirement(
                 task,
                 ToolMoldFixtureRequirementId,
                 ToolMoldFixtureRequirementText,
-                RequirementKind.ToolMoldFixture,
+                RequirementKind.Tooling,
                 requirement =>
                 {
                     requirement.SharedItemId = ToolMoldFixtureRequirementText.Trim();
-                    requirement.Timing = RequirementTiming.DuringRun;
+                    requirement.Timing = RequirementTiming.RunOnly;
                 });
             UpsertRequirement(
                 task,
                 OtherSharedItemRequirementId,
                 OtherSharedItemRequirementText,
-                RequirementKind.OtherSharedItem,
+                RequirementKind.SharedItem,
                 requirement =>
                 {
                     requirement.SharedItemId = OtherSharedItemRequirementText.Trim();
-                    requirement.Timing = RequirementTiming.DuringRun;
+                    requirement.Timing = RequirementTiming.RunOnly;
                 });
         }
 
@@ -503,12 +503,12 @@ public partial class MainWindowViewModel : ObservableObject
                 task,
                 BatchRequirementId,
                 BatchResourceText,
-                RequirementKind.Batch,
+                RequirementKind.BatchResource,
                 requirement =>
                 {
                     requirement.SharedItemId = BatchResourceText.Trim();
                     requirement.CompatibilityKey = BatchCompatibilityKeyText.Trim();
-                    requirement.Timing = RequirementTiming.DuringRun;
+                    requirement.Timing = RequirementTiming.RunOnly;
                     // Quantity falls back to 1 when the text is not an invariant-culture number or
                     // is zero or negative. For example, "2.5" gives 2.5, while "0", "-3" or "abc"
                     // give 1. Only the invariant culture is tried, unlike ParseOptionalDecimal.
@@ -517,6 +517,27 @@ public partial class MainWindowViewModel : ObservableObject
                         : 1;
                 });
         }
+    }
+
+    /// <summary>
+    /// The reverse of ApplyTaskEditorSections: each field shows the task's requirement for that
+    /// section, or empty text when it has none. A cleared selection leaves the fields as they are.
+    /// </summary>
+    private void LoadTaskEditorSections(ScheduledTask? task)
+    {
+        if (task is null)
+        {
+            return;
+        }
+
+        WorkerOrSkillRequirementText = FindRequirement(task, WorkerOrSkillRequirementId, RequirementKind.Worker, RequirementKind.Skill)?.CapabilityTag ?? string.Empty;
+        ToolMoldFixtureRequirementText = FindRequirement(task, ToolMoldFixtureRequirementId, RequirementKind.Tooling, RequirementKind.Tool, RequirementKind.Mold, RequirementKind.Fixture)?.SharedItemId ?? string.Empty;
+        OtherSharedItemRequirementText = FindRequirement(task, OtherSharedItemRequirementId, RequirementKind.SharedItem)?.SharedItemId ?? string.Empty;
+        ReadyAfterText = task.ReadyAfter?.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) ?? string.Empty;
+        var batch = FindRequirement(task, BatchRequirementId, RequirementKind.BatchResource);
+        BatchResourceText = batch?.SharedItemId ?? string.Empty;
+        BatchCompatibilityKeyText = batch?.CompatibilityKey ?? string.Empty;
+        BatchQuantityText = (batch?.Quantity ?? 1m).ToString(CultureInfo.InvariantCulture);
     }
 
     private static OperationRequirement? FindRequirement(ScheduledTask task, string requirementId, params RequirementKind[] fallbackKinds)

@@ -229,9 +229,9 @@ namespace BasicScheduling.Application.ViewModels
                 selectedTaskId,
                 slot.ResourceId,
                 slot.DisplayStart,
-                snapToGrid: false,
-                cascadeSuccessors: false,
-                moveWholeWorkPackage: false);
+                reorderNeighbors: false,
+                deferPersistence: false,
+                deferRefresh: false);
 
             SelectedTask = _workspaceService.CurrentWorkspace.Tasks
                 .FirstOrDefault(task => string.Equals(task.TaskId, selectedTaskId, StringComparison.OrdinalIgnoreCase))

@@ -233,7 +233,7 @@ public partial class MainWindowViewModel : ObservableObject
                 {
                     yield return CreateProgressWorkQueueItem(
                         task,
-                        WorkQueueItemKind.StaleUpdate,
+                        WorkQueueItemKind.StaleProgress,
                         "Stale Update",
                         "Warning",
                         task.LastProgressUpdate.HasValue

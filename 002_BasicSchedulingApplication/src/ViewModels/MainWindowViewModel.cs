@@ -181,6 +181,9 @@ namespace BasicScheduling.Application.ViewModels
         private Team? selectedTeam;
 
         [ObservableProperty]
+        private ResourceDateException? selectedResourceException;
+
+        [ObservableProperty]
         private WorkPackage? selectedWorkPackage;
 
         [ObservableProperty]
@@ -326,10 +329,10 @@ namespace BasicScheduling.Application.ViewModels
         private TimelinePalette timelinePalette = new();
 
         [ObservableProperty]
-        private string selectedTaskBlockingTaskId = string.Empty;
+        private string? selectedTaskBlockingTaskId = string.Empty;
 
         [ObservableProperty]
-        private string selectedTaskSuggestedResourceId = string.Empty;
+        private string? selectedTaskSuggestedResourceId = string.Empty;
 
         [ObservableProperty]
         private DateTimeOffset? selectedTaskSuggestedDisplayStart;
@@ -350,7 +353,7 @@ namespace BasicScheduling.Application.ViewModels
         private string selectedTaskSlotExplanationTitle = string.Empty;
 
         [ObservableProperty]
-        private UnscheduledSortMode unscheduledSortMode = UnscheduledSortMode.ReadyUrgency;
+        private UnscheduledSortMode unscheduledSortMode = UnscheduledSortMode.Priority;
 
         [ObservableProperty]
         private bool groupUnscheduledByWorkPackage;
@@ -365,10 +368,10 @@ namespace BasicScheduling.Application.ViewModels
         private bool isBoardFocusMode;
 
         [ObservableProperty]
-        private string boardSelectedTaskId = string.Empty;
+        private string? boardSelectedTaskId = string.Empty;
 
         [ObservableProperty]
-        private string contextTaskId = string.Empty;
+        private string? contextTaskId = string.Empty;
 
         [ObservableProperty]
         private string contextTaskName = string.Empty;
@@ -491,10 +494,10 @@ namespace BasicScheduling.Application.ViewModels
         private bool isRelatedWorkViewActive;
 
         [ObservableProperty]
-        private string relatedWorkViewWorkPackageId = string.Empty;
+        private string? relatedWorkViewWorkPackageId = string.Empty;
 
         [ObservableProperty]
-        private string relatedWorkViewTaskId = string.Empty;
+        private string? relatedWorkViewTaskId = string.Empty;
 
         [ObservableProperty]
         private string relatedWorkViewTitle = string.Empty;
@@ -518,7 +521,7 @@ namespace BasicScheduling.Application.ViewModels
         private RightPanelMode selectedRightPanelMode;
 
         [ObservableProperty]
-        private WorkQueueFilter selectedWorkQueueFilter = WorkQueueFilter.Dates;
+        private WorkQueueFilter selectedWorkQueueFilter = WorkQueueFilter.All;
 
         [ObservableProperty]
         private WorkQueueItem? selectedWorkQueueItem;
@@ -533,7 +536,7 @@ namespace BasicScheduling.Application.ViewModels
         private InspectorKind selectedInspectorKind;
 
         [ObservableProperty]
-        private ChainMoveMode selectedChainMoveMode = ChainMoveMode.Push;
+        private ChainMoveMode selectedChainMoveMode = ChainMoveMode.ForwardFromStart;
 
         [ObservableProperty]
         private TriageViewMode selectedTriageView;
@@ -557,7 +560,7 @@ namespace BasicScheduling.Application.ViewModels
         private bool showQueueClearFilterAction;
 
         [ObservableProperty]
-        private SchedulingProfile activeSchedulingProfile = SchedulingProfile.BasicTimeline;
+        private SchedulingProfile activeSchedulingProfile = SchedulingProfile.SimpleDuration;
 
         [ObservableProperty]
         private SchedulingFeatureSet activeSchedulingFeatures = new();
@@ -769,5 +772,55 @@ namespace BasicScheduling.Application.ViewModels
         public IRelayCommand AddTaskToSelectedWorkPackageCommand { get; }
 
         public IRelayCommand MoveSelectedWorkPackageTaskUpCommand { get; }
+
+        /// <summary>
+        /// Copies the task's fields into a new triage entry, so later edits to the task do not show
+        /// in the entry until it is rebuilt.
+        /// </summary>
+        private static TaskTriageItem CreateTriageItem(ScheduledTask task, string reason)
+        {
+            return new TaskTriageItem
+            {
+                TaskId = task.TaskId,
+                Name = task.Name,
+                WorkPackageDisplayName = task.WorkPackageDisplayName,
+                Reason = reason,
+                IsScheduled = task.IsScheduled,
+                IsLate = task.IsLate,
+            };
+        }
+
+        partial void OnSelectedTaskChanged(ScheduledTask? value)
+        {
+            // Clears the message list when the selection is cleared, so messages from the previously
+            // selected task are never left showing.
+            Sync(SelectedTaskMessages, value is null ? Array.Empty<ValidationMessage>() : _workspaceService.BuildTaskMessages(value.TaskId));
+            SelectDataTableOperationForTask(value?.TaskId);
+            LoadTaskEditorSections(value);
+            // The context and status summary are refreshed after the editor sections load, and command
+            // states last, so each step reads the state the earlier ones produce.
+            UpdateSelectedTaskContext();
+            UpdateSelectedTaskStatusSummary();
+            UpdateSelectionCommandStates();
+        }
+
+        partial void OnSelectedResourceChanged(Resource? value)
+        {
+            // When no resource is selected, the filter matches nothing and the list is emptied. Only
+            // scheduled tasks whose assigned resource ID matches, ignoring case, are listed.
+            Sync(SelectedResourceAssignedTasks, Tasks
+                .Where(task => value is not null && task.IsScheduled && string.Equals(task.AssignedResourceId, value.ResourceId, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(task => task.ScheduledStart)
+                .ThenBy(task => task.OperationNumber)
+                .ThenBy(task => task.Name));
+            UpdateSelectionCommandStates();
+        }
+
+        partial void OnSelectedTeamChanged(Team? value)
+        {
+            // Changing the team changes only which commands are enabled; messages and task lists are
+            // left as they are.
+            UpdateSelectionCommandStates();
+        }
     }
 }
