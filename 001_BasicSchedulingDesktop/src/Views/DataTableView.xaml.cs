@@ -48,19 +48,19 @@ public partial class DataTableView : System.Windows.Controls.UserControl
         }
 
         // Index order must match the tab order in the XAML and the reverse mapping in
-        // SyncSelectedTabFromViewModel; any unknown index falls back to Individualized.
+        // SyncSelectedTabFromViewModel; any unknown index falls back to Operations.
         ViewModel.SelectedDataTableTab = tabControl.SelectedIndex switch
         {
             1 => DataTableTab.Resources,
             2 => DataTableTab.WorkPackages,
-            3 => DataTableTab.Dependencies,
-            4 => DataTableTab.Problems,
-            5 => DataTableTab.Changed,
+            3 => DataTableTab.Dispatch,
+            4 => DataTableTab.Capacity,
+            5 => DataTableTab.History,
             6 => DataTableTab.Issues,
-            7 => DataTableTab.Complications,
-            8 => DataTableTab.Milestones,
-            9 => DataTableTab.Deadlines,
-            _ => DataTableTab.Individualized
+            7 => DataTableTab.Scenarios,
+            8 => DataTableTab.Optimization,
+            9 => DataTableTab.Progress,
+            _ => DataTableTab.Operations
         };
     }
 
@@ -148,19 +148,19 @@ public partial class DataTableView : System.Windows.Controls.UserControl
             return;
         }
 
-        // Inverse of the mapping in DataTableTabs_SelectionChanged; Individualized and unknown
+        // Inverse of the mapping in DataTableTabs_SelectionChanged; Operations and unknown
         // values map to tab 0.
         var expectedTabIndex = ViewModel.SelectedDataTableTab switch
         {
             DataTableTab.Resources => 1,
             DataTableTab.WorkPackages => 2,
-            DataTableTab.Dependencies => 3,
-            DataTableTab.Problems => 4,
-            DataTableTab.Changed => 5,
+            DataTableTab.Dispatch => 3,
+            DataTableTab.Capacity => 4,
+            DataTableTab.History => 5,
             DataTableTab.Issues => 6,
-            DataTableTab.Complications => 7,
-            DataTableTab.Milestones => 8,
-            DataTableTab.Deadlines => 9,
+            DataTableTab.Scenarios => 7,
+            DataTableTab.Optimization => 8,
+            DataTableTab.Progress => 9,
             _ => 0
         };
 

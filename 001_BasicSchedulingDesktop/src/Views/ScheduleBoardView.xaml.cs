@@ -729,7 +729,7 @@ public partial class ScheduleBoardView : UserControl
 
     private void FitRowsToOpeningViewport()
     {
-        var rowCount = Math.Max(1, ViewModel?.Rows.Count ?? 0);
+        var rowCount = ViewModel?.FittedSwimlaneCount ?? 1;
         // 32 pixels is the header and 8 is bottom padding. A 600-pixel viewport with 10 rows gives
         // 560 / 10 = 56, within 52..112. No rows counts as one row.
         var bodyViewportHeight = Math.Max(0, ScheduleScrollViewer.ViewportHeight - 32 - 8);

@@ -652,4 +652,106 @@ public partial class MainWindowViewModel : ObservableObject
         DateTimeOffset? ScheduledStart,
         DateTimeOffset? ScheduledEnd,
         ScheduledTaskStatus Status);
+
+    /// <summary>
+    /// The main window's settings and board toolbar. The working day seeds new workers; the
+    /// swimlane counts bound how many lanes the board fits into its viewport; the four toggles
+    /// narrow the board's bars and combine as AND.
+    /// </summary>
+    [ObservableProperty]
+    private int dayStartHour = 8;
+
+    [ObservableProperty]
+    private int dayEndHour = 17;
+
+    [ObservableProperty]
+    private int minSwimlaneCount = 1;
+
+    [ObservableProperty]
+    private int visibleSwimlaneCount = 12;
+
+    [ObservableProperty]
+    private bool showActiveOnly;
+
+    [ObservableProperty]
+    private bool showLateTasksOnly;
+
+    [ObservableProperty]
+    private bool showConstrainedTasksOnly;
+
+    [ObservableProperty]
+    private bool showLockedTasksOnly;
+
+    [ObservableProperty]
+    private bool isInspectorVisible = true;
+
+    public int FittedSwimlaneCount => Math.Max(1, Math.Min(Math.Max(Rows.Count, MinSwimlaneCount), VisibleSwimlaneCount));
+
+    partial void OnIsQuickCreateResourceOpenChanged(bool value)
+    {
+        if (value)
+        {
+            QuickCreateResourceStartHour = DayStartHour.ToString();
+            QuickCreateResourceEndHour = DayEndHour.ToString();
+        }
+    }
+
+    // Re-syncing the rows makes the board refit its lanes.
+    partial void OnMinSwimlaneCountChanged(int value) => Refresh();
+
+    partial void OnVisibleSwimlaneCountChanged(int value) => Refresh();
+
+    partial void OnShowActiveOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+
+    partial void OnShowLateTasksOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+
+    partial void OnShowConstrainedTasksOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+
+    partial void OnShowLockedTasksOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+
+    /// <summary>
+    /// Active is scheduled or in progress, constrained has predecessors, a ready-after date or
+    /// operation requirements, and locked is pinned.
+    /// </summary>
+    private bool PassesBoardToggles(ScheduledTask? task)
+    {
+        return task is not null
+            && (!ShowActiveOnly || task.Status is ScheduledTaskStatus.Scheduled or ScheduledTaskStatus.InProgress)
+            && (!ShowLateTasksOnly || task.IsLate)
+            && (!ShowConstrainedTasksOnly || task.PredecessorTaskIds.Count > 0 || task.ReadyAfter.HasValue || task.OperationRequirements.Count > 0)
+            && (!ShowLockedTasksOnly || task.IsPinned);
+    }
+
+    [RelayCommand]
+    private void ToggleInspector() => IsInspectorVisible = !IsInspectorVisible;
+
+    [RelayCommand]
+    private void CycleGroupMode() => GroupTimelineByTeam = !GroupTimelineByTeam;
+
+    [RelayCommand]
+    private void CycleSortMode() => UnscheduledSortMode = UnscheduledSortModes[(UnscheduledSortModes.ToList().IndexOf(UnscheduledSortMode) + 1) % UnscheduledSortModes.Count];
+
+    [RelayCommand]
+    private void ShowResourcesOnly() => GroupTimelineByTeam = false;
+
+    [RelayCommand]
+    private void ShowWeekdaysOnly() => SetBoardZoomLevel(TimelineZoomLevel.Daily);
+
+    /// <summary>
+    /// Sets the window to the span of the bars on the board; with no bars it only reports so.
+    /// </summary>
+    [RelayCommand]
+    private void FitVisibleScheduledTasks()
+    {
+        if (Bars.Count == 0)
+        {
+            WorkflowStatusText = "No scheduled tasks to fit.";
+            return;
+        }
+
+        _workspaceService.CurrentWorkspace.ViewState.VisibleStart = Bars.Min(bar => bar.Start);
+        _workspaceService.CurrentWorkspace.ViewState.VisibleEnd = Bars.Max(bar => bar.End);
+        WorkflowStatusText = $"Fitted {Bars.Count} scheduled tasks.";
+        Refresh();
+    }
 }

@@ -183,7 +183,8 @@ public partial class MainWindowViewModel : ObservableObject
         Sync(Bars, _workspaceService.BuildBars()
             .Where(bar =>
                 (!hasFilter || filteredTaskIds!.Contains(bar.TaskId)) &&
-                (relatedFilter is null || relatedFilter.TaskIds.Contains(bar.TaskId)))
+                (relatedFilter is null || relatedFilter.TaskIds.Contains(bar.TaskId)) &&
+                PassesBoardToggles(tasks.FirstOrDefault(task => task.TaskId == bar.TaskId)))
             .Where(bar => Rows.Any(row => string.Equals(row.ResourceId, bar.ResourceId, StringComparison.OrdinalIgnoreCase))));
 
         SaveWorkspaceCommand.NotifyCanExecuteChanged();

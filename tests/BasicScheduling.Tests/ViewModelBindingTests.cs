@@ -1,0 +1,127 @@
+using BasicScheduling.Application;
+using BasicScheduling.Application.ViewModels;
+using BasicScheduling.Domain;
+using BasicScheduling.Infrastructure;
+using Microsoft.Data.Sqlite;
+
+namespace BasicScheduling.Tests;
+
+public sealed class ViewModelBindingTests : IDisposable
+{
+    private static readonly DateTimeOffset Monday = new(2026, 3, 2, 8, 0, 0, TimeSpan.Zero);
+    private readonly string _directory = Directory.CreateTempSubdirectory("bs-bindings-").FullName;
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_directory, true);
+    }
+
+    private MainWindowViewModel CreateViewModel()
+    {
+        var service = new SchedulingWorkspaceService(new SqliteWorkspaceRepository(), new JsonAppSettingsStore(Path.Combine(_directory, "settings.json")));
+        var workspace = service.CurrentWorkspace;
+        workspace.Resources.AddRange([new Resource { ResourceId = "r1", Name = "Ann" }, new Resource { ResourceId = "r2", Name = "Bob" }, new Resource { ResourceId = "r3", Name = "Cy" }]);
+        workspace.Tasks.AddRange(
+        [
+            Scheduled("locked-late", "r1", 0, task => { task.IsPinned = true; task.DueDate = Monday; }),
+            Scheduled("after", "r2", 1, task => { task.PredecessorTaskIds = ["locked-late"]; task.Status = ScheduledTaskStatus.Complete; }),
+            Scheduled("active", "r3", 3, _ => { }),
+            new ScheduledTask { TaskId = "queued", Name = "queued" }
+        ]);
+        workspace.ViewState.VisibleStart = Monday;
+        workspace.ViewState.VisibleEnd = Monday.AddDays(7);
+        return new MainWindowViewModel(service);
+    }
+
+    private static ScheduledTask Scheduled(string id, string resourceId, int day, Action<ScheduledTask> shape)
+    {
+        var task = new ScheduledTask
+        {
+            TaskId = id,
+            Name = id,
+            AssignedResourceId = resourceId,
+            ScheduledStart = Monday.AddDays(day),
+            ScheduledEnd = Monday.AddDays(day).AddHours(2),
+            Status = ScheduledTaskStatus.Scheduled
+        };
+        shape(task);
+        return task;
+    }
+
+    private static string[] BarIds(MainWindowViewModel viewModel) => viewModel.Bars.Select(bar => bar.TaskId).Order().ToArray();
+
+    [Fact]
+    public void BoardToggles_NarrowBarsTogether_AndFitSpansTheBarsShown()
+    {
+        var viewModel = CreateViewModel();
+        Assert.Equal(["active", "after", "locked-late"], BarIds(viewModel));
+
+        viewModel.ShowActiveOnly = true;
+        Assert.Equal(["active", "locked-late"], BarIds(viewModel));
+        viewModel.ShowLateTasksOnly = true;
+        Assert.Equal(["locked-late"], BarIds(viewModel));
+        viewModel.ShowActiveOnly = viewModel.ShowLateTasksOnly = false;
+        viewModel.ShowConstrainedTasksOnly = true;
+        Assert.Equal(["after"], BarIds(viewModel));
+        viewModel.ShowConstrainedTasksOnly = false;
+        viewModel.ShowLockedTasksOnly = true;
+        Assert.Equal(["locked-late"], BarIds(viewModel));
+
+        viewModel.ShowLockedTasksOnly = false;
+        viewModel.FitVisibleScheduledTasksCommand.Execute(null);
+        Assert.Equal((Monday, Monday.AddDays(3).AddHours(2)), (viewModel.VisibleStart, viewModel.VisibleEnd));
+
+        // With every bar filtered away the window stays and the status says why.
+        viewModel.ShowLockedTasksOnly = viewModel.ShowConstrainedTasksOnly = true;
+        Assert.Empty(viewModel.Bars);
+        viewModel.FitVisibleScheduledTasksCommand.Execute(null);
+        Assert.Equal(Monday.AddDays(3).AddHours(2), viewModel.VisibleEnd);
+        Assert.Equal("No scheduled tasks to fit.", viewModel.WorkflowStatusText);
+    }
+
+    [Fact]
+    public void SwimlaneCountsBoundTheFittedLanes_AndWorkingDaySeedsNewWorkers()
+    {
+        var viewModel = CreateViewModel();
+        Assert.Equal(3, viewModel.FittedSwimlaneCount);
+        viewModel.MinSwimlaneCount = 5;
+        Assert.Equal(5, viewModel.FittedSwimlaneCount);
+        viewModel.VisibleSwimlaneCount = 2;
+        Assert.Equal(2, viewModel.FittedSwimlaneCount);
+        viewModel.VisibleSwimlaneCount = 0;
+        Assert.Equal(1, viewModel.FittedSwimlaneCount);
+
+        viewModel.DayStartHour = 6;
+        viewModel.DayEndHour = 14;
+        viewModel.AddResourceCommand.Execute(null);
+        Assert.True(viewModel.IsQuickCreateResourceOpen);
+        Assert.Equal(("6", "14"), (viewModel.QuickCreateResourceStartHour, viewModel.QuickCreateResourceEndHour));
+    }
+
+    [Fact]
+    public void ToolbarCommands_CycleGroupingAndSort_SetDayZoom_AndToggleInspector()
+    {
+        var viewModel = CreateViewModel();
+        viewModel.CycleGroupModeCommand.Execute(null);
+        Assert.True(viewModel.GroupTimelineByTeam);
+        viewModel.ShowResourcesOnlyCommand.Execute(null);
+        Assert.False(viewModel.GroupTimelineByTeam);
+
+        var sortModes = new List<UnscheduledSortMode>();
+        foreach (var _ in viewModel.UnscheduledSortModes)
+        {
+            viewModel.CycleSortModeCommand.Execute(null);
+            sortModes.Add(viewModel.UnscheduledSortMode);
+        }
+
+        Assert.Equal(viewModel.UnscheduledSortModes.Order(), sortModes.Order());
+        Assert.Equal(UnscheduledSortMode.Priority, sortModes[^1]);
+
+        viewModel.ShowWeekdaysOnlyCommand.Execute(null);
+        Assert.Equal(TimelineZoomLevel.Daily, viewModel.ZoomLevel);
+        Assert.True(viewModel.IsInspectorVisible);
+        viewModel.ToggleInspectorCommand.Execute(null);
+        Assert.False(viewModel.IsInspectorVisible);
+    }
+}
