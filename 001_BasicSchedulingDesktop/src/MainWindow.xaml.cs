@@ -479,7 +479,7 @@ public partial class MainWindow : Window
 	{
 		ExportCsv(
 			"resource-weekly-calendar.csv",
-			path => _csvService.ExportResourceWeeklyCalendarTemplate(path),
+			path => _csvService.ExportResourceCalendarTemplate(path),
 			path => $"Exported resource weekly calendar CSV template to {System.IO.Path.GetFileName(path)}.");
 	}
 
@@ -545,16 +545,14 @@ public partial class MainWindow : Window
 	/// </summary>
 	private SequenceWorkbookImportData BuildFolderImportData(string folderPath)
 	{
-		var data = new SequenceWorkbookImportData();
-
 		var resourcesPath = FindImportFile(folderPath, "resources.csv", "resource.csv");
-		data.Resources =
+		var resources =
 			resourcesPath is null
 				? Array.Empty<Resource>()
 				: ParseFolderStep("resources", resourcesPath, () => _csvService.ImportResources(resourcesPath));
 
 		var calendarsPath = FindImportFile(folderPath, "resource-weekly-calendar.csv", "resource-weekly-calendars.csv", "resource-calendar.csv", "resource-calendars.csv");
-		data.ResourceCalendars =
+		var resourceCalendars =
 			calendarsPath is null
 				? Array.Empty<ResourceCalendarImportRow>()
 				: ParseFolderStep(
@@ -563,7 +561,7 @@ public partial class MainWindow : Window
 					() => _csvService.ImportResourceCalendars(calendarsPath));
 
 		var exceptionsPath = FindImportFile(folderPath, "resource-calendar-exceptions.csv", "resource-calendar-exception.csv", "resource-exceptions.csv");
-		data.ResourceCalendarExceptions =
+		var resourceCalendarExceptions =
 			exceptionsPath is null
 				? Array.Empty<ResourceCalendarExceptionImportRow>()
 				: ParseFolderStep(
@@ -572,24 +570,32 @@ public partial class MainWindow : Window
 					() => _csvService.ImportResourceCalendarExceptions(exceptionsPath));
 
 		var workPackagesPath = FindImportFile(folderPath, "work-packages.csv", "workpackages.csv", "work-package.csv");
-		data.WorkPackages =
+		var workPackages =
 			workPackagesPath is null
 				? Array.Empty<WorkPackage>()
 				: ParseFolderStep("work packages", workPackagesPath, () => _csvService.ImportWorkPackages(workPackagesPath));
 
 		var tasksPath = FindImportFile(folderPath, "tasks.csv", "task.csv");
-		data.Tasks =
+		var tasks =
 			tasksPath is null
 				? Array.Empty<ScheduledTask>()
 				: ParseFolderStep("tasks", tasksPath, () => _csvService.ImportTasks(tasksPath));
 
 		var progressPath = FindImportFile(folderPath, "task-progress.csv", "progress.csv", "task-updates.csv");
-		data.TaskProgress =
+		var taskProgress =
 			progressPath is null
 				? Array.Empty<TaskProgressImportRow>()
 				: ParseFolderStep("task progress", progressPath, () => _csvService.ImportTaskProgress(progressPath));
 
-		return data;
+		return new SequenceWorkbookImportData
+		{
+			Resources = resources,
+			ResourceCalendars = resourceCalendars,
+			ResourceCalendarExceptions = resourceCalendarExceptions,
+			WorkPackages = workPackages,
+			Tasks = tasks,
+			TaskProgress = taskProgress
+		};
 	}
 
 	/// <summary>
