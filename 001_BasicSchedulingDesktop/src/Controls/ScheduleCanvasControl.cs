@@ -98,8 +98,8 @@ public sealed class ScheduleCanvasControl : FrameworkElement
 	/// </summary>
 	internal double PixelsPerMinute => HorizontalZoomScale * (ZoomLevel switch
 	{
-		TimelineZoomLevel.Daily => 8.0,
-		TimelineZoomLevel.Hourly => 1.2,
+		TimelineZoomLevel.Hourly => 8.0,
+		TimelineZoomLevel.Daily => 1.2,
 		TimelineZoomLevel.Weekly => 0.2,
 		_ => 1.2
 	});

@@ -813,13 +813,13 @@ public partial class ScheduleBoardView : UserControl
         var visibleMinutes = Math.Max(1, (visibleEnd - ScheduleCanvas.VisibleStart).TotalMinutes);
         var basePixelsPerMinute = ScheduleCanvas.ZoomLevel switch
         {
-            TimelineZoomLevel.Daily => 8.0,
-            TimelineZoomLevel.Hourly => 1.2,
+            TimelineZoomLevel.Hourly => 8.0,
+            TimelineZoomLevel.Daily => 1.2,
             TimelineZoomLevel.Weekly => 0.2,
             _ => 1.2
         };
         // This finds the scale at which the whole range fits the viewport minus 120 pixels. A
-        // 1320-pixel viewport and 10 days (14400 minutes) at Daily (8 px per minute) give 1200 /
+        // 1320-pixel viewport and 10 days (14400 minutes) at Hourly (8 px per minute) give 1200 /
         // 115200 ≈ 0.0104. At 1 or more the range already fits at base scale, so only the absolute
         // floor applies.
         var minimumScaleToFit = Math.Max(1, viewer.ViewportWidth - 120) / (visibleMinutes * basePixelsPerMinute);
