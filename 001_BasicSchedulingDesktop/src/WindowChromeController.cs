@@ -38,12 +38,7 @@ public sealed class WindowChromeController
 	{
 		_window.WindowState = WindowState.Normal;
 		_restoreBounds ??= new Rect(_window.Left, _window.Top, _window.ActualWidth, _window.ActualHeight);
-		var workArea = GetCurrentMonitorWorkArea();
-		_window.Left = workArea.Left;
-		_window.Top = workArea.Top;
-		_window.Width = workArea.Width;
-		_window.Height = workArea.Height;
-		UpdateCaptionState();
+		SetBounds(GetCurrentMonitorWorkArea());
 	}
 
 	public void UpdateCaptionState()
@@ -67,16 +62,21 @@ public sealed class WindowChromeController
 		}
 
 		_restoreBounds = null;
-		_window.Left = bounds.Left;
-		_window.Top = bounds.Top;
-		_window.Width = bounds.Width;
-		_window.Height = bounds.Height;
-		UpdateCaptionState();
+		SetBounds(bounds);
 	}
 
 	public void Close()
 	{
 		_window.Close();
+	}
+
+	private void SetBounds(Rect bounds)
+	{
+		_window.Left = bounds.Left;
+		_window.Top = bounds.Top;
+		_window.Width = bounds.Width;
+		_window.Height = bounds.Height;
+		UpdateCaptionState();
 	}
 
 	/// <summary>

@@ -7,41 +7,8 @@ namespace BasicScheduling.Desktop.Controls;
 /// The resource names beside the board, one per row at the board's row height, below the same
 /// 32 pixel header band, so it lines up with the board at the same vertical offset.
 /// </summary>
-public sealed class ResourceHeaderCanvasControl : FrameworkElement
+public sealed class ResourceHeaderCanvasControl : BoardHeaderControl
 {
-	public static readonly DependencyProperty BoardProperty = DependencyProperty.Register(
-		nameof(Board),
-		typeof(ScheduleCanvasControl),
-		typeof(ResourceHeaderCanvasControl),
-		new PropertyMetadata(null, (d, e) => ((ResourceHeaderCanvasControl)d).OnBoardChanged(e)));
-
-	public ScheduleCanvasControl? Board
-	{
-		get => (ScheduleCanvasControl?)GetValue(BoardProperty);
-		set => SetValue(BoardProperty, value);
-	}
-
-	private void OnBoardChanged(DependencyPropertyChangedEventArgs e)
-	{
-		if (e.OldValue is ScheduleCanvasControl oldBoard)
-		{
-			oldBoard.ViewChanged -= Board_ViewChanged;
-		}
-
-		if (e.NewValue is ScheduleCanvasControl newBoard)
-		{
-			newBoard.ViewChanged += Board_ViewChanged;
-		}
-
-		Board_ViewChanged(this, EventArgs.Empty);
-	}
-
-	private void Board_ViewChanged(object? sender, EventArgs e)
-	{
-		InvalidateMeasure();
-		InvalidateVisual();
-	}
-
 	/// <summary>
 	/// The extra scroll bar height lets the column scroll as far as the board, whose viewport is
 	/// shorter by its horizontal scroll bar.

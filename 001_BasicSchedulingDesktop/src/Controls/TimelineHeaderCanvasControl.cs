@@ -7,41 +7,8 @@ namespace BasicScheduling.Desktop.Controls;
 /// The 32 pixel time scale over the board: days or weeks on top, shorter steps below, drawn with
 /// the board's scale so it lines up with the board at the same horizontal offset.
 /// </summary>
-public sealed class TimelineHeaderCanvasControl : FrameworkElement
+public sealed class TimelineHeaderCanvasControl : BoardHeaderControl
 {
-	public static readonly DependencyProperty BoardProperty = DependencyProperty.Register(
-		nameof(Board),
-		typeof(ScheduleCanvasControl),
-		typeof(TimelineHeaderCanvasControl),
-		new PropertyMetadata(null, (d, e) => ((TimelineHeaderCanvasControl)d).OnBoardChanged(e)));
-
-	public ScheduleCanvasControl? Board
-	{
-		get => (ScheduleCanvasControl?)GetValue(BoardProperty);
-		set => SetValue(BoardProperty, value);
-	}
-
-	private void OnBoardChanged(DependencyPropertyChangedEventArgs e)
-	{
-		if (e.OldValue is ScheduleCanvasControl oldBoard)
-		{
-			oldBoard.ViewChanged -= Board_ViewChanged;
-		}
-
-		if (e.NewValue is ScheduleCanvasControl newBoard)
-		{
-			newBoard.ViewChanged += Board_ViewChanged;
-		}
-
-		Board_ViewChanged(this, EventArgs.Empty);
-	}
-
-	private void Board_ViewChanged(object? sender, EventArgs e)
-	{
-		InvalidateMeasure();
-		InvalidateVisual();
-	}
-
 	/// <summary>
 	/// The extra scroll bar width lets the header scroll as far as the board, whose viewport is
 	/// narrower by its vertical scroll bar.
