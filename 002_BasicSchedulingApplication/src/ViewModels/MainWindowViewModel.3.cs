@@ -480,7 +480,9 @@ public partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        BoardSelectedTaskId = ContextTaskId;
+        // Selecting the context task makes it the anchor; ToggleRelatedWorkView prefers the
+        // inspector's task over the board highlight.
+        SelectTask(ContextTaskId);
         // Exiting first means the toggle below always opens a fresh view anchored on the context
         // task, rather than just closing the current one.
         if (IsRelatedWorkViewActive)

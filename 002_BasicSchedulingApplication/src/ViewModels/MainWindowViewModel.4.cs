@@ -175,6 +175,7 @@ public partial class MainWindowViewModel : ObservableObject
         Sync(ImportPreviewSections, preview.Sections);
         IsImportPreviewOpen = true;
         ApplyImportPreviewCommand.NotifyCanExecuteChanged();
+        CancelImportPreviewCommand.NotifyCanExecuteChanged();
     }
 
     public void CloseImportPreview()
@@ -184,9 +185,10 @@ public partial class MainWindowViewModel : ObservableObject
         ImportPreviewSummaryText = string.Empty;
         ImportPreviewWarningText = string.Empty;
         ImportPreviewSections.Clear();
-        // Clearing the sections can change whether apply is allowed, so the command state is
+        // Clearing the sections can change whether apply is allowed, so the command states are
         // refreshed last.
         ApplyImportPreviewCommand.NotifyCanExecuteChanged();
+        CancelImportPreviewCommand.NotifyCanExecuteChanged();
     }
 
     private void CancelImportPreview()

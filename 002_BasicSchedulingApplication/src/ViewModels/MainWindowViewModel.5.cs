@@ -185,8 +185,10 @@ public partial class MainWindowViewModel : ObservableObject
         IsReschedulePreviewActive = false;
 
         // Tasks added after the baseline was captured have no snapshot and keep their current
-        // values; tasks removed since are not restored.
-        foreach (var task in _workspaceService.CurrentWorkspace.Tasks)
+        // values; tasks removed since are not restored. The restore goes through the service, so it
+        // is saved and can be undone like any other change.
+        var restored = _workspaceService.CurrentWorkspace.Clone();
+        foreach (var task in restored.Tasks)
         {
             if (!_scenarioBaseline.TryGetValue(task.TaskId, out var snapshot))
             {
@@ -199,6 +201,7 @@ public partial class MainWindowViewModel : ObservableObject
             task.Status = snapshot.Status;
         }
 
+        _workspaceService.ApplySchedulePreview(restored);
         WorkflowStatusText = "Scenario reverted to the captured baseline.";
         Refresh();
     }

@@ -548,7 +548,10 @@ namespace BasicScheduling.Application.ViewModels
                         Name = task.Name,
                         WorkPackage = task.WorkPackageDisplayName,
                         DispatchState = BuildDispatchState(task, summary),
-                        Reason = task.IsScheduled
+                        // The stale filter reads the reason, so a stale task says so here.
+                        Reason = IsStaleProgressTask(task, now)
+                            ? "Stale progress update"
+                            : task.IsScheduled
                             ? summary.PrimaryReason
                             : virtualResource is null
                                 ? summary.PrimaryReason
