@@ -26,7 +26,7 @@ public sealed partial class SchedulingWorkspaceService
 
     public void RescheduleWorkPackage(string workPackageId) =>
         Change("Reschedule Work Package", $"Re-placed the tasks of work package '{workPackageId}'.",
-            () => Reschedule(CurrentWorkspace, task => string.Equals(task.WorkPackageId, workPackageId, StringComparison.OrdinalIgnoreCase), OptimizationRuleKind.EarliestStart),
+            () => Reschedule(CurrentWorkspace, task => IsSameId(task.WorkPackageId, workPackageId), OptimizationRuleKind.EarliestStart),
             workPackageId: workPackageId);
 
     /// <summary>
@@ -102,13 +102,10 @@ public sealed partial class SchedulingWorkspaceService
         var resource = RequireMoveTarget(tasks, resourceId, draggedDisplayStart + offsets.Values.Min()!.Value);
         Change("Move Tasks", $"Moved {tasks.Count} tasks with '{dragged.Name}' to {resource.Name}.", () =>
         {
-            var statuses = tasks.ToDictionary(task => task, task => task.Status);
-            tasks.ForEach(SchedulingEngine.UnscheduleTask);
+            tasks.ForEach(Lift);
             DateTimeOffset? previousEnd = null;
             foreach (var task in tasks.OrderBy(task => offsets[task] is null).ThenBy(task => offsets[task]))
             {
-                // The status is put back first, so ScheduleOnResource keeps InProgress and OnHold.
-                task.Status = statuses[task];
                 PlaceAt(CurrentWorkspace, task, resource, offsets[task] is { } offset ? draggedDisplayStart + offset : previousEnd!.Value);
                 previousEnd = task.ScheduledEnd;
             }
@@ -132,14 +129,14 @@ public sealed partial class SchedulingWorkspaceService
         var resource = RequireMoveTarget([task], resourceId, displayStart);
         var forward = mode == ChainMoveMode.ForwardFromStart;
         var chain = CurrentWorkspace.Tasks
-            .Where(other => string.Equals(other.WorkPackageId, task.WorkPackageId, StringComparison.OrdinalIgnoreCase)
+            .Where(other => IsSameId(other.WorkPackageId, task.WorkPackageId)
                 && (forward ? other.OperationNumber > task.OperationNumber : other.OperationNumber < task.OperationNumber)
                 && CanMove(CurrentWorkspace, other))
             .OrderBy(other => forward ? other.OperationNumber : -other.OperationNumber)
             .ToList();
         Change("Move Work Package", $"Moved work package '{task.WorkPackageId}' with '{task.Name}' to {resource.Name}.", () =>
         {
-            chain.ForEach(SchedulingEngine.UnscheduleTask);
+            chain.ForEach(Lift);
             PlaceAt(CurrentWorkspace, task, resource, displayStart);
             if (forward)
             {
@@ -218,7 +215,7 @@ public sealed partial class SchedulingWorkspaceService
     public IReadOnlyList<ValidationMessage> BuildWorkPackageMessages(string workPackageId)
     {
         var references = CurrentWorkspace.Tasks
-            .Where(task => string.Equals(task.WorkPackageId, workPackageId, StringComparison.OrdinalIgnoreCase))
+            .Where(task => IsSameId(task.WorkPackageId, workPackageId))
             .Select(task => $"'{task.TaskId}'")
             .Prepend($"WorkPackage '{workPackageId}'")
             .ToList();
@@ -231,7 +228,7 @@ public sealed partial class SchedulingWorkspaceService
     {
         var workPackagesById = ScheduleSemantics.BuildWorkPackagesById(CurrentWorkspace.WorkPackages);
         var tasks = CurrentWorkspace.Tasks
-            .Where(task => string.Equals(task.WorkPackageId, workPackageId, StringComparison.OrdinalIgnoreCase))
+            .Where(task => IsSameId(task.WorkPackageId, workPackageId))
             .ToList();
         var dueDate = workPackagesById.TryGetValue(workPackageId, out var workPackage) ? workPackage.DueDate : null;
         return
@@ -249,7 +246,7 @@ public sealed partial class SchedulingWorkspaceService
         Change(action, $"Placed the unscheduled tasks ({rule}).", () => Reschedule(CurrentWorkspace, task => !task.IsScheduled, rule));
 
     private ScheduledTask RequireTask(string taskId) =>
-        CurrentWorkspace.Tasks.FirstOrDefault(task => string.Equals(task.TaskId, taskId, StringComparison.OrdinalIgnoreCase))
+        CurrentWorkspace.Tasks.FirstOrDefault(task => IsSameId(task.TaskId, taskId))
         ?? throw new InvalidOperationException($"Task '{taskId}' does not exist.");
 
     /// <summary>
@@ -258,7 +255,7 @@ public sealed partial class SchedulingWorkspaceService
     /// </summary>
     private Resource RequireMoveTarget(IEnumerable<ScheduledTask> tasks, string resourceId, DateTimeOffset displayStart)
     {
-        var resource = CurrentWorkspace.Resources.FirstOrDefault(candidate => string.Equals(candidate.ResourceId, resourceId, StringComparison.OrdinalIgnoreCase))
+        var resource = CurrentWorkspace.Resources.FirstOrDefault(candidate => IsSameId(candidate.ResourceId, resourceId))
             ?? throw new InvalidOperationException($"Resource '{resourceId}' does not exist.");
         if (!resource.IsActive)
         {
@@ -291,10 +288,21 @@ public sealed partial class SchedulingWorkspaceService
         task.Status != ScheduledTaskStatus.Complete
         && !(task.IsScheduled && (task.IsPinned || task.Status == ScheduledTaskStatus.InProgress || task.ScheduledStart < workspace.ViewState.FrozenUntil));
 
+    /// <summary>
+    /// Unschedules a task that is about to be placed again; any status but Scheduled is kept, so
+    /// ScheduleOnResource leaves InProgress and OnHold as they were.
+    /// </summary>
+    private static void Lift(ScheduledTask task)
+    {
+        var status = task.Status;
+        SchedulingEngine.UnscheduleTask(task);
+        task.Status = status == ScheduledTaskStatus.Scheduled ? ScheduledTaskStatus.Unscheduled : status;
+    }
+
     private static void Reschedule(ScheduleWorkspace workspace, Func<ScheduledTask, bool> select, OptimizationRuleKind rule)
     {
         var tasks = workspace.Tasks.Where(task => select(task) && CanMove(workspace, task)).ToList();
-        tasks.Where(task => task.IsScheduled).ToList().ForEach(SchedulingEngine.UnscheduleTask);
+        tasks.Where(task => task.IsScheduled).ToList().ForEach(Lift);
         PlaceTasks(workspace, tasks, rule);
     }
 
@@ -378,26 +386,36 @@ public sealed partial class SchedulingWorkspaceService
         IReadOnlyDictionary<string, ScheduledTask> tasksById,
         IReadOnlyDictionary<string, WorkPackage> workPackagesById)
     {
-        var earliest = predecessorIds
-            .Select(predecessorId => tasksById.TryGetValue(predecessorId, out var predecessor) ? predecessor.ScheduledEnd : null)
-            .Append(workspace.ViewState.VisibleStart)
-            .Append(workspace.ViewState.FrozenUntil)
-            .Append(ScheduleSemantics.GetReadyAfter(task, workPackagesById))
-            .Append(ScheduleSemantics.GetReleaseDate(task, workPackagesById))
-            .Max()!.Value;
+        var earliest = GetEarliestStart(workspace, task, predecessorIds, tasksById, workPackagesById);
         return GetCapableResources(workspace, task)
             .Select(resource => FindSlot(workspace, task, resource, earliest, earliest.AddDays(SearchHorizonDays)))
             .OfType<PlacementSlot>()
             .MinBy(slot => slot.RunStart);
     }
 
+    private static DateTimeOffset GetEarliestStart(
+        ScheduleWorkspace workspace,
+        ScheduledTask task,
+        IReadOnlyList<string> predecessorIds,
+        IReadOnlyDictionary<string, ScheduledTask> tasksById,
+        IReadOnlyDictionary<string, WorkPackage> workPackagesById) =>
+        predecessorIds
+            .Select(predecessorId => tasksById.TryGetValue(predecessorId, out var predecessor) ? predecessor.ScheduledEnd : null)
+            .Append(workspace.ViewState.VisibleStart)
+            .Append(workspace.ViewState.FrozenUntil)
+            .Append(ScheduleSemantics.GetReadyAfter(task, workPackagesById))
+            .Append(ScheduleSemantics.GetReleaseDate(task, workPackagesById))
+            .Max()!.Value;
+
     /// <summary>
-    /// Steps back from finishBy a quarter hour at a time, not into the frozen zone, until a capable
-    /// resource has a slot that ends in time.
+    /// Steps back from finishBy a quarter hour at a time, not before the task's earliest start,
+    /// until a capable resource has a slot that ends in time.
     /// </summary>
     private static PlacementSlot? FindLatestSlot(ScheduleWorkspace workspace, ScheduledTask task, DateTimeOffset finishBy)
     {
-        var floor = new[] { finishBy.AddDays(-BackwardSearchDays), workspace.ViewState.FrozenUntil ?? DateTimeOffset.MinValue }.Max();
+        var tasksById = ScheduleSemantics.BuildTasksById(workspace.Tasks);
+        var earliestStart = GetEarliestStart(workspace, task, ScheduleSemantics.GetEffectivePredecessorTaskIds(task, tasksById), tasksById, ScheduleSemantics.BuildWorkPackagesById(workspace.WorkPackages));
+        var floor = new[] { finishBy.AddDays(-BackwardSearchDays), earliestStart }.Max();
         for (var earliest = finishBy.AddMinutes(-task.DurationMinutes); earliest >= floor; earliest = earliest.AddMinutes(-15))
         {
             var slot = GetCapableResources(workspace, task)
@@ -505,7 +523,7 @@ public sealed partial class SchedulingWorkspaceService
     /// </summary>
     private static List<ScheduledTask> GetResourceRun(ScheduleWorkspace workspace, ScheduledTask task, string? resourceId) =>
         workspace.Tasks
-            .Where(other => other != task && other.IsScheduled && string.Equals(other.AssignedResourceId, resourceId, StringComparison.OrdinalIgnoreCase))
+            .Where(other => other != task && other.IsScheduled && IsSameId(other.AssignedResourceId, resourceId))
             .OrderBy(other => other.ScheduledStart)
             .ThenBy(other => other.Sequence)
             .ToList();

@@ -235,7 +235,7 @@ public sealed partial class SchedulingWorkspaceService : IWorkspaceService, IWor
     /// </summary>
     public void DeleteTask(string taskId)
     {
-        var task = CurrentWorkspace.Tasks.First(item => IsSameId(item.TaskId, taskId));
+        var task = RequireTask(taskId);
         Change("Delete task", $"Deleted task \"{task.Name}\".", () =>
         {
             CurrentWorkspace.Tasks.Remove(task);
@@ -261,7 +261,7 @@ public sealed partial class SchedulingWorkspaceService : IWorkspaceService, IWor
     /// </summary>
     public void MoveWorkPackageTask(string taskId, int direction)
     {
-        var task = CurrentWorkspace.Tasks.First(item => IsSameId(item.TaskId, taskId));
+        var task = RequireTask(taskId);
         var packageTasks = CurrentWorkspace.Tasks
             .Where(item => item.WorkPackageId is not null && IsSameId(item.WorkPackageId, task.WorkPackageId))
             .OrderBy(item => item.OperationNumber)

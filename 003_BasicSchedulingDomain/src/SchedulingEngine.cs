@@ -235,7 +235,8 @@ public static class SchedulingEngine
 
     private static DateTimeOffset CreateDayBoundary(DateTimeOffset value, int hour)
     {
-        // The boundary uses the value's own calendar date and offset, not UTC.
-        return new DateTimeOffset(value.Year, value.Month, value.Day, hour, 0, 0, value.Offset);
+        // The boundary uses the value's own calendar date and offset, not UTC; hour 24 is the
+        // next midnight.
+        return new DateTimeOffset(value.Year, value.Month, value.Day, 0, 0, 0, value.Offset).AddHours(hour);
     }
 }

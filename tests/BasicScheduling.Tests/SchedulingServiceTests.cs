@@ -16,7 +16,8 @@ public sealed class SchedulingServiceTests : IDisposable
 
     /// <summary>
     /// Two packages (mill then lathe), setup codes A and B on the mill, a standalone mill task
-    /// ready only at Tuesday 10:45, and l2 also waiting for m1.
+    /// ready only at Tuesday 10:45, and l2 also waiting for m1. The lathe works round the clock
+    /// (end hour 24).
     /// </summary>
     private SchedulingWorkspaceService CreateService()
     {
@@ -25,7 +26,7 @@ public sealed class SchedulingServiceTests : IDisposable
         workspace.ViewState.VisibleStart = Monday;
         workspace.ViewState.VisibleEnd = Monday.AddDays(7);
         workspace.Resources.Add(new Resource { ResourceId = "mill", Name = "Mill", CapabilityTags = ["mill"], DateExceptions = [new ResourceDateException { Date = Monday.Date }] });
-        workspace.Resources.Add(new Resource { ResourceId = "lathe", Name = "Lathe", CapabilityTags = ["lathe"] });
+        workspace.Resources.Add(new Resource { ResourceId = "lathe", Name = "Lathe", CapabilityTags = ["lathe"], WeeklySchedule = Resource.CreateUniformWeeklySchedule(0, 24) });
         workspace.WorkPackages.Add(new WorkPackage { WorkPackageId = "wp1", Name = "Order 1", DueDate = Thursday.AddHours(9) });
         workspace.WorkPackages.Add(new WorkPackage { WorkPackageId = "wp2", Name = "Order 2", DueDate = Monday.AddDays(2).AddHours(4) });
         workspace.Tasks.AddRange(
@@ -110,13 +111,14 @@ public sealed class SchedulingServiceTests : IDisposable
             SchedulingEngine.ScheduleOnResource(Find(service, "m3"), mill, wednesdayNine);
             Find(service, "m3").IsPinned = true;
             SchedulingEngine.ScheduleOnResource(Find(service, "m1"), mill, Thursday);
+            Find(service, "m1").Status = ScheduledTaskStatus.OnHold;
             return service;
         }
 
         var direct = Prepare();
         direct.RescheduleAll();
         Assert.Equal(wednesdayNine, Find(direct, "m3").ScheduledStart);
-        Assert.Equal(Tuesday, Find(direct, "m1").ScheduledStart);
+        Assert.Equal((Tuesday, ScheduledTaskStatus.OnHold), (Find(direct, "m1").ScheduledStart, Find(direct, "m1").Status));
         Assert.Empty(direct.Validation.Messages);
 
         var previewed = Prepare();
@@ -175,6 +177,10 @@ public sealed class SchedulingServiceTests : IDisposable
         service.MoveWorkPackage("l2", "lathe", fridayTwo, ChainMoveMode.BackwardFromFinish);
         Assert.Equal(fridayTwo, Find(service, "l2").ScheduledStart);
         Assert.Equal(fridayTwo, Find(service, "m2").ScheduledEnd);
+        // An earlier operation that cannot finish in time after its ready-after date stays unscheduled.
+        Find(service, "m2").ReadyAfter = fridayTwo.AddHours(-1);
+        service.MoveWorkPackage("l2", "lathe", fridayTwo, ChainMoveMode.BackwardFromFinish);
+        Assert.False(Find(service, "m2").IsScheduled);
 
         var grouped = CreateService();
         grouped.ScheduleAll();
