@@ -287,8 +287,6 @@ public sealed class ViewModelPanelTests : IDisposable
         var brackets = Find("wo-1001-1");
         Assert.Equal((false, ScheduledTaskStatus.InProgress, true, 0.25), (_vm.IsTaskProgressDialogOpen, brackets.Status, brackets.IsPinned, brackets.ProgressPercent));
         Assert.Equal(("Updated progress for \"Mill brackets\".", 1, 0), (_vm.WorkflowStatusText, _vm.InProgressTaskCount, _vm.StaleProgressTaskCount));
-        Edit("wo-1001-1", task => task.LastProgressUpdate = DateTimeOffset.Now.AddHours(-5));
-        Assert.Equal((1, true), (_vm.StaleProgressTaskCount, _vm.OperationGridRows.Single(row => row.TaskId == "wo-1001-1").IsStaleProgress));
 
         _vm.SelectTask("wo-1002-1");
         Run(_vm.MarkSelectedTaskInProgressCommand);

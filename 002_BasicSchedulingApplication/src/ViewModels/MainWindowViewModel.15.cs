@@ -687,15 +687,6 @@ public partial class MainWindowViewModel : ObservableObject
 
     public int FittedSwimlaneCount => Math.Max(1, Math.Min(Math.Max(Rows.Count, MinSwimlaneCount), VisibleSwimlaneCount));
 
-    partial void OnIsQuickCreateResourceOpenChanged(bool value)
-    {
-        if (value)
-        {
-            QuickCreateResourceStartHour = DayStartHour.ToString();
-            QuickCreateResourceEndHour = DayEndHour.ToString();
-        }
-    }
-
     // Re-syncing the rows makes the board refit its lanes.
     partial void OnMinSwimlaneCountChanged(int value) => Refresh();
 

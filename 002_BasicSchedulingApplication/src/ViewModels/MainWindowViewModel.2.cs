@@ -280,12 +280,12 @@ public partial class MainWindowViewModel : ObservableObject
         UpdateDataTableProgressCommand = new RelayCommand(UpdateSelectedDataTableProgress);
         CaptureScenarioBaselineCommand = new RelayCommand(CaptureScenarioBaseline);
         // Accept and revert have nothing to act on until a scenario baseline has been captured.
-        AcceptScenarioCommand = new RelayCommand(AcceptScenario, () => _scenarioBaselineCapturedAt is not null);
-        RevertScenarioCommand = new RelayCommand(RevertScenario, () => _scenarioBaselineCapturedAt is not null);
+        AcceptScenarioCommand = new RelayCommand(AcceptScenario, CanAcceptScenario);
+        RevertScenarioCommand = new RelayCommand(RevertScenario, CanRevertScenario);
         PreviewRescheduleImpactCommand = new RelayCommand(PreviewRescheduleImpact);
         // Apply and cancel are enabled only while a reschedule preview exists.
-        ApplyReschedulePreviewCommand = new RelayCommand(ApplyReschedulePreview, () => _pendingReschedulePreview is not null);
-        CancelReschedulePreviewCommand = new RelayCommand(CancelReschedulePreview, () => _pendingReschedulePreview is not null);
+        ApplyReschedulePreviewCommand = new RelayCommand(ApplyReschedulePreview, CanApplyReschedulePreview);
+        CancelReschedulePreviewCommand = new RelayCommand(CancelReschedulePreview, CanCancelReschedulePreview);
         ScoreOptimizationRulesCommand = new RelayCommand(ScoreOptimizationRules);
         ApplySelectedOptimizationRuleCommand = new RelayCommand(ApplySelectedOptimizationRule, CanApplySelectedOptimizationRule);
         ShowWorkQueuePanelCommand = new RelayCommand(() => SelectedRightPanelMode = RightPanelMode.WorkQueue);
@@ -336,8 +336,8 @@ public partial class MainWindowViewModel : ObservableObject
         ApplyHighContrastPaletteCommand = new RelayCommand(ApplyHighContrastPalette);
         ApplyMutedPaletteCommand = new RelayCommand(ApplyMutedPalette);
         ApplyColorblindSaferPaletteCommand = new RelayCommand(ApplyColorblindSaferPalette);
-        DeleteTaskCommand = new RelayCommand(DeleteSelectedTask, () => SelectedTask is not null);
-        ArchiveResourceCommand = new RelayCommand(ArchiveSelectedResource, () => SelectedResource is not null);
+        DeleteTaskCommand = new RelayCommand(DeleteSelectedTask, CanDeleteSelectedTask);
+        ArchiveResourceCommand = new RelayCommand(ArchiveSelectedResource, CanArchiveSelectedResource);
         UnscheduledSortModes = Enum.GetValues<UnscheduledSortMode>();
         TriageViewModes = Enum.GetValues<TriageViewMode>();
         // Each filter enum value is paired with its display label once, at construction.
@@ -376,7 +376,6 @@ public partial class MainWindowViewModel : ObservableObject
         SelectedResource = (firstResource ?? Resources.FirstOrDefault())?.Clone();
         if (SelectedResource is not null)
         {
-            SelectedResourceException = SelectedResource.DateExceptions.FirstOrDefault()?.Clone();
             // The team shown is the selected resource's team when it exists, otherwise the first
             // team. It stays null when there are no resources.
             SelectedTeam = Teams.FirstOrDefault(team => string.Equals(team.TeamId, SelectedResource.TeamId, StringComparison.OrdinalIgnoreCase))?.Clone()

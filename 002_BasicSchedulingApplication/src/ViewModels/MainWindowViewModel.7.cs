@@ -39,8 +39,8 @@ namespace BasicScheduling.Application.ViewModels
             QuickCreateResourceTeamId = string.Empty;
             QuickCreateResourceNewTeamName = string.Empty;
             QuickCreateResourceCapabilityTags = string.Empty;
-            QuickCreateResourceStartHour = "8";
-            QuickCreateResourceEndHour = "17";
+            QuickCreateResourceStartHour = DayStartHour.ToString();
+            QuickCreateResourceEndHour = DayEndHour.ToString();
             QuickCreateResourceColor = "#5C7CFA";
             QuickCreateResourceIsActive = true;
             QuickCreateResourceNotes = string.Empty;

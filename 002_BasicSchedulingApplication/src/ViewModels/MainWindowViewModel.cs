@@ -181,9 +181,6 @@ namespace BasicScheduling.Application.ViewModels
         private Team? selectedTeam;
 
         [ObservableProperty]
-        private ResourceDateException? selectedResourceException;
-
-        [ObservableProperty]
         private WorkPackage? selectedWorkPackage;
 
         [ObservableProperty]
