@@ -17,11 +17,13 @@ public sealed class WindowChromeController
 	private readonly Window _window;
 	private readonly AppShellHeader _header;
 	private Rect? _restoreBounds;
+	private Point? _maximizedPressPoint;
 
 	public WindowChromeController(Window window, AppShellHeader header)
 	{
 		_window = window;
 		_header = header;
+		header.MouseMove += Header_MouseMove;
 		// No caption area of its own: the header's drag area moves the window, the edges still resize it.
 		WindowChrome.SetWindowChrome(window, new WindowChrome
 		{
@@ -85,23 +87,46 @@ public sealed class WindowChromeController
 	/// </summary>
 	public void HandleCaptionDrag(MouseButtonEventArgs e)
 	{
+		_maximizedPressPoint = null;
 		if (e.ClickCount == 2)
 		{
 			ToggleMaximizeRestore();
 			return;
 		}
 
-		if (_restoreBounds is { } bounds)
+		// A plain click leaves a maximised window as it is; Header_MouseMove restores it once the
+		// pointer moves with the button held.
+		if (_restoreBounds is not null)
 		{
-			var point = e.GetPosition(_window);
-			var share = _window.ActualWidth > 0 ? point.X / _window.ActualWidth : 0.5;
-			_restoreBounds = null;
-			_window.Width = bounds.Width;
-			_window.Height = bounds.Height;
-			_window.Left = _window.Left + point.X - bounds.Width * share;
-			UpdateCaptionState();
+			_maximizedPressPoint = e.GetPosition(_window);
+			return;
 		}
 
+		_window.DragMove();
+	}
+
+	private void Header_MouseMove(object sender, MouseEventArgs e)
+	{
+		if (_maximizedPressPoint is not { } press || _restoreBounds is not { } bounds || e.LeftButton != MouseButtonState.Pressed)
+		{
+			_maximizedPressPoint = null;
+			return;
+		}
+
+		var point = e.GetPosition(_window);
+		if (Math.Abs(point.X - press.X) < SystemParameters.MinimumHorizontalDragDistance &&
+			Math.Abs(point.Y - press.Y) < SystemParameters.MinimumVerticalDragDistance)
+		{
+			return;
+		}
+
+		_maximizedPressPoint = null;
+		var share = _window.ActualWidth > 0 ? point.X / _window.ActualWidth : 0.5;
+		_restoreBounds = null;
+		_window.Width = bounds.Width;
+		_window.Height = bounds.Height;
+		_window.Left = _window.Left + point.X - bounds.Width * share;
+		UpdateCaptionState();
 		_window.DragMove();
 	}
 
