@@ -33,8 +33,8 @@ public sealed partial class SchedulingWorkspaceService
     /// Tasks that CanMove keeps in place stay scheduled; only UnscheduleTask lifts one of them.
     /// </summary>
     public void UnscheduleAll() =>
-        Change("Unschedule All", "Moved every task that may move back to Unscheduled.", () =>
-            CurrentWorkspace.Tasks.Where(task => task.IsScheduled && CanMove(CurrentWorkspace, task)).ToList().ForEach(SchedulingEngine.UnscheduleTask));
+        Change("Unschedule All", "Moved every scheduled task back to Unscheduled.", () =>
+            CurrentWorkspace.Tasks.Where(task => task.IsScheduled).ToList().ForEach(SchedulingEngine.UnscheduleTask));
 
     public void UnscheduleTask(string taskId)
     {

@@ -132,7 +132,7 @@ public sealed class SchedulingServiceTests : IDisposable
         Assert.Equal(before, Placements(previewed));
 
         direct.UnscheduleAll();
-        Assert.Equal(["m3"], direct.CurrentWorkspace.Tasks.Where(task => task.IsScheduled).Select(task => task.TaskId));
+        Assert.DoesNotContain(direct.CurrentWorkspace.Tasks, task => task.IsScheduled);
     }
 
     [Fact]

@@ -111,6 +111,7 @@ public sealed class ViewModelTests : IDisposable
         QuickCreateWorkPackage(viewModel, "Order 7", ("Cut", "60"), ("Weld", "90"));
         QuickCreateResource(viewModel, "Ann");
         QuickCreateResource(viewModel, "Bob");
+        viewModel.SelectedTask = service.CurrentWorkspace.Tasks[0].Clone();
 
         viewModel.ScheduleAllCommand.Execute(null);
         Assert.Empty(viewModel.UnscheduledTasks);
@@ -118,6 +119,9 @@ public sealed class ViewModelTests : IDisposable
         Assert.False(viewModel.IsBoardSetupPromptVisible);
         Assert.Equal(2, viewModel.OperationGridRows.Count(row => row.IsScheduled));
         Assert.StartsWith("Schedule All: scheduled 2 tasks.", viewModel.WorkflowStatusText);
+        // The inspector's copy follows the change, so saving it keeps the new placement.
+        viewModel.SaveSelectedTaskCommand.Execute(null);
+        Assert.Equal(2, viewModel.Bars.Count);
 
         var weld = service.CurrentWorkspace.Tasks.Single(task => task.Name == "Weld");
         var bob = service.CurrentWorkspace.Resources.Single(resource => resource.Name == "Bob");

@@ -221,6 +221,12 @@ public partial class MainWindowViewModel : ObservableObject
 
     private void HandleWorkspaceChanged(object? sender, EventArgs e)
     {
+        // The selections are detached copies, so they are copied again from the changed workspace;
+        // saving a stale copy would undo the change.
+        RefreshSelectedTaskAndWorkPackage();
+        SelectedResource = SelectedResource is null
+            ? null
+            : _workspaceService.CurrentWorkspace.Resources.FirstOrDefault(resource => string.Equals(resource.ResourceId, SelectedResource.ResourceId, StringComparison.OrdinalIgnoreCase))?.Clone();
         Refresh();
     }
 
