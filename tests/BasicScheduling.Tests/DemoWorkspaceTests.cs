@@ -1,15 +1,13 @@
 using BasicScheduling.Application;
-using BasicScheduling.Infrastructure;
 
 namespace BasicScheduling.Tests;
 
-public class DemoWorkspaceTests
+public class DemoWorkspaceTests : TempDirectoryTest
 {
     [Fact]
     public void EveryDemoLoadsUnsavedValidAndSchedulable()
     {
-        // The settings path is never written: demos have no workspace path to remember.
-        var service = new SchedulingWorkspaceService(new SqliteWorkspaceRepository(), new JsonAppSettingsStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "settings.json")));
+        var service = NewService();
         foreach (var kind in Enum.GetValues<DemoWorkspaceKind>())
         {
             var changed = 0;

@@ -5,22 +5,14 @@ using BasicScheduling.Application;
 using BasicScheduling.Domain;
 using BasicScheduling.Infrastructure;
 using BasicScheduling.Infrastructure.Licensing;
-using Microsoft.Data.Sqlite;
 
 namespace BasicScheduling.Tests;
 
-public sealed class InfrastructureTests : IDisposable
+public sealed class InfrastructureTests : TempDirectoryTest
 {
     private const string ResourceHeader = "ResourceId,Name,Type,TeamId,Color,IsActive,CapabilityTags,Notes";
     private const string ProgressHeader = "TaskId,Status,PlannedQuantity,CompletedQuantity,CompletedMinutes,ActualStart,ActualEnd,ProgressUpdatedAt,ProgressSource,Notes";
-    private readonly string _dir = Directory.CreateTempSubdirectory("basic-scheduling-tests-").FullName;
     private readonly CsvImportExportService _csv = new();
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, recursive: true);
-    }
 
     private static DateTimeOffset At(int day, int hour) => new(2026, 3, day, hour, 0, 0, TimeSpan.FromHours(-4));
 
@@ -28,7 +20,7 @@ public sealed class InfrastructureTests : IDisposable
 
     private string Write(string name, params string[] lines)
     {
-        var path = Path.Combine(_dir, name);
+        var path = Path.Combine(TempDirectory, name);
         File.WriteAllLines(path, lines);
         return path;
     }
@@ -53,7 +45,7 @@ public sealed class InfrastructureTests : IDisposable
     public void SqliteWorkspaceRepository_SavesAndLoadsTheWorkspace()
     {
         var repository = new SqliteWorkspaceRepository();
-        var path = Path.Combine(_dir, "data", "plan.db");
+        var path = Path.Combine(TempDirectory, "data", "plan.db");
         // A brand-new workspace has no Filters text; it must still save.
         repository.Save(path, new ScheduleWorkspace());
         Assert.Empty(repository.Load(path).Tasks);
@@ -95,7 +87,7 @@ public sealed class InfrastructureTests : IDisposable
         var tasks = new[] { SampleTask(), new ScheduledTask { TaskId = "T2", Name = "Loose" } };
         var resources = new[] { new Resource { ResourceId = "R1", Name = "Press", Type = ResourceType.Team, TeamId = "t", CapabilityTags = ["a", "b"], Notes = "x, y" } };
         var workPackages = new[] { SampleWorkPackage() };
-        var (taskPath, resourcePath, workPackagePath) = (Path.Combine(_dir, "t.csv"), Path.Combine(_dir, "r.csv"), Path.Combine(_dir, "w.csv"));
+        var (taskPath, resourcePath, workPackagePath) = (Path.Combine(TempDirectory, "t.csv"), Path.Combine(TempDirectory, "r.csv"), Path.Combine(TempDirectory, "w.csv"));
 
         _csv.ExportTasks(taskPath, tasks);
         _csv.ExportResources(resourcePath, resources);
@@ -119,7 +111,7 @@ public sealed class InfrastructureTests : IDisposable
         Assert.Equal(("T1", ScheduledTaskStatus.InProgress, 10m, 4.5m, 90), (progress.TaskId, progress.Status, progress.PlannedQuantity, progress.CompletedQuantity, progress.CompletedMinutes));
         Assert.Equal((At(2, 8), null, At(2, 12), "MES", null), (progress.ActualStart, progress.ActualEnd, progress.ProgressUpdatedAt, progress.ProgressSource, progress.Notes));
 
-        var templatePath = Path.Combine(_dir, "template.csv");
+        var templatePath = Path.Combine(TempDirectory, "template.csv");
         _csv.ExportTaskTemplate(templatePath);
         var template = Assert.Single(_csv.ImportTasks(templatePath));
         Assert.Equal(("task-001", "wp-001", 10, "Cut Parts", 60, ScheduledTaskStatus.Unscheduled), (template.TaskId, template.WorkPackageId, template.OperationNumber, template.Name, template.DurationMinutes, template.Status));
@@ -138,7 +130,7 @@ public sealed class InfrastructureTests : IDisposable
             : $"<c r=\"{(char)('A' + index)}2\" t=\"inlineStr\"><is><t>{value}</t></is></c>")) + "</row>";
         static string Sheet(params string[] rows) => $"<worksheet xmlns=\"{Main}\"><sheetData>{string.Concat(rows)}</sheetData></worksheet>";
 
-        var path = Path.Combine(_dir, "plan.xlsx");
+        var path = Path.Combine(TempDirectory, "plan.xlsx");
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
         {
             void Put(string name, string xml)
@@ -180,7 +172,7 @@ public sealed class InfrastructureTests : IDisposable
     [Fact]
     public void JsonAppSettingsStore_RoundTripsPathThemeAndPalette()
     {
-        var path = Path.Combine(_dir, "settings", "settings.json");
+        var path = Path.Combine(TempDirectory, "settings", "settings.json");
         var store = new JsonAppSettingsStore(path);
         Assert.Null(store.LoadLastWorkspacePath());
         Assert.Equal(AppTheme.Light, store.LoadAppTheme());

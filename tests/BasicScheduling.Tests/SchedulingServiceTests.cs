@@ -1,19 +1,14 @@
 using BasicScheduling.Application;
 using BasicScheduling.Domain;
-using BasicScheduling.Infrastructure;
 
 namespace BasicScheduling.Tests;
 
-public sealed class SchedulingServiceTests : IDisposable
+public sealed class SchedulingServiceTests : TempDirectoryTest
 {
     // Monday 2030-01-07 is a day off for the mill, so mill work starts on Tuesday.
     private static readonly DateTimeOffset Monday = new(2030, 1, 7, 8, 0, 0, TimeSpan.Zero);
     private static readonly DateTimeOffset Tuesday = Monday.AddDays(1);
     private static readonly DateTimeOffset Thursday = Monday.AddDays(3);
-    private readonly string _directory = Directory.CreateTempSubdirectory("scheduling-").FullName;
-
-    public void Dispose() => Directory.Delete(_directory, true);
-
     /// <summary>
     /// Two packages (mill then lathe), setup codes A and B on the mill, a standalone mill task
     /// ready only at Tuesday 10:45, and l2 also waiting for m1. The lathe works round the clock
@@ -21,7 +16,7 @@ public sealed class SchedulingServiceTests : IDisposable
     /// </summary>
     private SchedulingWorkspaceService CreateService()
     {
-        var service = new SchedulingWorkspaceService(new SqliteWorkspaceRepository(), new JsonAppSettingsStore(Path.Combine(_directory, "settings.json")));
+        var service = NewService();
         var workspace = service.CurrentWorkspace;
         workspace.ViewState.VisibleStart = Monday;
         workspace.ViewState.VisibleEnd = Monday.AddDays(7);

@@ -1,25 +1,15 @@
 using BasicScheduling.Application;
 using BasicScheduling.Application.ViewModels;
 using BasicScheduling.Domain;
-using BasicScheduling.Infrastructure;
-using Microsoft.Data.Sqlite;
 
 namespace BasicScheduling.Tests;
 
-public sealed class ViewModelBindingTests : IDisposable
+public sealed class ViewModelBindingTests : TempDirectoryTest
 {
     private static readonly DateTimeOffset Monday = new(2026, 3, 2, 8, 0, 0, TimeSpan.Zero);
-    private readonly string _directory = Directory.CreateTempSubdirectory("bs-bindings-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_directory, true);
-    }
-
     private MainWindowViewModel CreateViewModel()
     {
-        var service = new SchedulingWorkspaceService(new SqliteWorkspaceRepository(), new JsonAppSettingsStore(Path.Combine(_directory, "settings.json")));
+        var service = NewService();
         var workspace = service.CurrentWorkspace;
         workspace.Resources.AddRange([new Resource { ResourceId = "r1", Name = "Ann" }, new Resource { ResourceId = "r2", Name = "Bob" }, new Resource { ResourceId = "r3", Name = "Cy" }]);
         workspace.Tasks.AddRange(

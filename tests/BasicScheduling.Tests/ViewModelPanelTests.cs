@@ -2,29 +2,21 @@ using BasicScheduling.Application;
 using BasicScheduling.Application.ViewModels;
 using BasicScheduling.Domain;
 using BasicScheduling.Infrastructure;
-using Microsoft.Data.Sqlite;
 
 namespace BasicScheduling.Tests;
 
-public sealed class ViewModelPanelTests : IDisposable
+public sealed class ViewModelPanelTests : TempDirectoryTest
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("bs-panels-").FullName;
     private readonly SchedulingWorkspaceService _service;
     private readonly MainWindowViewModel _vm;
 
     public ViewModelPanelTests()
     {
-        _service = new SchedulingWorkspaceService(new SqliteWorkspaceRepository(), Settings);
+        _service = NewService();
         _vm = new MainWindowViewModel(_service);
     }
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_directory, true);
-    }
-
-    private JsonAppSettingsStore Settings => new(Path.Combine(_directory, "settings.json"));
+    private JsonAppSettingsStore Settings => new(SettingsPath);
 
     private ScheduledTask Find(string taskId) => _service.CurrentWorkspace.Tasks.Single(task => task.TaskId == taskId);
 
@@ -216,7 +208,7 @@ public sealed class ViewModelPanelTests : IDisposable
     public void Scenario_BaselineRevertAccept_AndReschedulePreviewApplyCancel()
     {
         Run(_vm.LoadProductionDemoCommand);
-        _service.SaveWorkspaceAs(Path.Combine(_directory, "plan.db"));
+        _service.SaveWorkspaceAs(Path.Combine(TempDirectory, "plan.db"));
         Run(_vm.ScheduleAllCommand);
         var planned = Placements();
         var commands = new[] { _vm.AcceptScenarioCommand, _vm.RevertScenarioCommand, _vm.ApplyReschedulePreviewCommand, _vm.CancelReschedulePreviewCommand };
@@ -229,7 +221,7 @@ public sealed class ViewModelPanelTests : IDisposable
         Assert.Equal(("wo-1002-2", "Unscheduled", ""), (row.TaskId, row.ChangeType, row.CurrentResource));
         Run(_vm.RevertScenarioCommand);
         Assert.Empty(_vm.ScenarioGridRows);
-        _service.OpenWorkspace(Path.Combine(_directory, "plan.db"));
+        _service.OpenWorkspace(Path.Combine(TempDirectory, "plan.db"));
         Assert.Equal(planned, Placements());
         Run(_vm.AcceptScenarioCommand);
         Assert.DoesNotContain(commands, command => command.CanExecute(null));

@@ -1,25 +1,11 @@
 using BasicScheduling.Application;
 using BasicScheduling.Application.ViewModels;
 using BasicScheduling.Infrastructure;
-using Microsoft.Data.Sqlite;
 
 namespace BasicScheduling.Tests;
 
-public sealed class ViewModelTests : IDisposable
+public sealed class ViewModelTests : TempDirectoryTest
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("bs-vm-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_directory, true);
-    }
-
-    private string SettingsPath => Path.Combine(_directory, "settings.json");
-
-    private SchedulingWorkspaceService CreateService() =>
-        new(new SqliteWorkspaceRepository(), new JsonAppSettingsStore(SettingsPath));
-
     private static void QuickCreateWorkPackage(MainWindowViewModel viewModel, string name, params (string Name, string Minutes)[] rows)
     {
         viewModel.AddWorkPackageCommand.Execute(null);
@@ -52,7 +38,7 @@ public sealed class ViewModelTests : IDisposable
     public void NewWorkspace_ShowsBoardPromptAndKeepsThemeAndPaletteInSettings()
     {
         new JsonAppSettingsStore(SettingsPath).SaveAppTheme(AppTheme.Dark);
-        var viewModel = new MainWindowViewModel(CreateService());
+        var viewModel = new MainWindowViewModel(NewService());
 
         Assert.True(viewModel.IsBoardSetupPromptVisible);
         Assert.Equal("Start your first schedule", viewModel.BoardSetupPromptTitle);
@@ -71,7 +57,7 @@ public sealed class ViewModelTests : IDisposable
     [Fact]
     public void QuickCreate_RejectsInvalidInputAndCreatesWorkPackageAndResource()
     {
-        var service = CreateService();
+        var service = NewService();
         var viewModel = new MainWindowViewModel(service);
 
         QuickCreateWorkPackage(viewModel, " ", ("Cut", "60"));
@@ -106,7 +92,7 @@ public sealed class ViewModelTests : IDisposable
     [Fact]
     public void ScheduleAll_DropAndUnschedule_RebuildTheBoard()
     {
-        var service = CreateService();
+        var service = NewService();
         var viewModel = new MainWindowViewModel(service);
         QuickCreateWorkPackage(viewModel, "Order 7", ("Cut", "60"), ("Weld", "90"));
         QuickCreateResource(viewModel, "Ann");
@@ -144,7 +130,7 @@ public sealed class ViewModelTests : IDisposable
     [Fact]
     public void UndoRedo_NewSaveAsAndOpen_FollowTheSharedService()
     {
-        var service = CreateService();
+        var service = NewService();
         var viewModel = new MainWindowViewModel(service);
         Assert.False(viewModel.UndoCommand.CanExecute(null));
         QuickCreateWorkPackage(viewModel, "Order 7", ("Cut", "60"));
@@ -157,7 +143,7 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal("Order 7", Assert.Single(viewModel.WorkPackages).Name);
         Assert.Equal("Redid the last schedule change.", viewModel.WorkflowStatusText);
 
-        var path = Path.Combine(_directory, "plan.db");
+        var path = Path.Combine(TempDirectory, "plan.db");
         Assert.False(viewModel.SaveWorkspaceCommand.CanExecute(null));
         service.SaveWorkspaceAs(path);
         Assert.True(viewModel.SaveWorkspaceCommand.CanExecute(null));

@@ -2,23 +2,11 @@ using System.Text.Json;
 using BasicScheduling.Application;
 using BasicScheduling.Domain;
 using BasicScheduling.Infrastructure;
-using Microsoft.Data.Sqlite;
 
 namespace BasicScheduling.Tests;
 
-public sealed class WorkspaceServiceTests : IDisposable
+public sealed class WorkspaceServiceTests : TempDirectoryTest
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("bs-service-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_directory, true);
-    }
-
-    private SchedulingWorkspaceService CreateService() =>
-        new(new SqliteWorkspaceRepository(), new JsonAppSettingsStore(Path.Combine(_directory, "settings.json")));
-
     private static WorkPackage QuickCreate(SchedulingWorkspaceService service) =>
         service.CreateWorkPackageWithTasks(new WorkPackageDraft
         {
@@ -32,7 +20,7 @@ public sealed class WorkspaceServiceTests : IDisposable
     [Fact]
     public void NewEditSaveAsOpen_GivesSameWorkspaceAndRemembersPath()
     {
-        var service = CreateService();
+        var service = NewService();
         var changes = 0;
         service.WorkspaceChanged += (_, _) => changes++;
         service.CreateNewWorkspace();
@@ -54,12 +42,12 @@ public sealed class WorkspaceServiceTests : IDisposable
         Assert.NotEqual(resource.ResourceId, ungrouped.ResourceId);
         Assert.Equal(3, service.CurrentWorkspace.ChangeHistory.Count);
 
-        var path = Path.Combine(_directory, "plan.db");
+        var path = Path.Combine(TempDirectory, "plan.db");
         service.SaveWorkspaceAs(path);
         Assert.Equal(path, service.CurrentWorkspacePath);
         Assert.Equal(5, changes);
 
-        var reopened = CreateService();
+        var reopened = NewService();
         reopened.OpenWorkspace(path);
         Assert.Equal(path, reopened.CurrentWorkspacePath);
         Assert.Equal(path, reopened.SettingsStore.LoadLastWorkspacePath());
@@ -76,8 +64,8 @@ public sealed class WorkspaceServiceTests : IDisposable
     [Fact]
     public void UndoThenRedo_RestoresEditAndWritesTheFile()
     {
-        var service = CreateService();
-        var path = Path.Combine(_directory, "undo.db");
+        var service = NewService();
+        var path = Path.Combine(TempDirectory, "undo.db");
         service.CreateNewWorkspace(path);
         var task = service.AddTask();
         task.Name = "Inspect";
@@ -99,7 +87,7 @@ public sealed class WorkspaceServiceTests : IDisposable
     [Fact]
     public void MoveWorkPackageTask_SwapsWithNeighbourOnly()
     {
-        var service = CreateService();
+        var service = NewService();
         QuickCreate(service);
         var history = service.CurrentWorkspace.ChangeHistory.Count;
 
@@ -117,7 +105,7 @@ public sealed class WorkspaceServiceTests : IDisposable
     [Fact]
     public void ImportPreview_CountsRowsWithoutChanging_ThenApplyUpsertsAndUpdatesProgress()
     {
-        var service = CreateService();
+        var service = NewService();
         var laser = new Resource { ResourceId = "res-001", Name = "Laser", Type = ResourceType.Machine };
         var order = new WorkPackage { WorkPackageId = "wp-001", Name = "Order" };
         var cut = new ScheduledTask { TaskId = "task-001", WorkPackageId = "wp-001", OperationNumber = 1, Name = "Cut", PlannedQuantity = 10, Notes = "keep" };
