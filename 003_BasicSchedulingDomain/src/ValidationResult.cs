@@ -11,7 +11,6 @@ public sealed class ValidationResult
     public IReadOnlyList<ValidationMessage> Messages => _messages;
     public int ErrorCount => _messages.Count(message => message.Severity == "Error");
     public int WarningCount => _messages.Count(message => message.Severity == "Warning");
-    public bool IsValid => ErrorCount == 0;
 
     public void AddError(string message) => _messages.Add(new ValidationMessage("Error", message));
 
