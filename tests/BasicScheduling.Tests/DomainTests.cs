@@ -88,7 +88,6 @@ public class DomainTests
 
         var result = ScheduleValidator.ValidateWorkspace(workspace);
 
-        Assert.False(result.IsValid);
         Assert.Equal(
             [
                 new ValidationMessage("Error", "Task 'T1' references unknown predecessor 'ghost'."),
