@@ -378,4 +378,32 @@ public sealed class ViewModelPanelTests : TempDirectoryTest
         _vm.OpenImportPreview(new ImportPreviewResult { Sections = [unchanged] });
         Assert.Equal((false, "Review warnings before applying. Existing records missing from import files will not be deleted."), (_vm.ApplyImportPreviewCommand.CanExecute(null), _vm.ImportPreviewWarningText));
     }
+
+    [Fact]
+    public void TeamsList_SelectsATeamForEditingAndSavesIt()
+    {
+        Run(_vm.LoadTeamDemoCommand);
+        _vm.SelectResource("anna");
+        _vm.SelectTeam("team-mech");
+        Assert.Equal(("Mechanical", null, true), (_vm.SelectedTeam?.Name, _vm.SelectedResource, _vm.SaveSelectedTeamCommand.CanExecute(null)));
+        _vm.SelectedTeam!.Name = "Fabrication";
+        Run(_vm.SaveSelectedTeamCommand);
+        Assert.Equal("Electrical,Fabrication", Sorted(_vm.Teams.Select(team => team.Name)));
+    }
+
+    [Fact]
+    public void QuickTask_AddsNamedTasksToTheSelectedWorkPackage_AndNewTaskJoinsTheQueue()
+    {
+        Run(_vm.LoadProductionDemoCommand);
+        _vm.SelectWorkPackage("wo-1001");
+        (_vm.QuickTaskName, _vm.QuickTaskDurationMinutes, _vm.QuickTaskCount) = ("Deburr", "45", "2");
+        Run(_vm.AddTaskToSelectedWorkPackageCommand);
+        Assert.Equal([("Deburr 1", 45, "wo-1001"), ("Deburr 2", 45, "wo-1001")],
+            _service.CurrentWorkspace.Tasks.Where(task => task.Name.StartsWith("Deburr")).Select(task => (task.Name, task.DurationMinutes, task.WorkPackageId)));
+        Assert.Equal(("Deburr 1", "", "1"), (_vm.SelectedTask?.Name, _vm.QuickTaskName, _vm.QuickTaskCount));
+
+        Run(_vm.AddTaskCommand);
+        Assert.Equal((true, null), (_vm.IsTaskInspectorVisible, _vm.SelectedTask?.WorkPackageId));
+        Assert.Contains(_vm.UnscheduledTasks, card => card.TaskId == _vm.SelectedTask!.TaskId);
+    }
 }

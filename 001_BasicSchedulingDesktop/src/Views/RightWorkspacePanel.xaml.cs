@@ -31,6 +31,31 @@ public partial class RightWorkspacePanel : System.Windows.Controls.UserControl
         }
     }
 
+    private void TeamsList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (TeamsList.SelectedItem is BasicScheduling.Domain.Team team)
+        {
+            ViewModel?.SelectTeam(team.TeamId);
+        }
+    }
+
+    /// <summary>
+    /// Shared by the unscheduled and triage lists; both items carry the task id.
+    /// </summary>
+    private void TaskList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        var taskId = ((System.Windows.Controls.ListBox)sender).SelectedItem switch
+        {
+            BasicScheduling.Application.UnscheduledTaskCard card => card.TaskId,
+            BasicScheduling.Application.TaskTriageItem item => item.TaskId,
+            _ => null
+        };
+        if (taskId is not null)
+        {
+            ViewModel?.SelectTask(taskId);
+        }
+    }
+
     private void WorkPackageTasksList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (WorkPackageTasksList.SelectedItem is BasicScheduling.Domain.ScheduledTask task)
