@@ -301,9 +301,9 @@ public sealed class ViewModelPanelTests : TempDirectoryTest
         Assert.Equal(("Build frontend", "Upstream: 3 total, 3 scheduled, 0 unscheduled | Downstream: 2 total, 1 scheduled, 1 unscheduled"), (_vm.ContextTaskName, _vm.ContextTaskDependencySummaryText));
 
         Run(_vm.ShowContextTaskDownstreamCommand);
-        Assert.Equal(("launch-2", "Showing downstream tasks for \"Build frontend\": 2."), (Sorted(_vm.FilteredWorkQueueItems.Select(item => item.RelatedTaskId)), _vm.WorkflowStatusText));
+        Assert.Equal(("launch-1,launch-2", "Showing downstream tasks for \"Build frontend\": 2."), (Sorted(_vm.FilteredWorkQueueItems.Select(item => item.RelatedTaskId)), _vm.WorkflowStatusText));
         Run(_vm.ShowContextTaskUpstreamCommand);
-        Assert.Equal((true, 0), (_vm.IsWorkQueueMode, _vm.FilteredWorkQueueItems.Count));
+        Assert.Equal((true, "build-1,design-1,design-2"), (_vm.IsWorkQueueMode, Sorted(_vm.FilteredWorkQueueItems.Select(item => item.RelatedTaskId))));
 
         Run(_vm.ToggleContextTaskPinCommand);
         Assert.Equal((true, "Unpin During Reschedule"), (Find("build-2").IsPinned, _vm.ContextTaskPinCommandText));

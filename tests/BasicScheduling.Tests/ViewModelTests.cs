@@ -1,5 +1,6 @@
 using BasicScheduling.Application;
 using BasicScheduling.Application.ViewModels;
+using BasicScheduling.Domain;
 using BasicScheduling.Infrastructure;
 
 namespace BasicScheduling.Tests;
@@ -161,5 +162,123 @@ public sealed class ViewModelTests : TempDirectoryTest
         Assert.Equal((1, 1), (viewModel.WorkPackageCount, viewModel.TaskCount));
         Assert.Equal("Cut", Assert.Single(viewModel.UnscheduledTasks).Name);
         Assert.Equal($"Workspace: {path}", viewModel.WorkspaceLocationText);
+    }
+
+    private static MainWindowViewModel LoadDemo(SchedulingWorkspaceService service, Func<MainWindowViewModel, System.Windows.Input.ICommand> demo, bool schedule = true)
+    {
+        var viewModel = new MainWindowViewModel(service);
+        demo(viewModel).Execute(null);
+        if (schedule)
+        {
+            viewModel.ScheduleAllCommand.Execute(null);
+        }
+
+        return viewModel;
+    }
+
+    [Fact]
+    public void ScheduleMenu_RunsEachWholeScheduleCommand()
+    {
+        var viewModel = LoadDemo(NewService(), vm => vm.LoadProductionDemoCommand, schedule: false);
+        foreach (var (command, name) in new[] { (viewModel.ScheduleAllMinimizeSetupCommand, "Minimize Setup"), (viewModel.ScheduleAllMinimizeSetupLookAheadCommand, "Minimize Setup + Look Ahead"), (viewModel.ScheduleAllPrioritizeDueDateCommand, "Prioritize Due Date"), (viewModel.RescheduleAllCommand, "Reschedule All") })
+        {
+            command.Execute(null);
+            Assert.Equal(($"{name}: scheduled 4 tasks. 0 remain unscheduled.", 4), (viewModel.WorkflowStatusText, viewModel.Bars.Count));
+            viewModel.UnscheduleAllCommand.Execute(null);
+            Assert.Equal(("Unscheduled 4 tasks.", 0, 4), (viewModel.WorkflowStatusText, viewModel.Bars.Count, viewModel.UnscheduledTasks.Count));
+        }
+    }
+
+    [Fact]
+    public void BoardToolbar_TodayFocusCommandsAndTextFilter()
+    {
+        var service = NewService();
+        var viewModel = LoadDemo(service, vm => vm.LoadProductionDemoCommand);
+        ScheduledTask Find(string taskId) => service.CurrentWorkspace.Tasks.Single(task => task.TaskId == taskId);
+        viewModel.TodayCommand.Execute(null);
+        var today = new DateTimeOffset(DateTime.Today.AddHours(8));
+        Assert.Equal((today, today.AddDays(7), TimelineZoomLevel.Daily), (viewModel.VisibleStart, viewModel.VisibleEnd, viewModel.ZoomLevel));
+
+        viewModel.FocusLateTasksCommand.Execute(null);
+        Assert.Equal("No late scheduled tasks found.", viewModel.WorkflowStatusText);
+        var keyways = Find("wo-1002-2").Clone();
+        keyways.DueDate = DateTimeOffset.Now.AddDays(-1);
+        service.SaveTask(keyways);
+        viewModel.FocusLateTasksCommand.Execute(null);
+        Assert.Equal(("wo-1002-2", keyways.ScheduledStart!.Value.AddHours(-8)), (viewModel.SelectedTask?.TaskId, viewModel.VisibleStart));
+
+        viewModel.HandleUnschedule("wo-1001-1");
+        viewModel.SelectTask("wo-1001-2");
+        viewModel.JumpToBlockingTaskCommand.Execute(null);
+        Assert.Equal("wo-1001-1", viewModel.SelectedTask?.TaskId);
+        var slotStart = service.GetEarliestSlotSuggestion("wo-1001-1")!.DisplayStart.AddHours(-4);
+        foreach (var command in new[] { viewModel.FocusEarliestSlotCommand, viewModel.FocusNextTaskCommand, viewModel.FocusUnscheduledPressureCommand })
+        {
+            command.Execute(null);
+            Assert.Equal(("wo-1001-1", slotStart), (viewModel.SelectedTask?.TaskId, viewModel.VisibleStart));
+            viewModel.TodayCommand.Execute(null);
+            viewModel.SelectTask("wo-1001-1");
+        }
+
+        viewModel.ScheduleFilterText = "keyways";
+        Assert.Equal("wo-1002-2", Assert.Single(viewModel.Bars).TaskId);
+        viewModel.ClearScheduleFilterCommand.Execute(null);
+        Assert.Equal((3, "", "Cleared filter."), (viewModel.Bars.Count, viewModel.ScheduleFilterText, viewModel.WorkflowStatusText));
+    }
+
+    [Fact]
+    public void SchedulingProfilePicker_LetsTheInspectorEnterSharedItems()
+    {
+        var service = NewService();
+        var viewModel = LoadDemo(service, vm => vm.LoadProductionDemoCommand, schedule: false);
+        viewModel.SelectTask("wo-1001-1");
+        viewModel.OtherSharedItemRequirementText = "crane";
+        viewModel.SaveSelectedTaskCommand.Execute(null);
+        Assert.Empty(service.CurrentWorkspace.Tasks[0].OperationRequirements);
+
+        viewModel.ActiveSchedulingProfile = Assert.Single(viewModel.SchedulingProfiles, profile => profile == SchedulingProfile.SharedItems);
+        Assert.True(viewModel.ActiveSchedulingFeatures.ShouldShowSharedItemsSection);
+        viewModel.OtherSharedItemRequirementText = "crane";
+        viewModel.SaveSelectedTaskCommand.Execute(null);
+        var requirement = Assert.Single(service.CurrentWorkspace.Tasks[0].OperationRequirements);
+        Assert.Equal((RequirementKind.SharedItem, "crane"), (requirement.Kind, requirement.SharedItemId));
+    }
+
+    [Fact]
+    public void BarContextMenu_StatusDetailsProgressAndRelatedWorkViewExit()
+    {
+        var service = NewService();
+        var viewModel = LoadDemo(service, vm => vm.LoadProductionDemoCommand);
+        var brackets = service.CurrentWorkspace.Tasks[0];
+        var mill = service.CurrentWorkspace.Resources.Single(resource => resource.ResourceId == brackets.AssignedResourceId);
+        Assert.True(viewModel.PrepareTaskContextMenu(brackets.TaskId));
+        Assert.Equal($"Scheduled | {mill.Name} | {brackets.ScheduledStart:MM/dd HH:mm} - {brackets.ScheduledEnd:MM/dd HH:mm}", viewModel.ContextTaskStatusText);
+
+        viewModel.OpenContextTaskDetailsCommand.Execute(null);
+        Assert.Equal((brackets.TaskId, true), (viewModel.SelectedTask?.TaskId, viewModel.IsTaskInspectorVisible));
+        foreach (var (command, status) in new[] { (viewModel.StartContextTaskCommand, ScheduledTaskStatus.InProgress), (viewModel.CompleteContextTaskCommand, ScheduledTaskStatus.Complete), (viewModel.ClearContextTaskProgressCommand, ScheduledTaskStatus.Scheduled) })
+        {
+            command.Execute(null);
+            Assert.Equal(status, service.CurrentWorkspace.Tasks[0].Status);
+        }
+
+        viewModel.ToggleContextTaskRelatedWorkViewCommand.Execute(null);
+        Assert.Equal((true, 2), (viewModel.IsRelatedWorkViewActive, viewModel.Bars.Count));
+        viewModel.ExitRelatedWorkView();
+        Assert.Equal((false, "Related Work View off.", 4), (viewModel.IsRelatedWorkViewActive, viewModel.WorkflowStatusText, viewModel.Bars.Count));
+    }
+
+    [Fact]
+    public void WorkQueueSelection_PreviewsDependenciesAndCapableRows()
+    {
+        var viewModel = LoadDemo(NewService(), vm => vm.LoadProjectDemoCommand, schedule: false);
+        viewModel.SelectWorkQueuePreview(viewModel.FilteredWorkQueueItems.First(item => item.RelatedTaskId == "build-2"));
+        Assert.Equal("Dependency Preview: Build frontend", viewModel.DependencyPreviewTitle);
+        Assert.Equal(["build-1", "design-1", "design-2"], viewModel.DependencyPreviewUpstreamTaskIds.Order());
+        Assert.Equal(["launch-1", "launch-2"], viewModel.DependencyPreviewDownstreamTaskIds.Order());
+        Assert.Equal(["developer"], viewModel.DependencyPreviewCapableResourceIds);
+
+        viewModel.SelectWorkQueuePreview(null);
+        Assert.Equal(("", 0, 0), (viewModel.DependencyPreviewTitle, viewModel.DependencyPreviewUpstreamTaskIds.Count, viewModel.DependencyPreviewCapableResourceIds.Count));
     }
 }

@@ -26,6 +26,9 @@ public sealed class ScheduleCanvasControl : FrameworkElement
 	private static readonly TimelinePalette DefaultPalette = new();
 	private static readonly Brush SetupOverlayBrush = Freeze(new SolidColorBrush(Color.FromArgb(110, 255, 255, 255)));
 	private static readonly Brush BarTextBrush = Freeze(new SolidColorBrush(Color.FromRgb(31, 41, 51)));
+	private static readonly Brush CapableRowBrush = Freeze(new SolidColorBrush(Color.FromArgb(40, 46, 139, 87)));
+	private static readonly Pen UpstreamPen = Freeze(new Pen(Brushes.RoyalBlue, 3));
+	private static readonly Pen DownstreamPen = Freeze(new Pen(Brushes.SeaGreen, 3));
 	private readonly HashSet<string> _selectedTaskIds = new(StringComparer.OrdinalIgnoreCase);
 	private double _rowHeight = 44;
 	private double _horizontalZoomScale = 1;
@@ -261,6 +264,13 @@ public sealed class ScheduleCanvasControl : FrameworkElement
 		var latePen = Freeze(new Pen(ToBrush(palette.LateBarColor, Brushes.IndianRed), 2));
 		var scheduledBrush = ToBrush(palette.ScheduledBarColor, Brushes.SteelBlue);
 		var rows = GetRowIndexes();
+		// The dependency preview tints the rows that can run the previewed task and outlines the
+		// bars before it in blue and after it in green.
+		foreach (var (_, rowIndex) in rows.Where(row => _viewModel.DependencyPreviewCapableResourceIds.Contains(row.Key)))
+		{
+			drawingContext.DrawRectangle(CapableRowBrush, null, new Rect(left, HeaderHeight + rowIndex * RowHeight, right - left, RowHeight));
+		}
+
 		foreach (var bar in Bars)
 		{
 			if (!rows.TryGetValue(bar.ResourceId, out var rowIndex))
@@ -274,7 +284,10 @@ public sealed class ScheduleCanvasControl : FrameworkElement
 				continue;
 			}
 
-			var outline = IsSelected(bar.TaskId) ? selectedPen : bar.IsLate ? latePen : null;
+			var outline = IsSelected(bar.TaskId) ? selectedPen
+				: _viewModel.DependencyPreviewUpstreamTaskIds.Contains(bar.TaskId) ? UpstreamPen
+				: _viewModel.DependencyPreviewDownstreamTaskIds.Contains(bar.TaskId) ? DownstreamPen
+				: bar.IsLate ? latePen : null;
 			drawingContext.DrawRoundedRectangle(ToBrush(bar.Color, scheduledBrush), outline, rect, 3, 3);
 			// The setup in front of RunStart is shown lighter than the run itself.
 			var setupWidth = Math.Min(rect.Width, GetXForTime(bar.RunStart) - rect.Left);

@@ -12,6 +12,14 @@ public partial class RightWorkspacePanel : System.Windows.Controls.UserControl
     private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
 
     /// <summary>
+    /// A cleared selection clears the dependency preview too.
+    /// </summary>
+    private void WorkQueueList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        ViewModel?.SelectWorkQueuePreview(WorkQueueList.SelectedItem as BasicScheduling.Application.WorkQueueItem);
+    }
+
+    /// <summary>
     /// Selections that are not of the expected item type, including a cleared selection (null), are
     /// ignored, so the view model keeps its previous selection.
     /// </summary>

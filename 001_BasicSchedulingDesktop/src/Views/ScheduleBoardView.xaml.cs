@@ -394,6 +394,11 @@ public partial class ScheduleBoardView : UserControl
         }
     }
 
+    private void ExitRelatedWorkView_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel?.ExitRelatedWorkView();
+    }
+
     public bool TryHandleScheduleBoardAltKey(KeyEventArgs e)
     {
         if (!IsAltKeyEvent(e) || !IsPointerOverScheduleCanvas())

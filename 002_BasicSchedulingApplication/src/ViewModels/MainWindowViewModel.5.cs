@@ -468,6 +468,12 @@ public partial class MainWindowViewModel : ObservableObject
                     _ => true
                 })
             // An empty scope is the starting "All tasks" state, like a cleared one.
-            .Where(item => _workQueueScopedTaskIds is null or { Count: 0 } || (item.RelatedTaskId is not null && _workQueueScopedTaskIds.Contains(item.RelatedTaskId))));
+            .Where(item => _workQueueScopedTaskIds is null or { Count: 0 } || (item.RelatedTaskId is not null && _workQueueScopedTaskIds.Contains(item.RelatedTaskId)))
+            // The queue holds only problem items, so under All a scoped task without one gets a
+            // plain item of its own.
+            .Concat(_workspaceService.CurrentWorkspace.Tasks
+                .Where(task => SelectedWorkQueueFilter == WorkQueueFilter.All && _workQueueScopedTaskIds?.Contains(task.TaskId) == true
+                    && !WorkQueueItems.Any(item => item.RelatedTaskId == task.TaskId))
+                .Select(task => new WorkQueueItem { Title = task.Name, RelatedTaskId = task.TaskId })));
     }
 }
