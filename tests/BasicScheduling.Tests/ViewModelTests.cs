@@ -221,9 +221,9 @@ public sealed class ViewModelTests : TempDirectoryTest
         }
 
         viewModel.ScheduleFilterText = "keyways";
-        Assert.Equal("wo-1002-2", Assert.Single(viewModel.Bars).TaskId);
+        Assert.Equal(("wo-1002-2", true), (Assert.Single(viewModel.Bars).TaskId, viewModel.ClearScheduleFilterCommand.CanExecute(null)));
         viewModel.ClearScheduleFilterCommand.Execute(null);
-        Assert.Equal((3, "", "Cleared filter."), (viewModel.Bars.Count, viewModel.ScheduleFilterText, viewModel.WorkflowStatusText));
+        Assert.Equal((3, "", "Cleared filter.", false), (viewModel.Bars.Count, viewModel.ScheduleFilterText, viewModel.WorkflowStatusText, viewModel.ClearScheduleFilterCommand.CanExecute(null)));
     }
 
     [Fact]
