@@ -10,6 +10,7 @@ public sealed partial class SchedulingWorkspaceService
 {
     private const int SearchHorizonDays = 366;
     private const int BackwardSearchDays = 30;
+    private static readonly IReservationChecker SharedItemChecker = new ReservationChecker();
 
     private sealed record PlacementSlot(Resource Resource, DateTimeOffset DisplayStart, DateTimeOffset RunStart, DateTimeOffset End, ScheduledTask? Previous, ScheduledTask? Next);
 
@@ -318,7 +319,8 @@ public sealed partial class SchedulingWorkspaceService
         var tasksById = ScheduleSemantics.BuildTasksById(workspace.Tasks);
         var workPackagesById = ScheduleSemantics.BuildWorkPackagesById(workspace.WorkPackages);
         var predecessorIds = pending.ToDictionary(task => task, task => ScheduleSemantics.GetEffectivePredecessorTaskIds(task, tasksById));
-        // A slot stays valid until something is placed on its resource.
+        // A slot stays valid until something is placed on its resource, or anywhere when both
+        // tasks need shared items.
         var slots = new Dictionary<ScheduledTask, PlacementSlot?>();
         while (true)
         {
@@ -343,7 +345,7 @@ public sealed partial class SchedulingWorkspaceService
             var chosen = slots[choice]!;
             SchedulingEngine.ScheduleOnResource(choice, chosen.Resource, chosen.DisplayStart, chosen.Previous);
             pending.Remove(choice);
-            foreach (var stale in slots.Where(entry => entry.Value?.Resource == chosen.Resource).Select(entry => entry.Key).ToList())
+            foreach (var stale in slots.Where(entry => entry.Value?.Resource == chosen.Resource || (GetSharedItemNeeds(choice).Any() && GetSharedItemNeeds(entry.Key).Any())).Select(entry => entry.Key).ToList())
             {
                 slots.Remove(stale);
             }
@@ -442,7 +444,8 @@ public sealed partial class SchedulingWorkspaceService
 
     /// <summary>
     /// The earliest slot on one resource from a given time: in working time, inside one day, with
-    /// the setup after the task before it, ending before the task after it needs its own setup.
+    /// the setup after the task before it, ending before the task after it needs its own setup,
+    /// and with room on every shared item the task needs while it runs.
     /// </summary>
     private static PlacementSlot? FindSlot(ScheduleWorkspace workspace, ScheduledTask task, Resource resource, DateTimeOffset earliest, DateTimeOffset until)
     {
@@ -483,6 +486,10 @@ public sealed partial class SchedulingWorkspaceService
             {
                 later = new DateTimeOffset(candidate.Date.AddDays(1), candidate.Offset);
             }
+            else if (GetSharedItemFreedAt(workspace, task, candidate.AddMinutes(setupMinutes), end) is { } freedAt)
+            {
+                later = freedAt.AddMinutes(-setupMinutes);
+            }
             else
             {
                 return new PlacementSlot(resource, candidate, candidate.AddMinutes(setupMinutes), end, previous, next);
@@ -495,6 +502,26 @@ public sealed partial class SchedulingWorkspaceService
         }
 
         return null;
+    }
+
+    private static IEnumerable<OperationRequirement> GetSharedItemNeeds(ScheduledTask task) =>
+        task.OperationRequirements.Where(requirement => !string.IsNullOrWhiteSpace(requirement.SharedItemId));
+
+    /// <summary>
+    /// Null when every shared item the task needs from runStart to end fits its capacity beside
+    /// the other placed tasks' runs; else the earliest end of a run in the way.
+    /// </summary>
+    private static DateTimeOffset? GetSharedItemFreedAt(ScheduleWorkspace workspace, ScheduledTask task, DateTimeOffset runStart, DateTimeOffset end)
+    {
+        var held = workspace.Tasks
+            .Where(other => other != task && other.IsScheduled)
+            .SelectMany(other => GetSharedItemNeeds(other).Select(need => new ScheduleReservation { ConstrainedItemId = need.SharedItemId!, Start = other.ScheduledStart!.Value, End = other.ScheduledEnd!.Value, Quantity = need.Quantity }));
+        return GetSharedItemNeeds(task)
+            .SelectMany(need => SharedItemChecker.FindConflicts(
+                new ScheduleReservation { ConstrainedItemId = need.SharedItemId!, Start = runStart, End = end, Quantity = need.Quantity },
+                held,
+                workspace.SharedItems.FirstOrDefault(item => IsSameId(item.SharedItemId, need.SharedItemId))?.Capacity ?? 1m))
+            .Min(conflict => (DateTimeOffset?)conflict.End);
     }
 
     /// <summary>

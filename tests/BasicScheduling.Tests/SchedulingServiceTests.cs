@@ -207,4 +207,18 @@ public sealed class SchedulingServiceTests : TempDirectoryTest
         Assert.Equal(service.BuildTaskMessages("l1"), service.BuildWorkPackageMessages("wp1"));
         Assert.Contains(new WorkPackageKpiLine("Scheduled", "1 of 2"), service.BuildWorkPackageKpiLines("wp1"));
     }
+
+    [Fact]
+    public void PlacementKeepsSharedItemsWithinCapacity()
+    {
+        var service = NewService();
+        service.LoadDemoWorkspace(DemoWorkspaceKind.SharedResources);
+        service.ScheduleAll();
+        var (first, second) = (Find(service, "lot-1-1"), Find(service, "lot-2-1"));
+        Assert.True(first.ScheduledEnd <= second.ScheduledStart || second.ScheduledEnd <= first.ScheduledStart);
+
+        // Mold A (capacity 1) is free again only when the other molding ends.
+        service.UnscheduleTask("lot-2-1");
+        Assert.Equal(first.ScheduledEnd, service.GetEarliestSlotSuggestion("lot-2-1")!.RunStart);
+    }
 }
