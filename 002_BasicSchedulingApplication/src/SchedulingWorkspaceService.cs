@@ -181,8 +181,15 @@ public sealed partial class SchedulingWorkspaceService : IWorkspaceService, IWor
         return resource.Clone();
     }
 
+    /// <summary>
+    /// Weekly days still on the stored workday hours take the saved ones; days with hours of their
+    /// own keep them.
+    /// </summary>
     public void SaveResource(Resource resource) =>
-        Change("Edit resource", $"Saved resource \"{resource.Name}\".", () => Upsert(CurrentWorkspace.Resources, resource.Clone(), (left, right) => IsSameId(left.ResourceId, right.ResourceId)), resourceId: resource.ResourceId);
+        Change("Edit resource", $"Saved resource \"{resource.Name}\".", () => Upsert(CurrentWorkspace.Resources, resource.Clone(), (left, right) => IsSameId(left.ResourceId, right.ResourceId), (stored, saved) =>
+            saved.WeeklySchedule.ForEach(day => (day.StartHour, day.EndHour) = (
+                day.StartHour == stored.WorkdayStartHour ? saved.WorkdayStartHour : day.StartHour,
+                day.EndHour == stored.WorkdayEndHour ? saved.WorkdayEndHour : day.EndHour))), resourceId: resource.ResourceId);
 
     public void ArchiveResource(string resourceId)
     {

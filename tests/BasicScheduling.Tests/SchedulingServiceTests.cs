@@ -221,4 +221,14 @@ public sealed class SchedulingServiceTests : TempDirectoryTest
         service.UnscheduleTask("lot-2-1");
         Assert.Equal(first.ScheduledEnd, service.GetEarliestSlotSuggestion("lot-2-1")!.RunStart);
     }
+
+    [Fact]
+    public void SavedWorkdayHoursApplyToPlacement()
+    {
+        var service = CreateService();
+        var mill = service.CurrentWorkspace.Resources[0].Clone();
+        mill.WorkdayStartHour = 6;
+        service.SaveResource(mill);
+        Assert.Equal(Tuesday.AddHours(-2), service.GetEarliestSlotSuggestion("m1")!.RunStart);
+    }
 }
