@@ -114,4 +114,17 @@ public sealed class ViewModelBindingTests : TempDirectoryTest
         viewModel.ToggleInspectorCommand.Execute(null);
         Assert.False(viewModel.IsInspectorVisible);
     }
+
+    [Fact]
+    public void SelectionsAreReadAgainAfterADropAndAnUndo()
+    {
+        var viewModel = CreateViewModel();
+        viewModel.SelectedTask = viewModel.Tasks.Single(task => task.TaskId == "active").Clone();
+        viewModel.HandleTimelineDrop("active", "r1", Monday.AddDays(4));
+        Assert.Equal(Monday.AddDays(4), viewModel.SelectedTask!.ScheduledStart);
+
+        viewModel.AddTeamCommand.Execute(null);
+        viewModel.UndoCommand.Execute(null);
+        Assert.Null(viewModel.SelectedTeam);
+    }
 }

@@ -227,6 +227,9 @@ public partial class MainWindowViewModel : ObservableObject
         SelectedResource = SelectedResource is null
             ? null
             : _workspaceService.CurrentWorkspace.Resources.FirstOrDefault(resource => string.Equals(resource.ResourceId, SelectedResource.ResourceId, StringComparison.OrdinalIgnoreCase))?.Clone();
+        SelectedTeam = SelectedTeam is null
+            ? null
+            : _workspaceService.CurrentWorkspace.Teams.FirstOrDefault(team => string.Equals(team.TeamId, SelectedTeam.TeamId, StringComparison.OrdinalIgnoreCase))?.Clone();
         Refresh();
     }
 

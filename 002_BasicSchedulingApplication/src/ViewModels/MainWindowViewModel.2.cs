@@ -721,6 +721,9 @@ public partial class MainWindowViewModel : ObservableObject
             : groupTaskIds.Count > 1
                 ? $"Moved {groupTaskIds.Count} tasks with \"{taskName}\" to {resourceName} at {movedStart:MM/dd HH:mm}."
                 : $"Moved \"{taskName}\" to {resourceName} at {movedStart:MM/dd HH:mm}.";
+        // The refresh is deferred, so the inspector's copies are read again now; saving a stale
+        // copy would put the task back.
+        RefreshSelectedTaskAndWorkPackage();
         RefreshTimelineAfterDrop();
     }
 }
