@@ -7,7 +7,7 @@ namespace BasicScheduling.Tests;
 public sealed class ViewModelBindingTests : TempDirectoryTest
 {
     private static readonly DateTimeOffset Monday = new(2026, 3, 2, 8, 0, 0, TimeSpan.Zero);
-    private MainWindowViewModel CreateViewModel()
+    private MainWindowViewModel CreateViewModel(Action<ScheduleWorkspace>? shape = null)
     {
         var service = NewService();
         var workspace = service.CurrentWorkspace;
@@ -21,6 +21,7 @@ public sealed class ViewModelBindingTests : TempDirectoryTest
         ]);
         workspace.ViewState.VisibleStart = Monday;
         workspace.ViewState.VisibleEnd = Monday.AddDays(7);
+        shape?.Invoke(workspace);
         return new MainWindowViewModel(service);
     }
 
@@ -126,5 +127,17 @@ public sealed class ViewModelBindingTests : TempDirectoryTest
         viewModel.AddTeamCommand.Execute(null);
         viewModel.UndoCommand.Execute(null);
         Assert.Null(viewModel.SelectedTeam);
+    }
+
+    [Fact]
+    public void ConstrainedToggleCountsTheWorkPackageReadyAfter()
+    {
+        var viewModel = CreateViewModel(workspace =>
+        {
+            workspace.WorkPackages.Add(new WorkPackage { WorkPackageId = "wp", ReadyAfter = Monday });
+            workspace.Tasks.Single(task => task.TaskId == "active").WorkPackageId = "wp";
+        });
+        viewModel.ShowConstrainedTasksOnly = true;
+        Assert.Equal(["active", "after"], BarIds(viewModel));
     }
 }

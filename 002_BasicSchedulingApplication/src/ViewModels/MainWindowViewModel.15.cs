@@ -710,15 +710,15 @@ public partial class MainWindowViewModel : ObservableObject
     partial void OnShowLockedTasksOnlyChanged(bool value) => RefreshTimelineAfterDrop();
 
     /// <summary>
-    /// Active is scheduled or in progress, constrained has predecessors, a ready-after date or
-    /// operation requirements, and locked is pinned.
+    /// Active is scheduled or in progress, constrained has predecessors, a ready-after date (its
+    /// own or its work package's) or operation requirements, and locked is pinned.
     /// </summary>
-    private bool PassesBoardToggles(ScheduledTask? task)
+    private bool PassesBoardToggles(ScheduledTask? task, IReadOnlyDictionary<string, WorkPackage> workPackagesById)
     {
         return task is not null
             && (!ShowActiveOnly || task.Status is ScheduledTaskStatus.Scheduled or ScheduledTaskStatus.InProgress)
             && (!ShowLateTasksOnly || task.IsLate)
-            && (!ShowConstrainedTasksOnly || task.PredecessorTaskIds.Count > 0 || task.ReadyAfter.HasValue || task.OperationRequirements.Count > 0)
+            && (!ShowConstrainedTasksOnly || task.PredecessorTaskIds.Count > 0 || ScheduleSemantics.GetReadyAfter(task, workPackagesById).HasValue || task.OperationRequirements.Count > 0)
             && (!ShowLockedTasksOnly || task.IsPinned);
     }
 

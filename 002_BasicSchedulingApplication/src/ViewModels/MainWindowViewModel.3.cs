@@ -184,7 +184,7 @@ public partial class MainWindowViewModel : ObservableObject
             .Where(bar =>
                 (!hasFilter || filteredTaskIds!.Contains(bar.TaskId)) &&
                 (relatedFilter is null || relatedFilter.TaskIds.Contains(bar.TaskId)) &&
-                PassesBoardToggles(tasks.FirstOrDefault(task => task.TaskId == bar.TaskId)))
+                PassesBoardToggles(tasks.FirstOrDefault(task => task.TaskId == bar.TaskId), workPackages))
             .Where(bar => Rows.Any(row => string.Equals(row.ResourceId, bar.ResourceId, StringComparison.OrdinalIgnoreCase))));
 
         SaveWorkspaceCommand.NotifyCanExecuteChanged();
