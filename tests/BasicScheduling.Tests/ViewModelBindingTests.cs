@@ -140,4 +140,12 @@ public sealed class ViewModelBindingTests : TempDirectoryTest
         viewModel.ShowConstrainedTasksOnly = true;
         Assert.Equal(["active", "after"], BarIds(viewModel));
     }
+
+    [Fact]
+    public void SettingsPanelShowsAndAppliesTheProjectStartFromTheFirstMoment()
+    {
+        var viewModel = CreateViewModel();
+        viewModel.ApplyScheduleSettingsCommand.Execute(null);
+        Assert.Equal("Schedule window set to 2026-03-02 through 2026-03-23.", viewModel.WorkflowStatusText);
+    }
 }

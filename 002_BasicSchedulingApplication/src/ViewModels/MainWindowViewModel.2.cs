@@ -359,6 +359,8 @@ public partial class MainWindowViewModel : ObservableObject
 
         VisibleStart = _workspaceService.CurrentWorkspace.ViewState.VisibleStart;
         VisibleEnd = _workspaceService.CurrentWorkspace.ViewState.VisibleEnd;
+        // The settings panel shows the project start before the Schedule Window dialog is opened.
+        ScheduleSettingsStartDateText = VisibleStart.ToString("yyyy-MM-dd");
         // The freeze date is formatted with the invariant culture so the text does not depend on
         // the user's locale.
         FrozenUntilText = _workspaceService.CurrentWorkspace.ViewState.FrozenUntil.HasValue
