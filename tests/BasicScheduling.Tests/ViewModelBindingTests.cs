@@ -148,4 +148,14 @@ public sealed class ViewModelBindingTests : TempDirectoryTest
         viewModel.ApplyScheduleSettingsCommand.Execute(null);
         Assert.Equal("Schedule window set to 2026-03-02 through 2026-03-23.", viewModel.WorkflowStatusText);
     }
+
+    [Fact]
+    public void UnschedulingAWorkPackageNamesThePackage()
+    {
+        var viewModel = new MainWindowViewModel(NewService());
+        viewModel.LoadProductionDemoCommand.Execute(null);
+        viewModel.ScheduleAllCommand.Execute(null);
+        viewModel.HandleUnscheduleWorkPackageForTask("wo-1001-1");
+        Assert.Equal("Moved work package \"Order 1001 Brackets\" back to Unscheduled.", viewModel.WorkflowStatusText);
+    }
 }

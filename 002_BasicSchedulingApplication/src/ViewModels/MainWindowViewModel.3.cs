@@ -268,7 +268,7 @@ public partial class MainWindowViewModel : ObservableObject
         // method writes.
         WorkflowStatusText = string.IsNullOrWhiteSpace(anchorTask.WorkPackageId)
             ? $"Moved \"{anchorTask.Name}\" back to Unscheduled."
-            : $"Moved work package \"{anchorTask.WorkPackageDisplayName}\" back to Unscheduled.";
+            : $"Moved work package \"{_workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(item => string.Equals(item.WorkPackageId, anchorTask.WorkPackageId, StringComparison.OrdinalIgnoreCase))?.Name ?? anchorTask.WorkPackageId}\" back to Unscheduled.";
     }
 
     public void NudgeSelectedTaskByMinutes(int minutes)
