@@ -31,7 +31,7 @@ public sealed partial class SchedulingWorkspaceService
             workPackageId: workPackageId);
 
     /// <summary>
-    /// Tasks that CanMove keeps in place stay scheduled; only UnscheduleTask lifts one of them.
+    /// Every scheduled task is unscheduled, kept ones (pinned, in progress, frozen) too.
     /// </summary>
     public void UnscheduleAll() =>
         Change("Unschedule All", "Moved every scheduled task back to Unscheduled.", () =>
