@@ -7,7 +7,7 @@ namespace BasicScheduling.Tests;
 public sealed class ViewModelBindingTests : TempDirectoryTest
 {
     private static readonly DateTimeOffset Monday = new(2026, 3, 2, 8, 0, 0, TimeSpan.Zero);
-    private MainWindowViewModel CreateViewModel()
+    private MainWindowViewModel CreateViewModel(Action<ScheduleWorkspace>? shape = null)
     {
         var service = NewService();
         var workspace = service.CurrentWorkspace;
@@ -21,6 +21,7 @@ public sealed class ViewModelBindingTests : TempDirectoryTest
         ]);
         workspace.ViewState.VisibleStart = Monday;
         workspace.ViewState.VisibleEnd = Monday.AddDays(7);
+        shape?.Invoke(workspace);
         return new MainWindowViewModel(service);
     }
 
@@ -113,5 +114,48 @@ public sealed class ViewModelBindingTests : TempDirectoryTest
         Assert.True(viewModel.IsInspectorVisible);
         viewModel.ToggleInspectorCommand.Execute(null);
         Assert.False(viewModel.IsInspectorVisible);
+    }
+
+    [Fact]
+    public void SelectionsAreReadAgainAfterADropAndAnUndo()
+    {
+        var viewModel = CreateViewModel();
+        viewModel.SelectedTask = viewModel.Tasks.Single(task => task.TaskId == "active").Clone();
+        viewModel.HandleTimelineDrop("active", "r1", Monday.AddDays(4));
+        Assert.Equal(Monday.AddDays(4), viewModel.SelectedTask!.ScheduledStart);
+
+        viewModel.AddTeamCommand.Execute(null);
+        viewModel.UndoCommand.Execute(null);
+        Assert.Null(viewModel.SelectedTeam);
+    }
+
+    [Fact]
+    public void ConstrainedToggleCountsTheWorkPackageReadyAfter()
+    {
+        var viewModel = CreateViewModel(workspace =>
+        {
+            workspace.WorkPackages.Add(new WorkPackage { WorkPackageId = "wp", ReadyAfter = Monday });
+            workspace.Tasks.Single(task => task.TaskId == "active").WorkPackageId = "wp";
+        });
+        viewModel.ShowConstrainedTasksOnly = true;
+        Assert.Equal(["active", "after"], BarIds(viewModel));
+    }
+
+    [Fact]
+    public void SettingsPanelShowsAndAppliesTheProjectStartFromTheFirstMoment()
+    {
+        var viewModel = CreateViewModel();
+        viewModel.ApplyScheduleSettingsCommand.Execute(null);
+        Assert.Equal("Schedule window set to 2026-03-02 through 2026-03-23.", viewModel.WorkflowStatusText);
+    }
+
+    [Fact]
+    public void UnschedulingAWorkPackageNamesThePackage()
+    {
+        var viewModel = new MainWindowViewModel(NewService());
+        viewModel.LoadProductionDemoCommand.Execute(null);
+        viewModel.ScheduleAllCommand.Execute(null);
+        viewModel.HandleUnscheduleWorkPackageForTask("wo-1001-1");
+        Assert.Equal("Moved work package \"Order 1001 Brackets\" back to Unscheduled.", viewModel.WorkflowStatusText);
     }
 }

@@ -359,6 +359,8 @@ public partial class MainWindowViewModel : ObservableObject
 
         VisibleStart = _workspaceService.CurrentWorkspace.ViewState.VisibleStart;
         VisibleEnd = _workspaceService.CurrentWorkspace.ViewState.VisibleEnd;
+        // The settings panel shows the project start before the Schedule Window dialog is opened.
+        ScheduleSettingsStartDateText = VisibleStart.ToString("yyyy-MM-dd");
         // The freeze date is formatted with the invariant culture so the text does not depend on
         // the user's locale.
         FrozenUntilText = _workspaceService.CurrentWorkspace.ViewState.FrozenUntil.HasValue
@@ -721,6 +723,9 @@ public partial class MainWindowViewModel : ObservableObject
             : groupTaskIds.Count > 1
                 ? $"Moved {groupTaskIds.Count} tasks with \"{taskName}\" to {resourceName} at {movedStart:MM/dd HH:mm}."
                 : $"Moved \"{taskName}\" to {resourceName} at {movedStart:MM/dd HH:mm}.";
+        // The refresh is deferred, so the inspector's copies are read again now; saving a stale
+        // copy would put the task back.
+        RefreshSelectedTaskAndWorkPackage();
         RefreshTimelineAfterDrop();
     }
 }

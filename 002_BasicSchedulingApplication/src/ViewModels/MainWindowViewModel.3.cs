@@ -184,7 +184,7 @@ public partial class MainWindowViewModel : ObservableObject
             .Where(bar =>
                 (!hasFilter || filteredTaskIds!.Contains(bar.TaskId)) &&
                 (relatedFilter is null || relatedFilter.TaskIds.Contains(bar.TaskId)) &&
-                PassesBoardToggles(tasks.FirstOrDefault(task => task.TaskId == bar.TaskId)))
+                PassesBoardToggles(tasks.FirstOrDefault(task => task.TaskId == bar.TaskId), workPackages))
             .Where(bar => Rows.Any(row => string.Equals(row.ResourceId, bar.ResourceId, StringComparison.OrdinalIgnoreCase))));
 
         SaveWorkspaceCommand.NotifyCanExecuteChanged();
@@ -268,7 +268,7 @@ public partial class MainWindowViewModel : ObservableObject
         // method writes.
         WorkflowStatusText = string.IsNullOrWhiteSpace(anchorTask.WorkPackageId)
             ? $"Moved \"{anchorTask.Name}\" back to Unscheduled."
-            : $"Moved work package \"{anchorTask.WorkPackageDisplayName}\" back to Unscheduled.";
+            : $"Moved work package \"{_workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(item => string.Equals(item.WorkPackageId, anchorTask.WorkPackageId, StringComparison.OrdinalIgnoreCase))?.Name ?? anchorTask.WorkPackageId}\" back to Unscheduled.";
     }
 
     public void NudgeSelectedTaskByMinutes(int minutes)
