@@ -513,6 +513,12 @@ public sealed partial class SchedulingWorkspaceService
     /// </summary>
     private static DateTimeOffset? GetSharedItemFreedAt(ScheduleWorkspace workspace, ScheduledTask task, DateTimeOffset runStart, DateTimeOffset end)
     {
+        // A run of no length holds no shared item.
+        if (end <= runStart)
+        {
+            return null;
+        }
+
         var held = workspace.Tasks
             .Where(other => other != task && other.IsScheduled)
             .SelectMany(other => GetSharedItemNeeds(other).Select(need => new ScheduleReservation { ConstrainedItemId = need.SharedItemId!, Start = other.ScheduledStart!.Value, End = other.ScheduledEnd!.Value, Quantity = need.Quantity }));

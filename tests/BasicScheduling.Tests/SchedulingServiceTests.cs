@@ -220,6 +220,11 @@ public sealed class SchedulingServiceTests : TempDirectoryTest
         // Mold A (capacity 1) is free again only when the other molding ends.
         service.UnscheduleTask("lot-2-1");
         Assert.Equal(first.ScheduledEnd, service.GetEarliestSlotSuggestion("lot-2-1")!.RunStart);
+
+        // A run of no length needs no room.
+        Find(service, "lot-2-1").DurationMinutes = 0;
+        service.ScheduleAll();
+        Assert.True(Find(service, "lot-2-1").IsScheduled);
     }
 
     [Fact]
