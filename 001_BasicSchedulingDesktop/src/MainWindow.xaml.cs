@@ -286,7 +286,7 @@ public partial class MainWindow : Window
 	/// <summary>
 	/// Called from Closing. It waits for any running background save first, so two writes to the
 	/// same workspace file never overlap, and then writes any edits still pending synchronously.
-	/// Errors only reach the status text because the window is closing.
+	/// Errors are shown in a message box because the window is closing.
 	/// </summary>
 	private void FlushDeferredWorkspaceSave()
 	{
@@ -294,8 +294,17 @@ public partial class MainWindow : Window
 		try
 		{
 			// GetResult blocks the UI thread until the running Task.Run save ends and rethrows its
-			// exception, which the catch below turns into status text.
-			_deferredWorkspaceSaveTask?.GetAwaiter().GetResult();
+			// exception. A failed save leaves its edits unwritten, so they count as pending and are
+			// written below with any newer ones.
+			try
+			{
+				_deferredWorkspaceSaveTask?.GetAwaiter().GetResult();
+			}
+			catch (Exception)
+			{
+				_hasPendingDeferredWorkspaceSave = true;
+			}
+
 			if (!_hasPendingDeferredWorkspaceSave)
 			{
 				return;
@@ -309,7 +318,7 @@ public partial class MainWindow : Window
 		}
 		catch (Exception exception)
 		{
-			ViewModel.WorkflowStatusText = $"Could not save workspace before closing: {exception.Message}";
+			MessageBox.Show(this, $"Could not save workspace before closing: {exception.Message}", "Save Error", MessageBoxButton.OK, MessageBoxImage.Warning);
 		}
 		finally
 		{

@@ -172,7 +172,8 @@ public static class ScheduleValidator
                 if (assignedResource is not null && task.ScheduledStart is not null && task.ScheduledEnd is not null)
                 {
                     // Only the start date's schedule is consulted. The date-equality check below
-                    // flags any task that ends on a different calendar date.
+                    // flags any task that ends on a different calendar date, unless it ends right
+                    // at an EndHour of 24.
                     var dailySchedule = assignedResource.GetScheduleForDate(task.ScheduledStart.Value);
                     if (!dailySchedule.IsWorkingDay)
                     {
@@ -185,7 +186,7 @@ public static class ScheduleValidator
                         // the task is flagged. EndHour 24 yields the following midnight.
                         var workdayStart = CreateDayBoundary(task.ScheduledStart.Value, dailySchedule.StartHour);
                         var workdayEnd = CreateDayBoundary(task.ScheduledStart.Value, dailySchedule.EndHour);
-                        if (task.ScheduledStart < workdayStart || task.ScheduledEnd > workdayEnd || task.ScheduledStart.Value.Date != task.ScheduledEnd.Value.Date)
+                        if (task.ScheduledStart < workdayStart || task.ScheduledEnd > workdayEnd || (task.ScheduledStart.Value.Date != task.ScheduledEnd.Value.Date && task.ScheduledEnd != workdayEnd))
                         {
                             result.AddWarning($"Task '{task.TaskId}' falls outside resource '{assignedResource.ResourceId}' working hours.");
                         }
@@ -468,6 +469,7 @@ public static class ScheduleValidator
                 if (!seenOperationNumbers.Add(task.OperationNumber))
                 {
                     result.AddError($"WorkPackage '{group.Key}' has duplicate operation number '{task.OperationNumber}'.");
+                    continue;
                 }
 
                 if (task.OperationNumber != expectedOperationNumber)

@@ -201,8 +201,8 @@ public static class SchedulingEngine
             if (!CanResourceFit(resource, candidateStart, GetSetupMinutes(previous, current) + current.DurationMinutes))
             {
                 // When the work doesn't fit, it moves to the next working start after midnight of
-                // the following day.
-                candidateStart = AlignToWorkingTime(resource, CreateDayBoundary(desiredStart.AddDays(1), 0));
+                // the day after the aligned start.
+                candidateStart = AlignToWorkingTime(resource, CreateDayBoundary(candidateStart.AddDays(1), 0));
             }
 
             current.ScheduledStart = candidateStart.AddMinutes(GetSetupMinutes(previous, current));

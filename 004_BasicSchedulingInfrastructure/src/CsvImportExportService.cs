@@ -266,7 +266,7 @@ public sealed class CsvImportExportService : ICsvImportExportService
         params string[] expectedHeaders)
     {
         var rows = new List<T>();
-        var lines = File.ReadAllLines(path);
+        var lines = ReadCsvRecords(path);
         var expectedHeader = expectedHeaders[0];
         if (lines.Length == 0)
         {
@@ -291,8 +291,9 @@ public sealed class CsvImportExportService : ICsvImportExportService
             }
             catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or ArgumentException)
             {
-                // index + 1 is the 1-based line number in the file, because the header is line 1.
-                // Blank lines are skipped but still counted.
+                // index + 1 is the 1-based record number, because the header is record 1; it is
+                // the line number unless a quoted value above holds a line break. Blank lines are
+                // skipped but still counted.
                 throw new FormatException($"CSV {importName} import failed at row {index + 1}: {ex.Message} Expected header: {expectedHeader}", ex);
             }
         }
@@ -404,14 +405,50 @@ public sealed class CsvImportExportService : ICsvImportExportService
             return string.Empty;
         }
 
-        // Values without a comma, quote or line feed are written bare. The rest are wrapped in
+        // Values without a comma, quote or line break are written bare. The rest are wrapped in
         // quotes with inner quotes doubled, e.g. a"b becomes "a""b", which SplitCsv reads back.
-        if (!value.Contains(',') && !value.Contains('"') && !value.Contains('\n'))
+        if (!value.Contains(',') && !value.Contains('"') && !value.Contains('\n') && !value.Contains('\r'))
         {
             return value;
         }
 
         return "\"" + value.Replace("\"", "\"\"") + "\"";
+    }
+
+    /// <summary>
+    /// Splits the file into records at line breaks outside quotes, so a quoted value that holds a
+    /// line break stays in its record.
+    /// </summary>
+    private static string[] ReadCsvRecords(string path)
+    {
+        var text = File.ReadAllText(path);
+        var records = new List<string>();
+        var start = 0;
+        var inQuotes = false;
+        for (var i = 0; i < text.Length; i++)
+        {
+            if (text[i] == '"')
+            {
+                inQuotes = !inQuotes;
+            }
+            else if (!inQuotes && (text[i] == '\r' || text[i] == '\n'))
+            {
+                records.Add(text[start..i]);
+                if (text[i] == '\r' && i + 1 < text.Length && text[i + 1] == '\n')
+                {
+                    i++;
+                }
+
+                start = i + 1;
+            }
+        }
+
+        if (start < text.Length)
+        {
+            records.Add(text[start..]);
+        }
+
+        return records.ToArray();
     }
 
     private static string[] SplitCsv(string line)
@@ -566,8 +603,9 @@ public sealed class CsvImportExportService : ICsvImportExportService
             {
                 var reference = (string?)cell.Attribute("r");
                 // Cells may be sparse. Gaps are filled with empty strings so every value lands at
-                // its column position, e.g. a row with cells A1 and C1 gives three values.
-                var index = GetColumnIndex(reference);
+                // its column position, e.g. a row with cells A1 and C1 gives three values. A cell
+                // without a reference follows the one before it.
+                var index = reference is null ? values.Count : GetColumnIndex(reference);
                 while (values.Count <= index)
                 {
                     values.Add(string.Empty);

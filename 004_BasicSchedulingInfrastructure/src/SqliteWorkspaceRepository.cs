@@ -44,11 +44,12 @@ public sealed class SqliteWorkspaceRepository : IWorkspaceRepository
 
         using var connection = CreateConnection(path);
         connection.Open();
+        var hasLegacyJobs = TableExists(connection, "Jobs");
         using var transaction = connection.BeginTransaction();
 
-        // Save is a full replace. All seven tables are cleared and refilled inside one
-        // transaction, so if any insert throws before Commit, the rollback on dispose leaves the
-        // previous contents intact. A row removed from the workspace disappears from the file only
+        // Save is a full replace. All seven tables are cleared and refilled, and a legacy Jobs
+        // table is emptied, inside one transaction, so if any insert throws before Commit, the
+        // rollback on dispose leaves the previous contents intact. A row removed from the workspace disappears from the file only
         // because of these deletes.
         ExecuteNonQuery(connection, transaction, "DELETE FROM WorkPackages;");
         ExecuteNonQuery(connection, transaction, "DELETE FROM Teams;");
@@ -57,6 +58,10 @@ public sealed class SqliteWorkspaceRepository : IWorkspaceRepository
         ExecuteNonQuery(connection, transaction, "DELETE FROM Tasks;");
         ExecuteNonQuery(connection, transaction, "DELETE FROM ChangeHistory;");
         ExecuteNonQuery(connection, transaction, "DELETE FROM ViewState;");
+        if (hasLegacyJobs)
+        {
+            ExecuteNonQuery(connection, transaction, "DELETE FROM Jobs;");
+        }
 
         foreach (var workPackage in workspace.WorkPackages)
         {
@@ -254,10 +259,10 @@ public sealed class SqliteWorkspaceRepository : IWorkspaceRepository
 
     private static void EnsureDatabase(string path)
     {
-        // GetDirectoryName returns an empty string for a bare file name. CreateDirectory throws on
-        // an empty string, so this call only works when the path carries a directory or yields
-        // null, as for a root path, in which case the application base directory is used.
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? AppContext.BaseDirectory);
+        // GetDirectoryName returns an empty string for a bare file name and null for a root path.
+        // CreateDirectory throws on an empty string, so both fall back to the application base
+        // directory, which already exists.
+        Directory.CreateDirectory(Path.GetDirectoryName(path) is { Length: > 0 } directory ? directory : AppContext.BaseDirectory);
 
         using var connection = CreateConnection(path);
         connection.Open();
@@ -459,9 +464,8 @@ public sealed class SqliteWorkspaceRepository : IWorkspaceRepository
         // ToList runs the query at once, because Count is needed before deciding whether to fall
         // back to Jobs.
         var currentWorkPackages = ReadCurrentWorkPackages(connection).ToList();
-        // The legacy Jobs table is read only when WorkPackages is empty. Once a Save writes at
-        // least one work package, Jobs is ignored from then on even though the table itself is
-        // left in place.
+        // The legacy Jobs table is read only when WorkPackages is empty. Save empties Jobs, so
+        // once a workspace is saved its work packages alone count, even when there are none.
         if (currentWorkPackages.Count == 0 && TableExists(connection, "Jobs"))
         {
             return ReadLegacyJobsAsWorkPackages(connection).ToList();

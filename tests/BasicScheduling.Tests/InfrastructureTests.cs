@@ -5,6 +5,7 @@ using BasicScheduling.Application;
 using BasicScheduling.Domain;
 using BasicScheduling.Infrastructure;
 using BasicScheduling.Infrastructure.Licensing;
+using Microsoft.Data.Sqlite;
 
 namespace BasicScheduling.Tests;
 
@@ -79,13 +80,49 @@ public sealed class InfrastructureTests : TempDirectoryTest
         Assert.Equal(
             Json(new { workspace.WorkPackages, workspace.Resources, workspace.Tasks, workspace.ViewState }),
             Json(new { loaded.WorkPackages, loaded.Resources, loaded.Tasks, loaded.ViewState }));
+
+        // A bare file name lands in the current folder.
+        var barePath = $"bare-{Guid.NewGuid():N}.db";
+        try
+        {
+            repository.Save(barePath, workspace);
+            Assert.Single(repository.Load(barePath).Tasks);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Delete(barePath);
+        }
+    }
+
+    [Fact]
+    public void SqliteWorkspaceRepository_ReadsLegacyJobsUntilTheWorkPackagesAreSaved()
+    {
+        var repository = new SqliteWorkspaceRepository();
+        var path = Path.Combine(TempDirectory, "legacy.db");
+        using (var connection = new SqliteConnection($"Data Source={path}"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "CREATE TABLE Jobs(JobId TEXT, Name TEXT, JobCode TEXT, ReleaseDate TEXT, MaterialReadyDate TEXT, DueDate TEXT, Priority INTEGER, Color TEXT, Notes TEXT);"
+                + "INSERT INTO Jobs VALUES('J1', 'Old job', 'OJ', NULL, NULL, NULL, 2, '#fff', '');";
+            command.ExecuteNonQuery();
+        }
+
+        var workspace = repository.Load(path);
+        Assert.Equal(("J1", "OJ"), (workspace.WorkPackages.Single().WorkPackageId, workspace.WorkPackages.Single().ExternalDisplayCode));
+
+        // The user deletes every work package and saves; the old jobs must not come back.
+        workspace.WorkPackages.Clear();
+        repository.Save(path, workspace);
+        Assert.Empty(repository.Load(path).WorkPackages);
     }
 
     [Fact]
     public void CsvImportExportService_ExportedTasksResourcesAndWorkPackagesImportBack()
     {
         var tasks = new[] { SampleTask(), new ScheduledTask { TaskId = "T2", Name = "Loose" } };
-        var resources = new[] { new Resource { ResourceId = "R1", Name = "Press", Type = ResourceType.Team, TeamId = "t", CapabilityTags = ["a", "b"], Notes = "x, y" } };
+        var resources = new[] { new Resource { ResourceId = "R1", Name = "Press", Type = ResourceType.Team, TeamId = "t", CapabilityTags = ["a", "b"], Notes = "x, y\r\nsecond line" } };
         var workPackages = new[] { SampleWorkPackage() };
         var (taskPath, resourcePath, workPackagePath) = (Path.Combine(TempDirectory, "t.csv"), Path.Combine(TempDirectory, "r.csv"), Path.Combine(TempDirectory, "w.csv"));
 

@@ -26,8 +26,19 @@ public partial class DataTableView : System.Windows.Controls.UserControl
     {
         InitializeComponent();
         DataContextChanged += DataTableView_DataContextChanged;
-        // Detaches on unload so the view model's event does not keep this control alive.
+        // Detaches on unload so the view model's event does not keep this control alive, and
+        // attaches again when the control is loaded back with the same DataContext.
         Unloaded += (_, _) => UnsubscribeFromViewModel();
+        Loaded += (_, _) =>
+        {
+            if (_subscribedViewModel is null && ViewModel is { } viewModel)
+            {
+                _subscribedViewModel = viewModel;
+                viewModel.PropertyChanged += ViewModel_PropertyChanged;
+                SyncSelectedTabFromViewModel();
+                ScrollSelectedOperationIntoView();
+            }
+        };
     }
 
     public bool IsWindowMode
@@ -194,8 +205,9 @@ public partial class DataTableView : System.Windows.Controls.UserControl
     }
 
     /// <summary>
-    /// Walks up the visual tree starting with the element itself; returns null if no T is found or
-    /// the input is null.
+    /// Walks up the visual tree starting with the element itself, and up the logical tree from
+    /// content elements such as the text of a hyperlink; returns null if no T is found or the
+    /// input is null.
     /// </summary>
     private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
     {
@@ -206,7 +218,7 @@ public partial class DataTableView : System.Windows.Controls.UserControl
                 return match;
             }
 
-            current = VisualTreeHelper.GetParent(current);
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
         }
 
         return null;

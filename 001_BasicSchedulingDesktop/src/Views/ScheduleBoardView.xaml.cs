@@ -96,6 +96,7 @@ public partial class ScheduleBoardView : UserControl
     private void ScheduleBoardView_Loaded(object sender, RoutedEventArgs e)
     {
         AttachHorizontalWheelHook();
+        SubscribeRows(ViewModel?.Rows);
         // ContextIdle defers the opening layout until after layout has run, so
         // ScheduleScrollViewer.ViewportHeight is known when rows are fitted.
         _ = Dispatcher.BeginInvoke(new Action(ApplyOpeningBoardView), DispatcherPriority.ContextIdle);
@@ -104,8 +105,8 @@ public partial class ScheduleBoardView : UserControl
     private void ScheduleBoardView_Unloaded(object sender, RoutedEventArgs e)
     {
         // Unsubscribing from the rows collection and removing the window hook lets the view be
-        // released after it leaves the tree. Both are re-attached only through DataContextChanged
-        // and Loaded.
+        // released after it leaves the tree. Loaded attaches both again, and DataContextChanged
+        // moves the rows subscription.
         SubscribeRows(null);
         if (_messageSource is not null)
         {

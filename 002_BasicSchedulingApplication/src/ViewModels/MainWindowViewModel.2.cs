@@ -493,7 +493,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     private void OpenFreezeSettings()
     {
-        FrozenUntilText = _workspaceService.CurrentWorkspace.ViewState.FrozenUntil?.ToString("yyyy-MM-dd HH:mm") ?? string.Empty;
+        FrozenUntilText = _workspaceService.CurrentWorkspace.ViewState.FrozenUntil?.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) ?? string.Empty;
         IsFreezeSettingsOpen = true;
     }
 
