@@ -420,8 +420,11 @@ public partial class MainWindow : Window
 			return;
 		}
 
-		_workspaceService.OpenWorkspace(path);
-		ViewModel.WorkflowStatusText = $"Opened {System.IO.Path.GetFileName(path)}. This is now the active workspace.";
+		RunFileStep($"Could not open {System.IO.Path.GetFileName(path)}", "Open Error", () =>
+		{
+			_workspaceService.OpenWorkspace(path);
+			ViewModel.WorkflowStatusText = $"Opened {System.IO.Path.GetFileName(path)}. This is now the active workspace.";
+		});
 	}
 
 	private void SaveWorkspaceAs_Click(object sender, RoutedEventArgs e)
@@ -432,8 +435,28 @@ public partial class MainWindow : Window
 			return;
 		}
 
-		_workspaceService.SaveWorkspaceAs(path);
-		ViewModel.WorkflowStatusText = $"Saved {System.IO.Path.GetFileName(path)}. Future Save uses this workspace file.";
+		RunFileStep($"Could not save {System.IO.Path.GetFileName(path)}", "Save Error", () =>
+		{
+			_workspaceService.SaveWorkspaceAs(path);
+			ViewModel.WorkflowStatusText = $"Saved {System.IO.Path.GetFileName(path)}. Future Save uses this workspace file.";
+		});
+	}
+
+	/// <summary>
+	/// A file step that fails, such as a file another program holds open, is reported in the
+	/// status text and a message box instead of ending the app.
+	/// </summary>
+	private void RunFileStep(string failureText, string title, Action step)
+	{
+		try
+		{
+			step();
+		}
+		catch (Exception exception)
+		{
+			ViewModel.WorkflowStatusText = $"{failureText}: {exception.Message}";
+			MessageBox.Show(this, exception.Message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
+		}
 	}
 
 	private void ExportTasks_Click(object sender, RoutedEventArgs e)
@@ -516,8 +539,11 @@ public partial class MainWindow : Window
 			return;
 		}
 
-		export(path);
-		ViewModel.WorkflowStatusText = buildStatus(path);
+		RunFileStep($"Could not export {System.IO.Path.GetFileName(path)}", "Export Error", () =>
+		{
+			export(path);
+			ViewModel.WorkflowStatusText = buildStatus(path);
+		});
 	}
 
 	private void ImportAllCsvsFromFolder_Click(object sender, RoutedEventArgs e)
@@ -975,7 +1001,7 @@ public partial class MainWindow : Window
 	/// <summary>
 	/// Order matters. Escape closes quick-create even while a text box has focus. The other
 	/// shortcuts are skipped when an input control has focus, so typing "P" or "+" in a field is
-	/// not taken as a board command.
+	/// not taken as a board command, and while the data table hides the board.
 	/// </summary>
 	private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
 	{
@@ -1155,7 +1181,7 @@ public partial class MainWindow : Window
 	private bool ShouldIgnoreTimelineShortcut()
 	{
 		var focused = FocusManager.GetFocusedElement(this);
-		return focused is TextBoxBase or PasswordBox or ComboBox or DatePicker or CheckBox;
+		return ViewModel.IsDataTableMode || focused is TextBoxBase or PasswordBox or ComboBox or DatePicker or CheckBox;
 	}
 
 	private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -65,8 +65,8 @@ public sealed partial class SchedulingWorkspaceService : IWorkspaceService, IWor
 
     public void SaveWorkspaceAs(string path)
     {
-        CurrentWorkspacePath = path;
         SaveWorkspaceSnapshot(path, CurrentWorkspace);
+        CurrentWorkspacePath = path;
         SettingsStore.SaveLastWorkspacePath(path);
         RaiseWorkspaceChanged();
     }
@@ -506,13 +506,15 @@ public sealed partial class SchedulingWorkspaceService : IWorkspaceService, IWor
         Upsert(workspace.WorkPackages, row.Clone(), (left, right) => IsSameId(left.WorkPackageId, right.WorkPackageId));
 
     /// <summary>
-    /// Task rows carry no requirements or duration rule, so an update keeps the stored ones.
+    /// Task rows carry no requirements, duration rule or ready-after, so an update keeps the stored
+    /// ones.
     /// </summary>
     private static ImportPreviewChangeKind ApplyTaskRow(ScheduleWorkspace workspace, ScheduledTask row) =>
         Upsert(workspace.Tasks, row.Clone(), (left, right) => IsSameId(left.TaskId, right.TaskId), (existing, imported) =>
         {
             imported.OperationRequirements = existing.OperationRequirements;
             imported.DurationRule = existing.DurationRule;
+            imported.ReadyAfter = existing.ReadyAfter;
         });
 
     /// <summary>

@@ -236,6 +236,10 @@ public sealed class ViewModelPanelTests : TempDirectoryTest
         Run(_vm.PreviewRescheduleImpactCommand, _vm.ApplyReschedulePreviewCommand);
         Assert.False(_vm.ApplyReschedulePreviewCommand.CanExecute(null));
         Assert.Equal(4, _vm.ScenarioGridRows.Count(item => item.ChangeType == "Moved"));
+
+        // A new workspace leaves no baseline behind to revert its tasks to.
+        Run(_vm.NewWorkspaceCommand);
+        Assert.DoesNotContain(commands, command => command.CanExecute(null));
     }
 
     private List<(string, string?, DateTimeOffset?)> Placements() =>

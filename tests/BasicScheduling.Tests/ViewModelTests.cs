@@ -73,6 +73,8 @@ public sealed class ViewModelTests : TempDirectoryTest
         Assert.Equal(["Cut", "Weld"], viewModel.UnscheduledTasks.Select(card => card.Name).Order());
         Assert.Equal((2, "Cut", "Order 7"), (viewModel.TaskCount, viewModel.SelectedTask?.Name, viewModel.SelectedWorkPackage?.Name));
         Assert.Equal(["Cut", "Weld"], viewModel.SelectedWorkPackageTasks.Select(task => task.Name));
+        viewModel.SelectTask(service.CurrentWorkspace.Tasks.Single(task => task.Name == "Weld").TaskId);
+        Assert.False(viewModel.MoveSelectedWorkPackageTaskDownCommand.CanExecute(null));
         Assert.Equal("Start your first schedule - Add Capacity", viewModel.BoardSetupPromptTitle);
 
         QuickCreateResource(viewModel, "Ann", "17", "8");

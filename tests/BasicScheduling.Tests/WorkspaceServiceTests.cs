@@ -42,6 +42,11 @@ public sealed class WorkspaceServiceTests : TempDirectoryTest
         Assert.NotEqual(resource.ResourceId, ungrouped.ResourceId);
         Assert.Equal(3, service.CurrentWorkspace.ChangeHistory.Count);
 
+        // A Save As that fails leaves no path behind for later edits to save to.
+        var file = Path.Combine(TempDirectory, "file");
+        File.WriteAllText(file, "");
+        Assert.ThrowsAny<IOException>(() => service.SaveWorkspaceAs(Path.Combine(file, "plan.db")));
+        Assert.Null(service.CurrentWorkspacePath);
         var path = Path.Combine(TempDirectory, "plan.db");
         service.SaveWorkspaceAs(path);
         Assert.Equal(path, service.CurrentWorkspacePath);
@@ -108,12 +113,15 @@ public sealed class WorkspaceServiceTests : TempDirectoryTest
         var service = NewService();
         var laser = new Resource { ResourceId = "res-001", Name = "Laser", Type = ResourceType.Machine };
         var order = new WorkPackage { WorkPackageId = "wp-001", Name = "Order" };
-        var cut = new ScheduledTask { TaskId = "task-001", WorkPackageId = "wp-001", OperationNumber = 1, Name = "Cut", PlannedQuantity = 10, Notes = "keep" };
+        var cut = new ScheduledTask { TaskId = "task-001", WorkPackageId = "wp-001", OperationNumber = 1, Name = "Cut", PlannedQuantity = 10, Notes = "keep", ReadyAfter = new DateTimeOffset(2026, 5, 1, 8, 0, 0, TimeSpan.Zero) };
         service.ImportResources([laser]);
         service.ImportWorkPackages([order]);
         service.ImportTasks([cut]);
         var history = service.CurrentWorkspace.ChangeHistory.Count;
 
+        // A task row has no ready-after column.
+        var cutRow = cut.Clone();
+        cutRow.ReadyAfter = null;
         var renamed = laser.Clone();
         renamed.Name = "Laser 1";
         var updatedAt = new DateTimeOffset(2026, 5, 4, 12, 0, 0, TimeSpan.Zero);
@@ -126,7 +134,7 @@ public sealed class WorkspaceServiceTests : TempDirectoryTest
                 new ResourceCalendarImportRow { ResourceId = "res-999", DayOfWeek = DayOfWeek.Monday }
             ],
             WorkPackages = [order.Clone()],
-            Tasks = [cut.Clone(), new ScheduledTask { TaskId = "task-002", WorkPackageId = "wp-404", Name = "Orphan" }],
+            Tasks = [cutRow, new ScheduledTask { TaskId = "task-002", WorkPackageId = "wp-404", Name = "Orphan" }],
             TaskProgress =
             [
                 new TaskProgressImportRow { TaskId = "TASK-001", Status = ScheduledTaskStatus.InProgress, CompletedQuantity = 4, ProgressUpdatedAt = updatedAt, ProgressSource = "MES" },
@@ -159,6 +167,7 @@ public sealed class WorkspaceServiceTests : TempDirectoryTest
         Assert.Equal(2, workspace.Tasks.Count);
         var progressed = Find(service, "Cut");
         Assert.Equal((ScheduledTaskStatus.InProgress, 4m, 10m, "MES", "keep", updatedAt), (progressed.Status, progressed.CompletedQuantity, progressed.PlannedQuantity, progressed.ProgressSource, progressed.Notes, progressed.LastProgressUpdate));
+        Assert.Equal(cut.ReadyAfter, progressed.ReadyAfter);
         Assert.Equal(history + 5, workspace.ChangeHistory.Count);
     }
 }

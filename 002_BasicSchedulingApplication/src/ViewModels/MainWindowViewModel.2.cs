@@ -240,8 +240,8 @@ public partial class MainWindowViewModel : ObservableObject
         AddTaskToSelectedWorkPackageCommand = new RelayCommand(AddTaskToSelectedWorkPackage, CanEditSelectedWorkPackage);
         MoveSelectedWorkPackageTaskUpCommand = new RelayCommand(MoveSelectedWorkPackageTaskUp, CanMoveSelectedWorkPackageTaskUp);
 
-        // These commands are enabled only while both a task and a work package are selected.
-        MoveSelectedWorkPackageTaskDownCommand = new RelayCommand(MoveSelectedWorkPackageTaskDown, () => SelectedTask is not null && SelectedWorkPackage is not null);
+        MoveSelectedWorkPackageTaskDownCommand = new RelayCommand(MoveSelectedWorkPackageTaskDown, CanMoveSelectedWorkPackageTaskDown);
+        // Delete is enabled only while both a task and a work package are selected.
         DeleteSelectedWorkPackageTaskCommand = new RelayCommand(DeleteSelectedWorkPackageTask, () => SelectedTask is not null && SelectedWorkPackage is not null);
         AddWorkPackageCommand = new RelayCommand(OpenQuickCreateWorkPackage);
         AddQuickCreateTaskRowCommand = new RelayCommand(AddQuickCreateTaskRow);

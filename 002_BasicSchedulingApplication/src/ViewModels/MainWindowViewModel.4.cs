@@ -468,6 +468,13 @@ public partial class MainWindowViewModel : ObservableObject
         IsBoardAppearanceOpen = false;
         IsTaskProgressDialogOpen = false;
         IsImportPreviewOpen = false;
+        // A baseline or preview belongs to the previous workspace, so Revert or Apply must not
+        // write it over this one.
+        _scenarioBaseline = null;
+        _scenarioBaselineCapturedAt = null;
+        _pendingReschedulePreview = null;
+        IsScenarioBaselineActive = false;
+        IsReschedulePreviewActive = false;
         QuickCreateValidationMessage = string.Empty;
         QuickCreateResourceValidationMessage = string.Empty;
         ScheduleSettingsValidationMessage = string.Empty;
