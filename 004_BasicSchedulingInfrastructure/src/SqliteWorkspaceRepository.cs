@@ -49,8 +49,8 @@ public sealed class SqliteWorkspaceRepository : IWorkspaceRepository
 
         // Save is a full replace. All seven tables are cleared and refilled, and a legacy Jobs
         // table is emptied, inside one transaction, so if any insert throws before Commit, the
-        // rollback on dispose leaves the previous contents intact. A row removed from the workspace disappears from the file only
-        // because of these deletes.
+        // rollback on dispose leaves the previous contents intact. A row removed from the
+        // workspace disappears from the file only because of these deletes.
         ExecuteNonQuery(connection, transaction, "DELETE FROM WorkPackages;");
         ExecuteNonQuery(connection, transaction, "DELETE FROM Teams;");
         ExecuteNonQuery(connection, transaction, "DELETE FROM Resources;");
