@@ -716,7 +716,7 @@ public sealed class CsvImportExportService : ICsvImportExportService
         // 27. Older export with progress: 27 columns, no PreferredResourceIds, Notes at 26. Older
         // export with IsPinned: 20 columns, Notes at 19. Oldest: 19 columns, Notes at 18.
         var usesExportedProgress = parts.Length >= 27;
-        var hasPredecessorColumn = usesExportedProgress ? parts.Length >= 28 : parts.Length >= 21;
+        var hasPreferredResourceColumn = usesExportedProgress ? parts.Length >= 28 : parts.Length >= 21;
         var pinnedIndex = usesExportedProgress ? 19 : 12;
         // Pinning is detected from the content, not from the header. In the 19-column layout,
         // column 12 holds Priority, an integer that bool.TryParse rejects, so the later indexes
@@ -733,7 +733,7 @@ public sealed class CsvImportExportService : ICsvImportExportService
         // When the preferred-resources column is not part of the layout, Notes is taken from the
         // last column. For 27 columns that is index 26, the slot preferredIndex would otherwise
         // point at.
-        var notesIndex = hasPredecessorColumn ? preferredIndex + 1 : parts.Length - 1;
+        var notesIndex = hasPreferredResourceColumn ? preferredIndex + 1 : parts.Length - 1;
         // Parsers that use no culture, such as int.Parse, Enum.Parse and DateTimeOffset.Parse,
         // follow the current culture, and Status parsing is case-sensitive here. Any parse failure
         // is rethrown by the caller as a FormatException carrying the row number.
@@ -769,7 +769,7 @@ public sealed class CsvImportExportService : ICsvImportExportService
             RequiredCapabilityTags = parts.Length > requiredIndex && !string.IsNullOrWhiteSpace(parts[requiredIndex])
                 ? parts[requiredIndex].Split('|', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList()
                 : [],
-            PreferredResourceIds = hasPredecessorColumn && parts.Length > preferredIndex && !string.IsNullOrWhiteSpace(parts[preferredIndex])
+            PreferredResourceIds = hasPreferredResourceColumn && parts.Length > preferredIndex && !string.IsNullOrWhiteSpace(parts[preferredIndex])
                 ? parts[preferredIndex].Split('|', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList()
                 : [],
             Notes = parts[notesIndex]
