@@ -280,13 +280,13 @@ public static class ScheduleSemantics
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
     }
 
-    public static IReadOnlyDictionary<string, WorkPackage> BuildWorkPackagesById(IEnumerable<WorkPackage> WorkPackages)
+    public static IReadOnlyDictionary<string, WorkPackage> BuildWorkPackagesById(IEnumerable<WorkPackage> workPackages)
     {
         // Work packages with blank ids are skipped. Duplicates that differ only in case keep the
         // first entry.
-        return WorkPackages
-            .Where(WorkPackage => !string.IsNullOrWhiteSpace(WorkPackage.WorkPackageId))
-            .GroupBy(WorkPackage => WorkPackage.WorkPackageId, StringComparer.OrdinalIgnoreCase)
+        return workPackages
+            .Where(workPackage => !string.IsNullOrWhiteSpace(workPackage.WorkPackageId))
+            .GroupBy(workPackage => workPackage.WorkPackageId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
     }
 
@@ -321,15 +321,15 @@ public static class ScheduleSemantics
         return predecessorIds.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    public static DateTimeOffset? GetReleaseDate(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> WorkPackagesById)
+    public static DateTimeOffset? GetReleaseDate(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> workPackagesById)
     {
         return !string.IsNullOrWhiteSpace(task.WorkPackageId)
-               && WorkPackagesById.TryGetValue(task.WorkPackageId, out var WorkPackage)
-            ? WorkPackage.ReleaseDate
+               && workPackagesById.TryGetValue(task.WorkPackageId, out var workPackage)
+            ? workPackage.ReleaseDate
             : null;
     }
 
-    public static DateTimeOffset? GetReadyAfter(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> WorkPackagesById)
+    public static DateTimeOffset? GetReadyAfter(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> workPackagesById)
     {
         // A value on the task takes precedence over the work package value. It is not combined
         // with it, so a task can become ready earlier than its package.
@@ -339,12 +339,12 @@ public static class ScheduleSemantics
         }
 
         return !string.IsNullOrWhiteSpace(task.WorkPackageId)
-               && WorkPackagesById.TryGetValue(task.WorkPackageId, out var WorkPackage)
-            ? WorkPackage.ReadyAfter
+               && workPackagesById.TryGetValue(task.WorkPackageId, out var workPackage)
+            ? workPackage.ReadyAfter
             : null;
     }
 
-    public static DateTimeOffset? GetEffectiveDueDate(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> WorkPackagesById)
+    public static DateTimeOffset? GetEffectiveDueDate(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> workPackagesById)
     {
         // A due date on the task replaces the work package due date, whether the task date is
         // earlier or later.
@@ -354,20 +354,20 @@ public static class ScheduleSemantics
         }
 
         return !string.IsNullOrWhiteSpace(task.WorkPackageId)
-               && WorkPackagesById.TryGetValue(task.WorkPackageId, out var WorkPackage)
-            ? WorkPackage.DueDate
+               && workPackagesById.TryGetValue(task.WorkPackageId, out var workPackage)
+            ? workPackage.DueDate
             : null;
     }
 
-    public static bool IsLate(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> WorkPackagesById)
+    public static bool IsLate(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> workPackagesById)
     {
-        var dueDate = GetEffectiveDueDate(task, WorkPackagesById);
+        var dueDate = GetEffectiveDueDate(task, workPackagesById);
         return dueDate.HasValue && task.ScheduledEnd.HasValue && task.ScheduledEnd > dueDate;
     }
 
-    public static bool IsPastDue(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> WorkPackagesById, DateTimeOffset now)
+    public static bool IsPastDue(ScheduledTask task, IReadOnlyDictionary<string, WorkPackage> workPackagesById, DateTimeOffset now)
     {
-        var dueDate = GetEffectiveDueDate(task, WorkPackagesById);
+        var dueDate = GetEffectiveDueDate(task, workPackagesById);
         // Only unscheduled tasks count as past due. A scheduled task that misses its date is
         // reported by IsLate instead.
         return dueDate.HasValue && !task.IsScheduled && now > dueDate.Value;
@@ -421,7 +421,7 @@ public sealed class ScheduleWorkspace
     {
         return new ScheduleWorkspace
         {
-            WorkPackages = [.. WorkPackages.Select(WorkPackage => WorkPackage.Clone())],
+            WorkPackages = [.. WorkPackages.Select(workPackage => workPackage.Clone())],
             Teams = [.. Teams.Select(team => team.Clone())],
             Resources = [.. Resources.Select(resource => resource.Clone())],
             SharedItems = [.. SharedItems.Select(sharedItem => sharedItem.Clone())],
