@@ -12,9 +12,9 @@ public static class ScheduleValidator
         var result = new ValidationResult();
         // Blank IDs are left out of the set, so a task that points at a blank work package ID is
         // reported as unknown rather than matched.
-        var WorkPackageIds = workspace.WorkPackages
-            .Select(WorkPackage => WorkPackage.WorkPackageId)
-            .Where(WorkPackageId => !string.IsNullOrWhiteSpace(WorkPackageId))
+        var workPackageIds = workspace.WorkPackages
+            .Select(workPackage => workPackage.WorkPackageId)
+            .Where(workPackageId => !string.IsNullOrWhiteSpace(workPackageId))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var resourceIds = workspace.Resources.Select(resource => resource.ResourceId).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var teamIds = workspace.Teams.Select(team => team.TeamId).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -26,9 +26,9 @@ public static class ScheduleValidator
             .SelectMany(resource => resource.CapabilityTags)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var WorkPackage in workspace.WorkPackages)
+        foreach (var workPackage in workspace.WorkPackages)
         {
-            ValidateWorkPackage(WorkPackage, result);
+            ValidateWorkPackage(workPackage, result);
         }
 
         foreach (var resource in workspace.Resources)
@@ -55,7 +55,7 @@ public static class ScheduleValidator
 
         foreach (var task in workspace.Tasks)
         {
-            ValidateTask(task, WorkPackageIds, resourceIds, workspace.Resources, tasksById, availableCapabilities, result);
+            ValidateTask(task, workPackageIds, resourceIds, workspace.Resources, tasksById, availableCapabilities, result);
         }
 
         ValidateWorkPackageOperationSequences(workspace.WorkPackages, workspace.Tasks, result);
@@ -75,7 +75,7 @@ public static class ScheduleValidator
     /// </summary>
     public static void ValidateTask(
         ScheduledTask task,
-        ISet<string> WorkPackageIds,
+        ISet<string> workPackageIds,
         ISet<string> resourceIds,
         IEnumerable<Resource> resources,
         IReadOnlyDictionary<string, ScheduledTask> tasksById,
@@ -87,7 +87,7 @@ public static class ScheduleValidator
             result.AddError("Every task must have a unique ID.");
         }
 
-        if (task.WorkPackageId is not null && !WorkPackageIds.Contains(task.WorkPackageId))
+        if (task.WorkPackageId is not null && !workPackageIds.Contains(task.WorkPackageId))
         {
             result.AddError($"Task '{task.TaskId}' references unknown WorkPackage '{task.WorkPackageId}'.");
         }
@@ -406,35 +406,35 @@ public static class ScheduleValidator
         }
     }
 
-    private static void ValidateWorkPackage(WorkPackage WorkPackage, ValidationResult result)
+    private static void ValidateWorkPackage(WorkPackage workPackage, ValidationResult result)
     {
-        if (string.IsNullOrWhiteSpace(WorkPackage.WorkPackageId))
+        if (string.IsNullOrWhiteSpace(workPackage.WorkPackageId))
         {
             result.AddError("Every WorkPackage must have a unique ID.");
         }
 
-        if (string.IsNullOrWhiteSpace(WorkPackage.Name))
+        if (string.IsNullOrWhiteSpace(workPackage.Name))
         {
-            result.AddError($"WorkPackage '{WorkPackage.WorkPackageId}' is missing a name.");
+            result.AddError($"WorkPackage '{workPackage.WorkPackageId}' is missing a name.");
         }
 
         // The release and due dates are compared only when both are present.
-        if (WorkPackage.ReleaseDate is not null &&
-            WorkPackage.DueDate is not null &&
-            WorkPackage.ReleaseDate > WorkPackage.DueDate)
+        if (workPackage.ReleaseDate is not null &&
+            workPackage.DueDate is not null &&
+            workPackage.ReleaseDate > workPackage.DueDate)
         {
-            result.AddError($"WorkPackage '{WorkPackage.WorkPackageId}' cannot release after its due date.");
+            result.AddError($"WorkPackage '{workPackage.WorkPackageId}' cannot release after its due date.");
         }
     }
 
     private static void ValidateWorkPackageOperationSequences(
-        IEnumerable<WorkPackage> WorkPackages,
+        IEnumerable<WorkPackage> workPackages,
         IEnumerable<ScheduledTask> tasks,
         ValidationResult result)
     {
-        var WorkPackageIds = WorkPackages
-            .Select(WorkPackage => WorkPackage.WorkPackageId)
-            .Where(WorkPackageId => !string.IsNullOrWhiteSpace(WorkPackageId))
+        var workPackageIds = workPackages
+            .Select(workPackage => workPackage.WorkPackageId)
+            .Where(workPackageId => !string.IsNullOrWhiteSpace(workPackageId))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (var group in tasks
@@ -443,7 +443,7 @@ public static class ScheduleValidator
         {
             // Tasks in unknown work packages were already reported by ValidateTask, so their
             // numbering is not checked.
-            if (!WorkPackageIds.Contains(group.Key))
+            if (!workPackageIds.Contains(group.Key))
             {
                 continue;
             }
