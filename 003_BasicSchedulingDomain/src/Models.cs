@@ -114,10 +114,10 @@ public sealed partial class ScheduledTask
             // Invariant culture is tried first so the "yyyy-MM-dd HH:mm" text the getter produces
             // always round-trips; current culture is the fallback. Text without an offset is read
             // as local time. Unparseable text leaves DueDate unchanged instead of clearing it.
-            if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var invariantParsed)
-                || DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out invariantParsed))
+            if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed)
+                || DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out parsed))
             {
-                DueDate = invariantParsed;
+                DueDate = parsed;
             }
         }
     }
@@ -223,10 +223,10 @@ public sealed partial class ScheduledTask
 
         // Same parse order as DueDateText, but failure returns null, so the Actual and progress
         // setters clear the value on bad input where DueDateText keeps the old one.
-        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var invariantParsed)
-            || DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out invariantParsed))
+        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed)
+            || DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out parsed))
         {
-            return invariantParsed;
+            return parsed;
         }
 
         return null;
