@@ -104,11 +104,6 @@ public partial class MainWindow : Window
 		SetThemeBrush(SystemColors.GrayTextBrushKey, palette.Disabled);
 	}
 
-	private static void SetThemeBrush(string key, Color color)
-	{
-		SetThemeBrush((object)key, color);
-	}
-
 	private static void SetThemeBrush(object key, Color color)
 	{
 		var replacement = new SolidColorBrush(color);
