@@ -1138,7 +1138,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private bool TryNudgeSelectedTask(int minutes)
 	{
-		if (ViewModel.SelectedTask is not { IsScheduled: true } selectedTask)
+		if (ViewModel.SelectedTask is not { IsScheduled: true })
 		{
 			return false;
 		}
