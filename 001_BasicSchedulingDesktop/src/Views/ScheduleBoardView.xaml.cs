@@ -305,7 +305,7 @@ public partial class ScheduleBoardView : UserControl
         // 32 is the height of the timeline header that overlays the top of the canvas, so body Y
         // measures from the first row. Example: offset 100 and a viewport center Y of 200 give a
         // body Y of 268.
-        var previousBodyY = Math.Max(0, ScheduleScrollViewer.VerticalOffset + viewportCenter.Y - 32);
+        var previousBodyY = Math.Max(0, ScheduleScrollViewer.VerticalOffset + viewportCenter.Y - ScheduleCanvasControl.HeaderHeight);
 
         ScheduleCanvas.HorizontalZoomScale = OpeningHorizontalZoomScale;
         FitRowsToOpeningViewport();
@@ -321,7 +321,7 @@ public partial class ScheduleBoardView : UserControl
         // The anchor keeps its fractional row position. Body Y 268 with row height 40 going to 80
         // gives 32 + 268 / 40 * 80 = 568, and a vertical offset of 568 - 200 = 368. Max(1, …)
         // avoids dividing by zero.
-        var updatedAnchorY = 32 + previousBodyY / Math.Max(1, previousRowHeight) * ScheduleCanvas.RowHeight;
+        var updatedAnchorY = ScheduleCanvasControl.HeaderHeight + previousBodyY / Math.Max(1, previousRowHeight) * ScheduleCanvas.RowHeight;
         ScheduleScrollViewer.ScrollToHorizontalOffset(Math.Clamp(
             updatedAnchorX - viewportCenter.X,
             0,
@@ -738,7 +738,7 @@ public partial class ScheduleBoardView : UserControl
         var rowCount = ViewModel?.FittedSwimlaneCount ?? 1;
         // 32 pixels is the header and 8 is bottom padding. A 600-pixel viewport with 10 rows gives
         // 560 / 10 = 56, within 52..112. No rows counts as one row.
-        var bodyViewportHeight = Math.Max(0, ScheduleScrollViewer.ViewportHeight - 32 - 8);
+        var bodyViewportHeight = Math.Max(0, ScheduleScrollViewer.ViewportHeight - ScheduleCanvasControl.HeaderHeight - 8);
         if (bodyViewportHeight <= 0)
         {
             // Before the viewport has a height, a fixed 44 is used. The deferred opening view and
@@ -850,13 +850,13 @@ public partial class ScheduleBoardView : UserControl
             return;
         }
 
-        var previousBodyY = Math.Max(0, viewer.VerticalOffset + viewportPoint.Y - 32);
+        var previousBodyY = Math.Max(0, viewer.VerticalOffset + viewportPoint.Y - ScheduleCanvasControl.HeaderHeight);
         ScheduleCanvas.RowHeight = nextRowHeight;
         viewer.UpdateLayout();
         ScheduleCanvas.UpdateLayout();
         // This keeps the content under the pointer at the same fraction of its row, using the same
         // body Y scaling shown in ResetBoardZoom.
-        var nextVerticalOffset = 32 + previousBodyY / previousRowHeight * nextRowHeight - viewportPoint.Y;
+        var nextVerticalOffset = ScheduleCanvasControl.HeaderHeight + previousBodyY / previousRowHeight * nextRowHeight - viewportPoint.Y;
         nextVerticalOffset = Math.Clamp(nextVerticalOffset, 0, Math.Max(0, viewer.ExtentHeight - viewer.ViewportHeight));
         viewer.ScrollToVerticalOffset(nextVerticalOffset);
     }
