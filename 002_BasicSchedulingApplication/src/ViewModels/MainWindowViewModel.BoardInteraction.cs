@@ -207,7 +207,7 @@ public partial class MainWindowViewModel : ObservableObject
         // package clears that selection.
         SelectedWorkPackage = SelectedTask?.WorkPackageId is null
             ? null
-            : _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(WorkPackage => string.Equals(WorkPackage.WorkPackageId, SelectedTask.WorkPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
+            : _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(workPackage => string.Equals(workPackage.WorkPackageId, SelectedTask.WorkPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
         ShowInspector(SelectedTask is null ? InspectorKind.None : InspectorKind.Task);
         WorkflowStatusText = $"Moved \"{taskName}\" back to Unscheduled.";
     }
@@ -318,7 +318,7 @@ public partial class MainWindowViewModel : ObservableObject
         SelectedTeam = null;
         SelectedWorkPackage = SelectedTask?.WorkPackageId is null
             ? null
-            : _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(WorkPackage => string.Equals(WorkPackage.WorkPackageId, SelectedTask.WorkPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
+            : _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(workPackage => string.Equals(workPackage.WorkPackageId, SelectedTask.WorkPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
         ShowInspector(SelectedTask is null ? InspectorKind.None : InspectorKind.Task);
         // Refresh runs only when the view was turned off, because only then does the board's
         // content change.
@@ -592,9 +592,9 @@ public partial class MainWindowViewModel : ObservableObject
         ShowInspector(InspectorKind.None);
     }
 
-    public void SelectWorkPackage(string WorkPackageId)
+    public void SelectWorkPackage(string workPackageId)
     {
-        SelectedWorkPackage = _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(WorkPackage => WorkPackage.WorkPackageId == WorkPackageId)?.Clone();
+        SelectedWorkPackage = _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(workPackage => workPackage.WorkPackageId == workPackageId)?.Clone();
         SelectedTask = null;
         SelectedResource = null;
         SelectedTeam = null;

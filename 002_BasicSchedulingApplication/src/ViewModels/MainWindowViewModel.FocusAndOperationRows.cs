@@ -386,19 +386,19 @@ namespace BasicScheduling.Application.ViewModels
         private static ScheduledTask CreateDisplayTask(
             ScheduledTask task,
             IReadOnlyDictionary<string, ScheduledTask> tasksById,
-            IReadOnlyDictionary<string, WorkPackage> WorkPackagesById)
+            IReadOnlyDictionary<string, WorkPackage> workPackagesById)
         {
             var displayTask = task.Clone();
             // The display copy carries the effective predecessors and due date, so the grids built
             // from it show derived values, not the raw stored fields.
             displayTask.PredecessorTaskIds = ScheduleSemantics.GetEffectivePredecessorTaskIds(task, tasksById).ToList();
-            displayTask.DueDate = ScheduleSemantics.GetEffectiveDueDate(task, WorkPackagesById);
+            displayTask.DueDate = ScheduleSemantics.GetEffectiveDueDate(task, workPackagesById);
             // Tasks with no package id are grouped under "Standalone Tasks". If the package id is
             // unknown, the raw id is shown instead.
             displayTask.WorkPackageDisplayName = string.IsNullOrWhiteSpace(task.WorkPackageId)
                 ? "Standalone Tasks"
-                : WorkPackagesById.TryGetValue(task.WorkPackageId, out var WorkPackage)
-                    ? WorkPackage.Name
+                : workPackagesById.TryGetValue(task.WorkPackageId, out var workPackage)
+                    ? workPackage.Name
                     : task.WorkPackageId;
             return displayTask;
         }
@@ -406,10 +406,10 @@ namespace BasicScheduling.Application.ViewModels
         private UnscheduledTaskCard CreateUnscheduledTaskCard(
             ScheduledTask task,
             IReadOnlyDictionary<string, ScheduledTask> tasksById,
-            IReadOnlyDictionary<string, WorkPackage> WorkPackagesById,
+            IReadOnlyDictionary<string, WorkPackage> workPackagesById,
             DateTimeOffset now)
         {
-            var summary = CreateTaskStatusSummary(task, tasksById, WorkPackagesById, now);
+            var summary = CreateTaskStatusSummary(task, tasksById, workPackagesById, now);
             return new UnscheduledTaskCard
             {
                 TaskId = task.TaskId,
@@ -433,7 +433,7 @@ namespace BasicScheduling.Application.ViewModels
         private IReadOnlyList<OperationGridRow> BuildOperationGridRows(
             IReadOnlyList<ScheduledTask> displayTasks,
             IReadOnlyDictionary<string, ScheduledTask> tasksById,
-            IReadOnlyDictionary<string, WorkPackage> WorkPackagesById,
+            IReadOnlyDictionary<string, WorkPackage> workPackagesById,
             DateTimeOffset now)
         {
             // ToDictionary throws on a duplicate resource id, and ids that differ only by case
@@ -445,7 +445,7 @@ namespace BasicScheduling.Application.ViewModels
             return displayTasks
                 .Select(task =>
                 {
-                    var summary = CreateTaskStatusSummary(task, tasksById, WorkPackagesById, now);
+                    var summary = CreateTaskStatusSummary(task, tasksById, workPackagesById, now);
                     var assignedName = !string.IsNullOrWhiteSpace(task.AssignedResourceId)
                         && resourcesById.TryGetValue(task.AssignedResourceId, out var assignedResource)
                             ? assignedResource.Name
@@ -504,7 +504,7 @@ namespace BasicScheduling.Application.ViewModels
         private IReadOnlyList<DispatchGridRow> BuildDispatchGridRows(
             IReadOnlyList<ScheduledTask> displayTasks,
             IReadOnlyDictionary<string, ScheduledTask> tasksById,
-            IReadOnlyDictionary<string, WorkPackage> WorkPackagesById,
+            IReadOnlyDictionary<string, WorkPackage> workPackagesById,
             DateTimeOffset now)
         {
             var resourcesById = _workspaceService.CurrentWorkspace.Resources.ToDictionary(
@@ -517,7 +517,7 @@ namespace BasicScheduling.Application.ViewModels
             var rows = displayTasks
                 .Select(task =>
                 {
-                    var summary = CreateTaskStatusSummary(task, tasksById, WorkPackagesById, now);
+                    var summary = CreateTaskStatusSummary(task, tasksById, workPackagesById, now);
                     // An unscheduled task gets a suggested resource: the first active resource, in
                     // name order, that carries every required capability tag, compared ignoring
                     // case. A task with no required tags matches the first active resource.

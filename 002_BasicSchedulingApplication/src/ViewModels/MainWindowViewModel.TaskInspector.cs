@@ -265,7 +265,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     private void UpdateSelectedTaskStatusSummary(
         IReadOnlyDictionary<string, ScheduledTask>? tasksById = null,
-        IReadOnlyDictionary<string, BasicScheduling.Domain.WorkPackage>? WorkPackagesById = null,
+        IReadOnlyDictionary<string, BasicScheduling.Domain.WorkPackage>? workPackagesById = null,
         DateTimeOffset? now = null)
     {
         if (SelectedTask is null)
@@ -284,7 +284,7 @@ public partial class MainWindowViewModel : ObservableObject
         // Callers may pass prebuilt lookups to avoid rebuilding them. When omitted, they are built
         // from the current workspace.
         tasksById ??= ScheduleSemantics.BuildTasksById(_workspaceService.CurrentWorkspace.Tasks);
-        WorkPackagesById ??= ScheduleSemantics.BuildWorkPackagesById(_workspaceService.CurrentWorkspace.WorkPackages);
+        workPackagesById ??= ScheduleSemantics.BuildWorkPackagesById(_workspaceService.CurrentWorkspace.WorkPackages);
         // The selected task is looked up again by id, ignoring case, so a task removed from the
         // workspace shows "Task Missing" instead of stale data.
         var currentTask = _workspaceService.CurrentWorkspace.Tasks
@@ -303,24 +303,24 @@ public partial class MainWindowViewModel : ObservableObject
 
         // Status is computed on the display task built from the lookups, not on the raw stored
         // task.
-        var effectiveTask = CreateDisplayTask(currentTask, tasksById, WorkPackagesById);
+        var effectiveTask = CreateDisplayTask(currentTask, tasksById, workPackagesById);
         var summary = CreateTaskStatusSummary(
             effectiveTask,
             tasksById,
-            WorkPackagesById,
+            workPackagesById,
             now ?? DateTimeOffset.Now);
 
         SelectedTaskStatusLabel = summary.StatusLabel;
         SelectedTaskPrimaryReason = summary.PrimaryReason;
         Sync(SelectedTaskStatusBadges, summary.Badges);
-        UpdateSelectedTaskNextAction(effectiveTask, summary, tasksById, WorkPackagesById);
+        UpdateSelectedTaskNextAction(effectiveTask, summary, tasksById, workPackagesById);
     }
 
     private void UpdateSelectedTaskNextAction(
         ScheduledTask task,
         SchedulingTaskStatusSummary summary,
         IReadOnlyDictionary<string, ScheduledTask> tasksById,
-        IReadOnlyDictionary<string, BasicScheduling.Domain.WorkPackage> WorkPackagesById)
+        IReadOnlyDictionary<string, BasicScheduling.Domain.WorkPackage> workPackagesById)
     {
         var suggestion = _workspaceService.GetEarliestSlotSuggestion(task.TaskId);
         // Recomputed here as well as in UpdateSelectedTaskContext, so the flag matches the message
@@ -356,7 +356,7 @@ public partial class MainWindowViewModel : ObservableObject
             SelectedTaskNextActionTitle = "Ready To Schedule";
             SelectedTaskNextActionMessage = $"Earliest slot: {suggestion.ResourceName} at {suggestion.RunStart:MM/dd HH:mm}.";
             SelectedTaskSlotExplanationTitle = "Why This Slot";
-            Sync(SelectedTaskSlotExplanationLines, BuildFeasibleSlotExplanation(task, suggestion, tasksById, WorkPackagesById));
+            Sync(SelectedTaskSlotExplanationLines, BuildFeasibleSlotExplanation(task, suggestion, tasksById, workPackagesById));
             IsSelectedTaskSlotExplanationVisible = true;
             return;
         }
@@ -380,7 +380,7 @@ public partial class MainWindowViewModel : ObservableObject
         ScheduledTask task,
         ScheduleSlotSuggestion suggestion,
         IReadOnlyDictionary<string, ScheduledTask> tasksById,
-        IReadOnlyDictionary<string, BasicScheduling.Domain.WorkPackage> WorkPackagesById)
+        IReadOnlyDictionary<string, BasicScheduling.Domain.WorkPackage> workPackagesById)
     {
         yield return $"Suggested on {suggestion.ResourceName} at {suggestion.RunStart:MM/dd HH:mm}.";
         yield return $"{suggestion.ResourceName} can run this task.";
@@ -398,8 +398,8 @@ public partial class MainWindowViewModel : ObservableObject
             ? "No predecessor tasks are required first."
             : $"Predecessors are satisfied: {string.Join(", ", predecessorNames)}.";
 
-        var readyAfter = ScheduleSemantics.GetReadyAfter(task, WorkPackagesById);
-        var releaseDate = ScheduleSemantics.GetReleaseDate(task, WorkPackagesById);
+        var readyAfter = ScheduleSemantics.GetReadyAfter(task, workPackagesById);
+        var releaseDate = ScheduleSemantics.GetReleaseDate(task, workPackagesById);
         if (readyAfter is not null)
         {
             yield return $"Respects Ready After {readyAfter:MM/dd HH:mm}.";

@@ -548,8 +548,8 @@ public partial class MainWindowViewModel : ObservableObject
 
         SelectedTask = createdTask?.Clone();
         // The work package is re-read so its task list includes the new tasks.
-        SelectedWorkPackage = _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(WorkPackage =>
-            string.Equals(WorkPackage.WorkPackageId, workPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
+        SelectedWorkPackage = _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(workPackage =>
+            string.Equals(workPackage.WorkPackageId, workPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
 
         QuickTaskName = string.Empty;
         QuickTaskCount = "1";
@@ -589,8 +589,8 @@ public partial class MainWindowViewModel : ObservableObject
         var selectedWorkPackageId = SelectedWorkPackage.WorkPackageId;
         _workspaceService.DeleteTask(SelectedTask.TaskId);
         SelectedTask = null;
-        SelectedWorkPackage = _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(WorkPackage =>
-            string.Equals(WorkPackage.WorkPackageId, selectedWorkPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
+        SelectedWorkPackage = _workspaceService.CurrentWorkspace.WorkPackages.FirstOrDefault(workPackage =>
+            string.Equals(workPackage.WorkPackageId, selectedWorkPackageId, StringComparison.OrdinalIgnoreCase))?.Clone();
     }
 
     private void RescheduleSelectedWorkPackage()

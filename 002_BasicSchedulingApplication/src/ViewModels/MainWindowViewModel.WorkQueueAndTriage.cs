@@ -193,7 +193,7 @@ public partial class MainWindowViewModel : ObservableObject
     private IEnumerable<WorkQueueItem> BuildWorkQueueItems(
         IReadOnlyList<ScheduledTask> displayTasks,
         IReadOnlyDictionary<string, ScheduledTask> tasksById,
-        IReadOnlyDictionary<string, WorkPackage> WorkPackagesById,
+        IReadOnlyDictionary<string, WorkPackage> workPackagesById,
         IEnumerable<ValidationIssueItem> validationIssues,
         DateTimeOffset now)
     {
@@ -202,7 +202,7 @@ public partial class MainWindowViewModel : ObservableObject
         // lazy and is rebuilt on each enumeration.
         foreach (var task in displayTasks)
         {
-            var summary = CreateTaskStatusSummary(task, tasksById, WorkPackagesById, now);
+            var summary = CreateTaskStatusSummary(task, tasksById, workPackagesById, now);
 
             if (!task.IsScheduled)
             {
@@ -710,10 +710,10 @@ public partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private static string? ExtractValidationReference(string message)
     {
-        var WorkPackageMatch = Regex.Match(message, @"WorkPackage '([^']+)'", RegexOptions.IgnoreCase);
-        if (WorkPackageMatch.Success)
+        var workPackageMatch = Regex.Match(message, @"WorkPackage '([^']+)'", RegexOptions.IgnoreCase);
+        if (workPackageMatch.Success)
         {
-            return $"Work Package {WorkPackageMatch.Groups[1].Value}";
+            return $"Work Package {workPackageMatch.Groups[1].Value}";
         }
 
         var taskMatch = Regex.Match(message, @"Task '([^']+)'", RegexOptions.IgnoreCase);
@@ -739,7 +739,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     private IEnumerable<TaskTriageItem> BuildTriageItems(
         IReadOnlyList<ScheduledTask> displayTasks,
-        IReadOnlyDictionary<string, WorkPackage> WorkPackagesById)
+        IReadOnlyDictionary<string, WorkPackage> workPackagesById)
     {
         var activeResources = _workspaceService.CurrentWorkspace.Resources.Where(resource => resource.IsActive).ToList();
         // The lookup covers the whole workspace, not just the displayed tasks, so dependencies
@@ -750,7 +750,7 @@ public partial class MainWindowViewModel : ObservableObject
 
         foreach (var task in displayTasks)
         {
-            var summary = CreateTaskStatusSummary(task, tasksById, WorkPackagesById, now);
+            var summary = CreateTaskStatusSummary(task, tasksById, workPackagesById, now);
 
             // Modes not listed produce no items.
             TaskTriageItem? item = SelectedTriageView switch
