@@ -91,7 +91,7 @@ public partial class MainWindowViewModel : ObservableObject
                 || filteredTasks.Any(task => task.IsScheduled
                     ? string.Equals(task.AssignedResourceId, row.ResourceId, StringComparison.OrdinalIgnoreCase)
                     : CanResourceRowRunTask(row, task)))));
-        RefreshTimelineAfterDrop();
+        RefreshTimeline();
 
         var unscheduledCards = filteredTasks
             .Where(task => !task.IsScheduled)
@@ -154,7 +154,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// selection. The three commands are re-notified last because a drop changes the save, undo and
     /// redo state.
     /// </summary>
-    private void RefreshTimelineAfterDrop()
+    private void RefreshTimeline()
     {
         var workPackages = ScheduleSemantics.BuildWorkPackagesById(_workspaceService.CurrentWorkspace.WorkPackages);
         var tasksById = ScheduleSemantics.BuildTasksById(_workspaceService.CurrentWorkspace.Tasks);

@@ -701,13 +701,13 @@ public partial class MainWindowViewModel : ObservableObject
 
     partial void OnVisibleSwimlaneCountChanged(int value) => Refresh();
 
-    partial void OnShowActiveOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+    partial void OnShowActiveOnlyChanged(bool value) => RefreshTimeline();
 
-    partial void OnShowLateTasksOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+    partial void OnShowLateTasksOnlyChanged(bool value) => RefreshTimeline();
 
-    partial void OnShowConstrainedTasksOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+    partial void OnShowConstrainedTasksOnlyChanged(bool value) => RefreshTimeline();
 
-    partial void OnShowLockedTasksOnlyChanged(bool value) => RefreshTimelineAfterDrop();
+    partial void OnShowLockedTasksOnlyChanged(bool value) => RefreshTimeline();
 
     /// <summary>
     /// Active is scheduled or in progress, constrained has predecessors, a ready-after date (its

@@ -726,6 +726,6 @@ public partial class MainWindowViewModel : ObservableObject
         // The refresh is deferred, so the inspector's copies are read again now; saving a stale
         // copy would put the task back.
         RefreshSelectedTaskAndWorkPackage();
-        RefreshTimelineAfterDrop();
+        RefreshTimeline();
     }
 }
