@@ -523,14 +523,14 @@ namespace BasicScheduling.Application.ViewModels
                     // case. A task with no required tags matches the first active resource.
                     // Scheduled tasks never get a suggestion, so their row reflects only the
                     // assigned resource.
-                    var virtualResource = task.IsScheduled
+                    var suggestedResource = task.IsScheduled
                         ? null
                         : activeResources.FirstOrDefault(resource =>
                             task.RequiredCapabilityTags.All(requiredCapabilityTag =>
                                 resource.CapabilityTags.Contains(requiredCapabilityTag, StringComparer.OrdinalIgnoreCase)));
                     // The assigned resource wins over the suggested one. If neither exists the id
                     // is empty, and the row sorts into the trailing unassigned group.
-                    var effectiveResourceId = task.AssignedResourceId ?? virtualResource?.ResourceId ?? string.Empty;
+                    var effectiveResourceId = task.AssignedResourceId ?? suggestedResource?.ResourceId ?? string.Empty;
                     var resourceName = !string.IsNullOrWhiteSpace(effectiveResourceId)
                         && resourcesById.TryGetValue(effectiveResourceId, out var resource)
                             ? resource.Name
@@ -553,17 +553,17 @@ namespace BasicScheduling.Application.ViewModels
                             ? "Stale progress update"
                             : task.IsScheduled
                             ? summary.PrimaryReason
-                            : virtualResource is null
+                            : suggestedResource is null
                                 ? summary.PrimaryReason
                                 : summary.IsReady
-                                    ? $"Ready for {virtualResource.Name}"
+                                    ? $"Ready for {suggestedResource.Name}"
                                     : summary.PrimaryReason,
                         Start = recommendedStart,
                         Due = task.DueDate,
                         DurationMinutes = task.DurationMinutes,
                         Priority = task.Priority,
                         ProgressPercent = task.ProgressPercent,
-                        IsRecommendedNext = !task.IsScheduled && virtualResource is not null && !summary.IsBlocked && summary.IsReady
+                        IsRecommendedNext = !task.IsScheduled && suggestedResource is not null && !summary.IsBlocked && summary.IsReady
                     };
                 })
                 .OrderBy(row => string.IsNullOrWhiteSpace(row.ResourceId))
